@@ -1,0 +1,18 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.Office.Core
+{
+    /// <summary>
+    /// Embedded Office ribbon interface; GUID and DispId must match the Office type library.
+    /// </summary>
+    [ComImport]
+    [Guid("000C0395-0000-0000-C000-000000000046")]
+    [TypeIdentifier]
+    public interface IRibbonControl
+    {
+        [DispId(1)]
+        string Id { [DispId(1), MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+    }
+}
