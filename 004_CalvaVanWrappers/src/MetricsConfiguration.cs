@@ -29,8 +29,8 @@ namespace CalvaVan.Wrappers
         /// The native side keeps calling these, so the delegate objects must stay referenced while
         /// the collector runs.
         /// </summary>
-        public CalvaVan.PostCallback PostCallback;// Callback function to perform the actual POST of the metric data
-        public CalvaVan.LogCallback LogCallback;	// Callback function to log
+        public Implementation.CalvaVan.PostCallback PostCallback;// Callback function to perform the actual POST of the metric data
+        public Implementation.CalvaVan.LogCallback LogCallback;	// Callback function to log
         public IntPtr Context;						// Owner object or handle, can be null
         public int PostIntervalInSeconds;			// The interval in seconds for how often the metrics should be sent.  0 indicates no delay between posts.
         public int InitialPostDelaySeconds;         // The delay before sending metrics at startup

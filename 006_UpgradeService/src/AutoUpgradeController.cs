@@ -122,7 +122,7 @@ namespace UpgradeService
                     Logging.Log(details, Logging.LogLevel.Err);
                     SendAUMetric(new AutoUpgradeMetric
                     {
-                        Upgrade_Succeded = UpgradeStageStatus.Error,
+                        Upgrade_Succeded = UpgradeStageStatus.FAILED,
                         Details = details
                     });
                 }
@@ -190,7 +190,7 @@ namespace UpgradeService
             {
                 var message = "Previous upgrade process has not finished yet";
                 Logging.Log(message, Logging.LogLevel.Err);
-                autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.Error;
+                autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.FAILED;
                 autoUpgradeMetric.Details = message;
                 return UpgradeResult.Failure;
             }
@@ -233,7 +233,7 @@ namespace UpgradeService
                     Logging.Log(String.Format("Available version: {0}, current version {1}", newVersion, currentVersion), Logging.LogLevel.Info);
                     if (newVersion > currentVersion)
                     {
-                        autoUpgradeMetric.Versions_Check = UpgradeStageStatus.Success;
+                        autoUpgradeMetric.Versions_Check = UpgradeStageStatus.PASSED;
                         autoUpgradeMetric.Previous_Canary = rolloutId.ToString();
                         Logging.Log($"Newer version found {newVersion}", Logging.LogLevel.Info);
                         return DownloadUpgradeOrUseCachedOne(latestBoxUpgrade);
@@ -693,7 +693,7 @@ namespace UpgradeService
                     // The cached copy is copied into the fresh protected folder and verified again
                     // there, rather than being run from where it was found.
                     File.Copy(cachedUpgradeFile, fullFileName);
-                    autoUpgradeMetric.Download_Artifact = DownloadStageStatus.Cached;
+                    autoUpgradeMetric.Download_Artifact = DownloadStageStatus.CACHED;
                 }
                 else
                 {
@@ -703,7 +703,7 @@ namespace UpgradeService
                         ProxyConfiguration.SetProxy(wc, latestBoxUpgrade.DownloadUrl);
                         wc.DownloadFile(new Uri(latestBoxUpgrade.DownloadUrl), fullFileName);
                     }
-                    autoUpgradeMetric.Download_Artifact = DownloadStageStatus.Success;
+                    autoUpgradeMetric.Download_Artifact = DownloadStageStatus.PASSED;
                 }
 
                 // Old folders are removed only after the copy or download, because the cached file
@@ -715,7 +715,7 @@ namespace UpgradeService
             catch (Exception e)
             {
                 Logging.LogException(e, Logging.GetModuleAndMethodName());
-                autoUpgradeMetric.Download_Artifact = DownloadStageStatus.Error;
+                autoUpgradeMetric.Download_Artifact = DownloadStageStatus.FAILED;
                 autoUpgradeMetric.Details = e.ToString();
                 return UpgradeResult.Retry;
             }
@@ -734,7 +734,7 @@ namespace UpgradeService
                     string downloadPath = Path.GetDirectoryName(zipFileName);
                     zip.ExtractSelectedEntries("*.exe", String.Empty, downloadPath, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                     Logging.Log("Upgrade extracted", Logging.LogLevel.Info);
-                    autoUpgradeMetric.Unzip_Artifact = UpgradeStageStatus.Success;
+                    autoUpgradeMetric.Unzip_Artifact = UpgradeStageStatus.PASSED;
                 }
                     
                 // The Authenticode signature is checked on the extracted exe before it is
@@ -747,7 +747,7 @@ namespace UpgradeService
                 var details = $"Invalid certificate signature";
                 Logging.Log(details, Logging.LogLevel.Err);
                 autoUpgradeMetric.Details = details;
-                autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.Error;
+                autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.FAILED;
             }
             catch (Exception e)
             {
@@ -757,7 +757,7 @@ namespace UpgradeService
 
                 Logging.LogException(e, Logging.GetModuleAndMethodName());
                 autoUpgradeMetric.Details = e.ToString();
-                autoUpgradeMetric.Unzip_Artifact = UpgradeStageStatus.Error;
+                autoUpgradeMetric.Unzip_Artifact = UpgradeStageStatus.FAILED;
                 return UpgradeResult.Retry;
             }
             
@@ -788,8 +788,8 @@ namespace UpgradeService
 
                 String rolloutId = GetRolloutId().ToString();
                 autoUpgradeMetric.Current_Canary = rolloutId;
-                autoUpgradeMetric.Install_Upgrade = UpgradeStageStatus.Success;
-                autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.Success;
+                autoUpgradeMetric.Install_Upgrade = UpgradeStageStatus.PASSED;
+                autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.PASSED;
 
                 // Success here means the process started. Whether the install worked is judged
                 // later from its exit, and through the metrics about the previous installation.
@@ -798,7 +798,7 @@ namespace UpgradeService
             catch (Exception e)
             {
                 Logging.LogException(e, Logging.GetModuleAndMethodName());
-                autoUpgradeMetric.Install_Upgrade = UpgradeStageStatus.Error;
+                autoUpgradeMetric.Install_Upgrade = UpgradeStageStatus.FAILED;
                 autoUpgradeMetric.Details = e.ToString();
                 return UpgradeResult.Retry;
             }
@@ -885,7 +885,7 @@ namespace UpgradeService
             if (metricsService == null)
             {
                 // Created lazily on first use and shared by all callers. No lock is taken.
-                metricsService = new MetricsService(new CalvaVan.Wrappers.Implementation.CalvaVan(), CalvaVan.Reporter.Component.UpgradeService);
+                metricsService = new MetricsService(new CalvaVan.Wrappers.Implementation.CalvaVan(), CalvaVan.Reporter.Component.AutoUpgrade);
             }
 
             return metricsService;

@@ -32,7 +32,7 @@ namespace UpgradeService
             if (versionsFromInstaller.Count > 1)
             {
                 Logging.Log($"Found multiple ({versionsFromInstaller.Count}) Box for Office installations", Logging.LogLevel.Err);
-                var installationInfoMetric = new InstallationInfoMetric(EventType.InstallationInfoMultipleInstallations)
+                var installationInfoMetric = new InstallationInfoMetric(EventType.MultipleInstallations)
                 {
                     Details = versionsFromInstaller.Count.ToString()
                 };
@@ -44,7 +44,7 @@ namespace UpgradeService
                 if (versionFromAssembly != installedVersion)
                 {
                     Logging.Log($"Installed version {installedVersion} != assembly version {versionFromAssembly}", Logging.LogLevel.Err);
-                    var installationInfoMetric = new InstallationInfoMetric(EventType.InstallationInfoVersionMismatch)
+                    var installationInfoMetric = new InstallationInfoMetric(EventType.VersionMismatchInstallerDatabase)
                     {
                         Details = installedVersion
                     };
@@ -57,7 +57,7 @@ namespace UpgradeService
             if (versionFromAssembly != versionFromRegistry)
             {
                 Logging.Log($"Registry version {versionFromRegistry} != assembly version {versionFromAssembly}", Logging.LogLevel.Err);
-                var installationInfoMetric = new InstallationInfoMetric(EventType.InstallationInfoVersionMismatchRegistry)
+                var installationInfoMetric = new InstallationInfoMetric(EventType.VersionMismatchRegistry)
                 {
                     Details = versionFromRegistry
                 };

@@ -3,9 +3,7 @@ using System.Net;
 using System.ServiceProcess;
 using System.Threading;
 
-using Box.FileSharing.Interfaces;
 using Box.FileSharing.Providers.V2;
-using Box.FileSharing.Utils;
 using CalvaVan.Reporter;
 using CalvaVan.Wrappers;
 

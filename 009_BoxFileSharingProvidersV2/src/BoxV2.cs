@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Box.GlobalLibrary;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using RestSharp;
 using RestSharp.Deserializers;
@@ -17,8 +18,9 @@ namespace Box.FileSharing.Providers.V2
 {
     public class BoxV2 : IBoxV2
     {
-        private const string BOX_API_URL = "https://api.box.com/2.0";
-        private const string OAUTH2_API_URL = "https://api.box.com/oauth2";
+        // Read from HKLM\Software\Box\Box for Office (ApiBaseURL, OAuthBaseURL), defaulting to the service's addresses.
+        private readonly string BOX_API_URL = Setting("ApiBaseURL", "https://api.box.com/2.0");
+        private readonly string OAUTH2_API_URL = Setting("OAuthBaseURL", "https://api.box.com/oauth2");
         private readonly bool _tokenRefreshEnabled;
         public BoxV2(IV2ClientInfo clientInfo, IRestClientFactory restClientFactory, IDeserializer deserializer, bool tokenRefreshEnabled = true)
         {
@@ -27,6 +29,14 @@ namespace Box.FileSharing.Providers.V2
             RestClientFactory = restClientFactory;
             Deserializer = deserializer;
             _tokenRefreshEnabled = tokenRefreshEnabled;
+        }
+
+        private static string Setting(string name, string defaultValue)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box for Office"))
+            {
+                return key?.GetValue(name) as string ?? defaultValue;
+            }
         }
 
         public event EventHandler<TokenRefreshedEventArgs> TokenRefreshed;
@@ -97,7 +107,7 @@ namespace Box.FileSharing.Providers.V2
             {
                 Logging.LogInfo("Refresh token succedded.");
                 Token = response.ResponseObject;
-                TokenRefreshed.InvokeAsync(this, new TokenRefreshedEventArgs(Token));
+                TokenRefreshed?.Invoke(this, new TokenRefreshedEventArgs(Token));
                 return true;
             }
             else
@@ -146,11 +156,11 @@ namespace Box.FileSharing.Providers.V2
         public IBoxResponse<bool> Delete(BoxResource resource)
         {
             Func<string, IRestRequest> request;
-            if (resource.Type == ResourceType.BoxFile)
+            if (resource.Type == ResourceType.File)
             {
                 request = RequestBuilder.BuildDeleteFile;
             }
-            else if (resource.Type == ResourceType.BoxFolder)
+            else if (resource.Type == ResourceType.Folder)
             {
                 request = RequestBuilder.BuildDeleteFolder;
             }

@@ -23,6 +23,12 @@ namespace CalvaVan.Reporter
         DeviceIdNew,
         DeviceIdChanged,
         DeviceIdError,
-        DeviceIdNewerVersionFound
+        DeviceIdNewerVersionFound,
+        CloudDownloadError,
+        CloudCreate,
+        CloudUploadNewVersion,
+        UploadFile,
+        UploadFileFinished,
+        UploadNewVersionFinished
     }
 }

@@ -38,7 +38,7 @@ namespace CalvaVan.Reporter
         {
             // A null global id falls back to the installation id, which itself can fall back to a
             // new random GUID.
-            string globalDeviceId = Desktop.DeviceId.DeviceIdChecker.GetGlobalDeviceId();
+            string globalDeviceId = Box.Desktop.DeviceId.DeviceIdChecker.GetGlobalDeviceId();
 
             if (globalDeviceId != null)
             {

@@ -13,6 +13,7 @@ namespace CalvaVan.Reporter
     using CalvaVan.Reporter.Metrics;
     using CalvaVan.Wrappers;
     using CalvaVan.Wrappers.Interfaces;
+    using Microsoft.Win32;
     using Newtonsoft.Json;
 
     /// <summary>
@@ -89,9 +90,8 @@ namespace CalvaVan.Reporter
             {
                 this.metricsSendTimer.Stop();
 
-                // Opening with initiallyOwned true can already grant ownership when this call
-                // creates the mutex, so WaitOne may just add another level of ownership.
-                using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId))
+                // Owned only through WaitOne, so the one ReleaseMutex leaves it free.
+                using (Mutex metricsMutex = new Mutex(false, MetricsConfig.MetricsMutexId))
                 {
                     try
                     {
@@ -159,7 +159,9 @@ namespace CalvaVan.Reporter
                 using (httpClient)
                 using (var httpReqMsg = new HttpRequestMessage())
                 {
-                    httpReqMsg.RequestUri = new Uri(gen204_json_endpoint);
+                    // The registry value MetricsJsonURL overrides the address.
+                    httpReqMsg.RequestUri = new Uri(new RegistryUtilities().GetValue(Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry32, MetricsConfig.BoxForOfficeRegistryLocation, "MetricsJsonURL"), out string jsonUrl)
+                        ? jsonUrl : gen204_json_endpoint);
                     httpReqMsg.Method = HttpMethod.Post;
                     // The endpoint receives a JSON array holding one dictionary of fields.
                     var content = new StringContent(JsonConvert.SerializeObject(new[] { metricData.Data }), System.Text.Encoding.UTF8, "application/json");
@@ -234,7 +236,7 @@ Permissions scope: {this.permissionsScope}");
         {
             try
             {
-                using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId))
+                using (Mutex metricsMutex = new Mutex(false, MetricsConfig.MetricsMutexId))
                 {
                     // Block until we acquire the mutex or the wait times out
                     if (metricsMutex.WaitOne(MetricsConfig.WaitIntervalMinutes))
@@ -296,7 +298,7 @@ Permissions scope: {this.permissionsScope}");
                 {
                     Logging.LogDebug("ReportMetrics called");
 
-                    using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId))
+                    using (Mutex metricsMutex = new Mutex(false, MetricsConfig.MetricsMutexId))
                     {
                         // Block message send until other process sends metric
                         if (metricsMutex.WaitOne(MetricsConfig.WaitIntervalMinutes))
@@ -343,14 +345,18 @@ Permissions scope: {this.permissionsScope}");
         {
             try
             {
-                using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId))
+                // Owned only when this call creates it; held elsewhere, it is not released here.
+                using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId, out bool ownsMutex))
                 {
                     if (!this.initialized)
                     {
                         this.Init();
                     }
 
-                    metricsMutex.ReleaseMutex();
+                    if (ownsMutex)
+                    {
+                        metricsMutex.ReleaseMutex();
+                    }
                 }
 
                 // This needs to be outside the mutex, otherwise it can get stuck in a deadlock described here:

@@ -540,7 +540,7 @@ namespace Box.GlobalLibrary
         /// </summary>
         /// <param name="message"> message to be logged to debug file</param>
         /// <param name="level">log level - it could be debug, info, warning, error or fatal</param>
-        public static void Log(string message, LogLevel level)
+        public static void Log(string message, LogLevel level = LogLevel.Info)
         {
             Log(message, level, GetModuleAndMethodName(2));
         }
@@ -601,7 +601,7 @@ namespace Box.GlobalLibrary
         /// logs exceptions to debug file
         /// </summary>
         /// <param name="ex">exceptionto be logged to debug file</param>
-        public static void LogException(Exception ex, string additionalMessage)
+        public static void LogException(Exception ex, string additionalMessage = "")
         {
             try
             {
@@ -727,7 +727,9 @@ namespace Box.GlobalLibrary
             Info,
             Warn,
             Err,
-            Fatal
+            Fatal,
+            // Other names the callers use for the same levels.
+            Verbose = Debug, INFO = Info, Warning = Warn, Error = Err, ERROR = Err, Alert = Fatal
         }
     }
 

@@ -1,10 +1,12 @@
 using CalvaVan.Wrappers.Interfaces;
 using Box.GlobalLibrary;
+using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -32,7 +34,7 @@ namespace CalvaVan.Wrappers.Implementation
         /// the interop.
         /// </summary>
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        public delegate int PostCallback(IntPtr context, string url, string payload, KeyValuePair[] headers);
+        public delegate int PostCallback(IntPtr context, string url, string payload, IntPtr headers);
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
         public delegate void LogCallback(IntPtr context, int logLevel, string message);
@@ -96,8 +98,9 @@ namespace CalvaVan.Wrappers.Implementation
         {
             Logging.LogInfo("Initializing the metrics collector");
 
-            // Default values
-            configuration.MetricCollectionURL = "https://metrics-collector.example/index.php?rm=gen204_sync_record";
+            // Default values; the registry value MetricsCollectionURL overrides the address.
+            configuration.MetricCollectionURL = new RegistryUtilities().GetValue(Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry32, @"Software\Box\Box for Office", "MetricsCollectionURL"), out string collectionUrl)
+                ? collectionUrl : "https://metrics-collector.example/index.php?rm=gen204_sync_record";
             // Caller-supplied callbacks win; otherwise this instance's delegates are used.
             configuration.PostCallback = configuration.PostCallback ?? postCallback;
             configuration.LogCallback = configuration.LogCallback ?? logCallback;
@@ -243,9 +246,9 @@ namespace CalvaVan.Wrappers.Implementation
         /// <param name="context">context provided to the initialiation method</param>
         /// <param name="url">url to POST the payload to</param>
         /// <param name="payload">body that needs to be send</param>
-        /// <param name="headers">headers to be used in the HTTP request</param>
+        /// <param name="headers">headers to be used in the HTTP request: KeyValuePair entries up to an all-null one</param>
         /// <returns>status code of the response of the HTTP request</returns>
-        private int PostCallbackImpl(IntPtr context, string url, string payload, KeyValuePair[] headers)
+        private int PostCallbackImpl(IntPtr context, string url, string payload, IntPtr headers)
         {
             Logging.LogInfo("Posting metric to endpoint");
             // Returned as-is if anything throws, so the native side sees a failure status.
@@ -274,7 +277,7 @@ namespace CalvaVan.Wrappers.Implementation
 
                     // Headers go on the content; an existing header with the same key is removed
                     // first so the native value replaces it.
-                    foreach(KeyValuePair header in headers)
+                    for (KeyValuePair header; (header = Marshal.PtrToStructure<KeyValuePair>(headers)).Key != null; headers += Marshal.SizeOf<KeyValuePair>())
                     {
                         if (body.Headers.Contains(header.Key))
                         {

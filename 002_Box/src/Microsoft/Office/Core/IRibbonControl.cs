@@ -9,7 +9,6 @@ namespace Microsoft.Office.Core
     /// </summary>
     [ComImport]
     [Guid("000C0395-0000-0000-C000-000000000046")]
-    [TypeIdentifier]
     public interface IRibbonControl
     {
         [DispId(1)]

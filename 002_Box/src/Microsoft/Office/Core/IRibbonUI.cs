@@ -9,7 +9,6 @@ namespace Microsoft.Office.Core
     /// </summary>
     [ComImport]
     [Guid("000C03A7-0000-0000-C000-000000000046")]
-    [TypeIdentifier]
     public interface IRibbonUI
     {
         [DispId(1)]
