@@ -175,7 +175,7 @@ int FlushMetrics(void)
 int ShutdownMetricsCollector(void)
 {
     if (!initialized)
-        return 1;
+        return 0;
     free(config.DeviceID);
     free(config.ApplicationID);
     free(config.ApplicationName);

@@ -16,7 +16,6 @@ namespace Libraries.Tests
         [Fact]
         public void RecordedMetricsAreFlushedThroughTheNativeCollectorToTheIntake()
         {
-            log4net.Config.BasicConfigurator.Configure();
             var service = new MetricsService(new CalvaVan.Wrappers.Implementation.CalvaVan(), Component.Word);
             var first = new UserActionMetric(Component.Word, "OpenFromBox", 1.5);
             service.RecordSingleMetric(first);

@@ -8,8 +8,8 @@ namespace Box.Backstage.Managers
     using Backstage.Utils;
     using Box.FileSharing;
     using Box.GlobalLibrary;
-    using Metrics.Reporter;
-    using Metrics.Reporter.Metrics;
+    using CalvaVan.Reporter;
+    using CalvaVan.Reporter.Metrics;
 
     public class LoginViewManager : ILoginViewManager
     {

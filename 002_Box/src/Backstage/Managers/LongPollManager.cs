@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Box.Backstage.Services;
 using Box.FileSharing;
 using Box.GlobalLibrary;
 

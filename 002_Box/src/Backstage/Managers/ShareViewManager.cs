@@ -61,7 +61,7 @@ namespace Box.Backstage.Managers
         {
             BoxSharedLinkAccessType accessType = AllowedAccessLevels[indexSelected].AccessType;
 
-            if (accessType == BoxSharedLinkAccessType.Unshare)
+            if (accessType == BoxSharedLinkAccessType.notset)
             {
                 RemoveSharedLink();
             }
@@ -95,21 +95,21 @@ namespace Box.Backstage.Managers
                 else
                 {
                     AllowedAccessLevels = new List<IAccessTypeWithLabel>();
-                    if (_boxFileObject.AllowedAccessLevels.Contains(BoxSharedLinkAccessType.Open))
+                    if (_boxFileObject.AllowedAccessLevels.Contains(BoxSharedLinkAccessType.open))
                     {
                         // Each lookup relies on the constructor having registered a label for that
                         // access type. A missing key would throw KeyNotFoundException.
-                        AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.Open]);
+                        AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.open]);
                     }
-                    if (_boxFileObject.AllowedAccessLevels.Contains(BoxSharedLinkAccessType.Company))
+                    if (_boxFileObject.AllowedAccessLevels.Contains(BoxSharedLinkAccessType.company))
                     {
-                        AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.Company]);
+                        AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.company]);
                     }
-                    if (_boxFileObject.AllowedAccessLevels.Contains(BoxSharedLinkAccessType.Collaborators))
+                    if (_boxFileObject.AllowedAccessLevels.Contains(BoxSharedLinkAccessType.collaborators))
                     {
-                        AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.Collaborators]);
+                        AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.collaborators]);
                     }
-                    AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.Unshare]);
+                    AllowedAccessLevels.Add(_boxAccessTypes[BoxSharedLinkAccessType.notset]);
                 }
             }
         }
@@ -125,31 +125,31 @@ namespace Box.Backstage.Managers
 
             var access = new AccessTypeWithLabel()
             {
-                AccessType = BoxSharedLinkAccessType.Open,
+                AccessType = BoxSharedLinkAccessType.open,
                 AccessLabel = CommonFunctions.GetString("OpenAccessLabel")
             };
-            _boxAccessTypes.Add(BoxSharedLinkAccessType.Open, access);
+            _boxAccessTypes.Add(BoxSharedLinkAccessType.open, access);
 
             access = new AccessTypeWithLabel()
             {
-                AccessType = BoxSharedLinkAccessType.Company,
+                AccessType = BoxSharedLinkAccessType.company,
                 AccessLabel = CommonFunctions.GetString("CompanyAccessLabel")
             };
-            _boxAccessTypes.Add(BoxSharedLinkAccessType.Company, access);
+            _boxAccessTypes.Add(BoxSharedLinkAccessType.company, access);
 
             access = new AccessTypeWithLabel()
             {
-                AccessType = BoxSharedLinkAccessType.Collaborators,
+                AccessType = BoxSharedLinkAccessType.collaborators,
                 AccessLabel = CommonFunctions.GetString("CollaboratorsAccessLabel")
             };
-            _boxAccessTypes.Add(BoxSharedLinkAccessType.Collaborators, access);
+            _boxAccessTypes.Add(BoxSharedLinkAccessType.collaborators, access);
 
             access = new AccessTypeWithLabel()
             {
-                AccessType = BoxSharedLinkAccessType.Unshare,
+                AccessType = BoxSharedLinkAccessType.notset,
                 AccessLabel = CommonFunctions.GetString("RemoveLinkLabel")
             };
-            _boxAccessTypes.Add(BoxSharedLinkAccessType.Unshare, access);
+            _boxAccessTypes.Add(BoxSharedLinkAccessType.notset, access);
         }
 
         public void FetchSharedLink()
@@ -233,7 +233,7 @@ namespace Box.Backstage.Managers
                 if (SharedLink == null)
                 {
                     // Generate a new shared link with the default access
-                    GetSharedLink(activeBoxFile, BoxSharedLinkAccessType.Default);
+                    GetSharedLink(activeBoxFile, BoxSharedLinkAccessType.@default);
                 }
             }
         }
@@ -333,7 +333,7 @@ namespace Box.Backstage.Managers
             {
                 // Permissions cannot be set on a Collaborators link, so the call is skipped for
                 // that access level.
-                if (SharedLink.Access != BoxSharedLinkAccessType.Collaborators)
+                if (SharedLink.Access != BoxSharedLinkAccessType.collaborators)
                 {
                     // preserving old access and updating only permission object
                     GetSharedLink(activeBoxFile, SharedLink.Access.Value, null, permission);
@@ -371,7 +371,7 @@ namespace Box.Backstage.Managers
             try
             {
                 // Do not allow permissions creation when type is 'collaborators'
-                if (accessType == BoxSharedLinkAccessType.Collaborators)
+                if (accessType == BoxSharedLinkAccessType.collaborators)
                 {
                     // Any permission the caller passed is dropped for Collaborators links,
                     // matching the rule in ChangePermission.
@@ -508,11 +508,11 @@ namespace Box.Backstage.Managers
             // only be called for a file that has an active link.
             switch (SharedLink.EffectiveAccess)
             {
-                case BoxSharedLinkAccessType.Open:
+                case BoxSharedLinkAccessType.open:
                     return CommonFunctions.GetString("LinkAccessAnyone");
-                case BoxSharedLinkAccessType.Collaborators:
+                case BoxSharedLinkAccessType.collaborators:
                     return CommonFunctions.GetString("LinkAccessCollaborators");
-                case BoxSharedLinkAccessType.Company:
+                case BoxSharedLinkAccessType.company:
                     return CommonFunctions.GetString("LinkAccessCompany");
             }
             throw new Exception("SharedLink.EffectiveAccess did not match allowed values");

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using Box.Backstage.Common;
 using Box.GlobalLibrary;
 using Timer = System.Timers.Timer;
 
