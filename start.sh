@@ -4,6 +4,9 @@
 #   upgrade-service  the upgrade service under mono-service in the foreground (server in the background)
 #   powerpoint       the presentation add-in inside the Office host stand-in, commands on standard input
 #                    (server in the background; under Xvfb when no DISPLAY is set)
+#   excel            the workbook add-in, likewise
+#   word             the document add-in, likewise
+#   outlook          the mail add-in, likewise, with the mail acts (newmail, attach, send, receive, select ...)
 # Port ${BOX_STUB_PORT:-18765}, server data folder ${BOX_STUB_DATA:-$HOME/.box-stub-server}.
 set -u
 cd "$(dirname "$0")"
@@ -74,7 +77,37 @@ JSON
     host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe powerpoint "$ROOT/002_Box/bin/Debug/Box.PowerPoint.AddIn.dll")
     if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
     ;;
+  excel)
+    build 003_Box/Box.Excel.AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
+    server_background
+    setting ApiBaseURL "$SERVER/2.0"
+    setting OAuthBaseURL "$SERVER/oauth2"
+    setting AuthorizeURL "$SERVER/api/oauth2/authorize"
+    metrics_settings
+    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe excel "$ROOT/003_Box/bin/Debug/Box.Excel.AddIn.dll")
+    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
+    ;;
+  word)
+    build 007_BoxBackstageUtils/Box.Word.AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
+    server_background
+    setting ApiBaseURL "$SERVER/2.0"
+    setting OAuthBaseURL "$SERVER/oauth2"
+    setting AuthorizeURL "$SERVER/api/oauth2/authorize"
+    metrics_settings
+    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe word "$ROOT/007_BoxBackstageUtils/bin/Debug/Box.Word.AddIn.dll")
+    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
+    ;;
+  outlook)
+    build 005_Box/Box.OutLook_AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
+    server_background
+    setting ApiBaseURL "$SERVER/2.0"
+    setting OAuthBaseURL "$SERVER/oauth2"
+    setting AuthorizeURL "$SERVER/api/oauth2/authorize"
+    metrics_settings
+    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe outlook "$ROOT/005_Box/bin/Debug/Box.OutLook_AddIn.dll")
+    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
+    ;;
   *)
-    echo "usage: bash start.sh <server|upgrade-service|powerpoint>"; exit 2
+    echo "usage: bash start.sh <server|upgrade-service|powerpoint|excel|word|outlook>"; exit 2
     ;;
 esac

@@ -13,11 +13,13 @@ using Microsoft.Office.Core;
 using WordApplication = Microsoft.Office.Interop.Word.Application;
 using WordDocument = Microsoft.Office.Interop.Word.Document;
 using WordDocuments = Microsoft.Office.Interop.Word.Documents;
-using Word = Microsoft.Office.Interop.Word;
 using Globals = Box.Word.AddIn.Globals;
 
 namespace Box.Backstage.Utils
 {
+    // Inside the namespace so that it is found before the add-in's namespace Box.Word.
+    using Word = Microsoft.Office.Interop.Word;
+
     public class CommonFunctions
     {
         static string closedSuccessfullyFlagKeyName = "ClosedSuccessfully";
@@ -563,7 +565,7 @@ namespace Box.Backstage.Utils
             catch (SemaphoreFullException) { }
         }
 
-        public static int Max(IEnumerable<int> values)
+        public static int Max(params int[] values)
         {
             // Throws InvalidOperationException when values is empty.
             return values.Max();

@@ -120,7 +120,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Reads the file; the workbook becomes the active one.</summary>
         public Workbook Open(string Filename)
         {
-            return Activate(new Workbook(_application, Path.GetFullPath(Filename), Workbook.Io(() => File.ReadAllBytes(Filename))));
+            return Activate(new Workbook(_application, Workbook.Full(Filename), Workbook.Io(() => File.ReadAllBytes(Filename))));
         }
 
         /// <summary>A new empty workbook that was never saved: its full name is its title only.</summary>
@@ -187,7 +187,7 @@ namespace Microsoft.Office.Interop.Excel
             Write(FullName);
         }
 
-        public void SaveAs(object Filename, object FileFormat, object Password, object WriteResPassword, object ReadOnlyRecommended, object CreateBackup, XlSaveAsAccessMode AccessMode, object ConflictResolution, object AddToMru, object TextCodepage, object TextVisualLayout, object Local)
+        public void SaveAs(object Filename, object FileFormat = null, object Password = null, object WriteResPassword = null, object ReadOnlyRecommended = null, object CreateBackup = null, XlSaveAsAccessMode AccessMode = XlSaveAsAccessMode.xlNoChange, object ConflictResolution = null, object AddToMru = null, object TextCodepage = null, object TextVisualLayout = null, object Local = null)
         {
             Write((string)Filename);
         }
@@ -208,10 +208,13 @@ namespace Microsoft.Office.Interop.Excel
         private void Write(string fileName)
         {
             Io(() => { File.WriteAllBytes(fileName, Content); return Content; });
-            FullName = System.IO.Path.GetFullPath(fileName);
+            FullName = Full(fileName);
             Saved = true;
             _application.RaiseAfterSave(this);
         }
+
+        /// <summary>The path as the caller wrote it when it is rooted (the add-in compares it with the paths it made), else made full.</summary>
+        internal static string Full(string path) => System.IO.Path.IsPathRooted(path) ? path : System.IO.Path.GetFullPath(path);
 
         /// <summary>Office reports every failure to its callers as a COMException.</summary>
         internal static byte[] Io(Func<byte[]> io)

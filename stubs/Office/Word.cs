@@ -134,8 +134,13 @@ namespace Microsoft.Office.Interop.Word
             ref object writePasswordTemplate, ref object format, ref object encoding, ref object visible, ref object openAndRepair,
             ref object documentDirection, ref object noEncodingDialog, ref object xmlTransform)
         {
-            var path = (string)fileName;
-            var doc = new Document(_application, Path.GetFullPath(path), Document.Io(() => File.ReadAllBytes(path)));
+            return Open((string)fileName);
+        }
+
+        /// <summary>The user opens a file (host side).</summary>
+        public Document Open(string fileName)
+        {
+            var doc = new Document(_application, Path.GetFullPath(fileName), Document.Io(() => File.ReadAllBytes(fileName)));
             _open.Add(doc);
             _application.RaiseChange();
             return doc;
@@ -191,11 +196,16 @@ namespace Microsoft.Office.Interop.Word
             ref object missing3, ref object addToRecentFiles, ref object missing4, ref object missing5, ref object missing6,
             ref object missing7, ref object missing8, ref object missing9, ref object missing10, ref object missing11, ref object missing12)
         {
+            SaveAs((string)fileName);
+        }
+
+        /// <summary>The user saves the document under a new name (host side).</summary>
+        public void SaveAs(string fileName)
+        {
             if (_application.RaiseBeforeSave(this, true))
             {
-                var path = (string)fileName;
-                Io(() => { File.WriteAllBytes(path, Content); return Content; });
-                FullName = Path.GetFullPath(path);
+                Io(() => { File.WriteAllBytes(fileName, Content); return Content; });
+                FullName = Path.GetFullPath(fileName);
                 Saved = true;
             }
         }

@@ -11,6 +11,7 @@ using System.Xml.Linq;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
+using Excel = Microsoft.Office.Interop.Excel;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using WinForms = System.Windows.Forms;
 
@@ -24,6 +25,9 @@ namespace Stubs
         }
 
         public string Id { get; private set; }
+
+        /// <summary>The window or selection the control was pressed in (Outlook's explorer, inspector or attachment selection).</summary>
+        public object Context { get; set; }
     }
 
     public class ControlState
@@ -39,10 +43,11 @@ namespace Stubs
     /// One host with its own UI thread (message loop): every member runs there, as in Office, so
     /// the add-in's dialogs are real windows.
     /// </summary>
-    public class OfficeHost : IServiceProvider, IRibbonUI, IDisposable
+    public partial class OfficeHost : IServiceProvider, IRibbonUI, IDisposable
     {
         private readonly WinForms.Control _ui;
         private PowerPoint.Application _application;
+        private Excel.Application _excel;
         private IAddInEntry _addIn;
         private IRibbonExtensibility _ribbon;
         private XDocument _ribbonXml;
@@ -68,14 +73,27 @@ namespace Stubs
 
         public PowerPoint.Application Application => _application;
 
+        public Excel.Application ExcelApplication => _excel;
+
         /// <summary>Starts the add-in as the runtime does: Initialize, its ribbon object, Startup, then the ribbon XML and its onLoad.</summary>
         public void Load(string kind, string addInPath) => Ui(() =>
         {
-            if (kind != "powerpoint")
+            if (kind == "excel")
+            {
+                _excel = new Excel.Application();
+            }
+            else if (kind == "powerpoint")
+            {
+                _application = new PowerPoint.Application();
+            }
+            else if (kind == "outlook")
+            {
+                _outlook = new Microsoft.Office.Interop.Outlook.Application();
+            }
+            else
             {
                 throw new NotSupportedException("host " + kind);
             }
-            _application = new PowerPoint.Application();
             var folder = Path.GetDirectoryName(Path.GetFullPath(addInPath));
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
@@ -83,24 +101,25 @@ namespace Stubs
                 return File.Exists(file) ? Assembly.LoadFrom(file) : null;
             };
             var type = Assembly.LoadFrom(addInPath).GetTypes().Single(t => t.IsDefined(typeof(StartupObjectAttribute), false));
-            _addIn = (IAddInEntry)Activator.CreateInstance(type, new AddInFactory(), (IServiceProvider)this);
+            _addIn = (IAddInEntry)Activator.CreateInstance(type, _excel != null ? new Microsoft.Office.Tools.Excel.ExcelAddInFactory() : _outlook != null ? new Microsoft.Office.Tools.Outlook.OutlookAddInFactory() : new AddInFactory(), (IServiceProvider)this);
             _addIn.Initialize();
             _ribbon = _addIn.CreateRibbonExtensibilityObject();
             _addIn.InitializeDataBindings();
             _addIn.FinishInitialization();
             if (_ribbon != null)
             {
-                _ribbonXml = XDocument.Parse(_ribbon.GetCustomUI("Microsoft.PowerPoint.Presentation"));
+                _ribbonXml = XDocument.Parse(_ribbon.GetCustomUI(_excel != null ? "Microsoft.Excel.Workbook" : _outlook != null ? "Microsoft.Outlook.Explorer" : "Microsoft.PowerPoint.Presentation"));
                 var onLoad = (string)_ribbonXml.Root.Attribute("onLoad");
                 if (onLoad != null)
                 {
                     Call(onLoad, this);
                 }
+                _window = _outlook?.ActiveExplorer();
             }
             return 0;
         });
 
-        public object GetService(Type serviceType) => serviceType.IsInstanceOfType(_application) ? _application : null;
+        public object GetService(Type serviceType) => serviceType.IsInstanceOfType(_application) ? _application : serviceType.IsInstanceOfType(_excel) ? _excel : serviceType.IsInstanceOfType(_outlook) ? _outlook : (object)null;
 
         /// <summary>Office asks the callbacks again the next time the ribbon is shown.</summary>
         public void Invalidate() => _controls = null;
@@ -121,26 +140,28 @@ namespace Stubs
             var element = _ribbonXml.Root.Descendants().FirstOrDefault(e => (string)e.Attribute("id") == id)
                 ?? throw new ArgumentException("no control " + id);
             var onAction = (string)element.Attribute("onAction") ?? throw new ArgumentException(id + " has no onAction");
-            return Call(onAction, new object[] { new RibbonControl(id) }.Concat(values).ToArray());
+            return Call(onAction, new object[] { new RibbonControl(id) { Context = _window } }.Concat(values).ToArray());
         });
 
         public PowerPoint.Presentation Open(string path) => Ui(() => _application.Presentations.Open(path));
 
-        public void Edit(string text) => Ui(() => { _application.ActivePresentation.Edit(Encoding.UTF8.GetBytes(text + "\n")); return 0; });
+        public Excel.Workbook OpenWorkbook(string path) => Ui(() => _excel.Workbooks.Open(path));
 
-        public void Save() => Ui(() => Command("FileSave", () => _application.ActivePresentation.Save()));
+        public void Edit(string text) => Ui(() => { var added = Encoding.UTF8.GetBytes(text + "\n"); if (_excel != null) _excel.ActiveWorkbook.Edit(added); else _application.ActivePresentation.Edit(added); return 0; });
 
-        public void SaveAs(string path) => Ui(() => Command("FileSaveAs", () => _application.ActivePresentation.SaveAs(path, PowerPoint.PpSaveAsFileType.ppSaveAsOpenXMLPresentation, MsoTriState.msoFalse)));
+        public void Save() => Ui(() => Command("FileSave", () => { if (_excel != null) _excel.ActiveWorkbook.Save(); else _application.ActivePresentation.Save(); }));
 
-        /// <summary>Closes the active presentation; false when the add-in cancelled.</summary>
-        public bool Close() => Ui(() => _application.Close(_application.ActivePresentation));
+        public void SaveAs(string path) => Ui(() => Command("FileSaveAs", () => { if (_excel != null) _excel.ActiveWorkbook.SaveAs(path); else _application.ActivePresentation.SaveAs(path, PowerPoint.PpSaveAsFileType.ppSaveAsOpenXMLPresentation, MsoTriState.msoFalse); }));
+
+        /// <summary>Closes the active presentation or workbook; false when the add-in cancelled.</summary>
+        public bool Close() => Ui(() => _excel != null ? _excel.Close(_excel.ActiveWorkbook) : _application.Close(_application.ActivePresentation));
 
         /// <summary>Closes every presentation (stops when one stays open), then shuts the add-in down.</summary>
         public bool Quit() => Ui(() =>
         {
-            while (_application.Presentations.Count > 0)
+            while (_outlook == null && (_excel != null ? _excel.Workbooks.Count : _application.Presentations.Count) > 0)
             {
-                if (!_application.Close(_application.ActivePresentation))
+                if (!Close())
                 {
                     return false;
                 }
@@ -227,7 +248,8 @@ namespace Stubs
             }
         }
 
-        private T Ui<T>(Func<T> work)
+        /// <summary>Runs work on the host's UI thread (where the add-in's forms live) and returns its result.</summary>
+        public T Ui<T>(Func<T> work)
         {
             if (!_ui.InvokeRequired)
             {
@@ -253,7 +275,7 @@ namespace Stubs
             return result;
         }
 
-        /// <summary>OfficeHost powerpoint [add-in.dll]: then one command a line on standard input.</summary>
+        /// <summary>OfficeHost powerpoint|excel|outlook [add-in.dll]: then one command a line on standard input.</summary>
         public static void Main(string[] args)
         {
             // The add-in's own threads (timers, long poll) must not keep the host alive after quit.
@@ -264,11 +286,20 @@ namespace Stubs
         {
             var kind = args.Length > 0 ? args[0] : "powerpoint";
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            var addIn = args.Length > 1 ? args[1] : Path.Combine(root, "002_Box/bin/Debug/Box.PowerPoint.AddIn.dll");
+            var addIn = args.Length > 1 ? args[1] : Path.Combine(root, kind == "excel" ? "003_Box/bin/Debug/Box.Excel.AddIn.dll" : kind == "outlook" ? "005_Box/bin/Debug/Box.OutLook_AddIn.dll" : "002_Box/bin/Debug/Box.PowerPoint.AddIn.dll");
             using (var host = new OfficeHost())
             {
-                host.Load(kind, addIn);
-                Console.WriteLine("loaded " + addIn + "; commands: controls, show, press <id> [values], open <path>, edit [text], save, saveas <path>, close, quit");
+                try
+                {
+                    host.Load(kind, addIn);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: the add-in did not load: " + ex);
+                    return 1;
+                }
+                Console.WriteLine("loaded " + addIn + "; commands: controls, show, press <id> [values], open <path>, edit [text], save, saveas <path>, close, quit"
+                    + (kind == "outlook" ? "; mail: newmail, attach <path>, send, closemail, receive <path>..., select <n>..., body, attachments" : ""));
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
@@ -282,13 +313,13 @@ namespace Stubs
                             case "controls": host.Controls().ToList().ForEach(Console.WriteLine); break;
                             case "show": host.Show(); break;
                             case "press": var p = rest.Split(' '); host.Press(p[0], p.Skip(1).ToArray()); break;
-                            case "open": Console.WriteLine(host.Open(rest).FullName); break;
+                            case "open": Console.WriteLine(host.ExcelApplication != null ? host.OpenWorkbook(rest).FullName : host.Open(rest).FullName); break;
                             case "edit": host.Edit(rest); break;
                             case "save": host.Save(); break;
                             case "saveas": host.SaveAs(rest); break;
                             case "close": Console.WriteLine(host.Close() ? "closed" : "still open"); break;
                             case "quit": if (host.Quit()) return 0; Console.WriteLine("still open"); break;
-                            default: Console.WriteLine("unknown command"); continue;
+                            default: if (!OutlookCommand(host, words[0], rest)) { Console.WriteLine("unknown command"); continue; } break;
                         }
                         Console.WriteLine("ok");
                     }

@@ -9,6 +9,10 @@ namespace Box.Backstage
         /// Format slots: {0} takes the client id, {1} the state value echoed back on redirect.
         /// </summary>
         public const string AuthorizationUrlString = "https://account.box.com/api/oauth2/authorize?response_type=code&client_id={0}&state={1}";
+        /// <summary>
+        /// The authorize page the sign-in forms open; the registry value AuthorizeURL replaces it.
+        /// </summary>
+        internal static string AuthorizeUrl => Utils.RegistryUtils.GetLocalMachineSubKeyValue(@"Software\Box\Box for Office", "AuthorizeURL", out string url) ? url : "https://account.box.com/api/oauth2/authorize";
         public const string RedirectUrlString = "https://www.box.com/";
         public const string SignUpUrl = "https://www.box.com/pricing/";
         internal static readonly string BOX_SUBMIT_A_REQUEST_URL = "https://support.box.com/anonymous_requests/new";
@@ -56,7 +60,11 @@ namespace Box.Backstage
         public const string RefreshMutex = "BoxOfficeRefreshMutex";
         public const string SettingsFileName = "settings.xml";
         public const string SessionFileName = "session.xml";
-        public const string RecentsFileName = "pptRecents.xml";
+        /// <summary>
+        /// The default document extension of the host the add-in runs in.
+        /// </summary>
+        private static readonly string HostExtension = Utils.CommonFunctions.AppName() == "Excel" ? "xlsx" : Utils.CommonFunctions.AppName() == "Word" ? "docx" : "pptx";
+        public static readonly string RecentsFileName = HostExtension.TrimEnd('x') + "Recents.xml";
         public const string FilesDirectory = "FilesFolder";
         public const string TempDirectory = "Temp";
         public const int MaxLocalRecentCount = 20;
@@ -81,7 +89,7 @@ namespace Box.Backstage
         /// </summary>
         public static IDictionary<string, object> AllowedExtensions = new Dictionary<string, object>()
         {
-            {"pptx", null},
+            {HostExtension, null},
         };
         public static List<string> Fields = new List<string>() { "created_at", "name", "created_by", "parent" };
 

@@ -4,7 +4,6 @@ using Box.Backstage.Utils;
 using Box.FileSharing;
 using Box.FileSharing.Providers.V2;
 using Box.GlobalLibrary;
-using Box.PowerPoint.AddIn;
 
 namespace Box.Backstage
 {
@@ -23,8 +22,8 @@ namespace Box.Backstage
         public OfficeClientInfo(string clientId, string clientSecret)
             : base(clientId, clientSecret)
         {
-            var appVersion = Globals.ThisAddIn.Application.Version;
-            var appName = "PowerPoint";
+            var appVersion = CommonFunctions.AppVersion();
+            var appName = CommonFunctions.AppName();
 
             UserAgent = SetUserAgent(appName, appVersion);
             Logging.LogDebug("UserAgent: {0}", UserAgent);

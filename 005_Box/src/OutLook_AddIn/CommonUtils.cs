@@ -1,11 +1,16 @@
 namespace Box.OutLook_AddIn
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Net;
+    using System.Text;
     using Box.Backstage.Services;
     using Box.Backstage.Utils;
     using Box.FileSharing;
     using GlobalLibrary;
     using System.Diagnostics;
+    using Microsoft.Office.Interop.Outlook;
 
     /// <summary>
     /// Common utilities.
@@ -66,6 +71,58 @@ namespace Box.OutLook_AddIn
             }
 
             return errorDetails;
+        }
+
+        /// <summary>
+        /// Writes one line per resource with a shared link (its name, the link and who can open it)
+        /// into the mail, at the start of the body or at its end, as HTML or plain text after the
+        /// body's format; the footer follows unless the registry turns it off.
+        /// </summary>
+        public static void InsertLinks(IEnumerable<BoxResource> resources, MailItem message, bool startOf)
+        {
+            var linked = resources.Where(resource => resource.SharedLink != null && !string.IsNullOrEmpty(resource.SharedLink.Url)).ToList();
+            if (linked.Count == 0)
+            {
+                return;
+            }
+            string footer = CommonFunctions.DoNotAddFooter()
+                ? string.Empty
+                : string.Format(CommonFunctions.GetString("Footer"), CommonFunctions.GetString("ApplicationName"));
+
+            if (message.BodyFormat == OlBodyFormat.olFormatHTML)
+            {
+                var html = new StringBuilder("<div>");
+                foreach (BoxResource resource in linked)
+                {
+                    html.AppendFormat("<p><a href=\"{0}\">{1}</a> ({2})</p>", WebUtility.HtmlEncode(resource.SharedLink.Url),
+                        WebUtility.HtmlEncode(resource.Name), WebUtility.HtmlEncode(AccessString(resource)));
+                }
+                if (footer.Length > 0)
+                {
+                    html.AppendFormat("<p>{0}</p>", WebUtility.HtmlEncode(footer));
+                }
+                html.Append("</div>");
+
+                string body = message.HTMLBody ?? string.Empty;
+                int bodyTag = body.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
+                int at = startOf
+                    ? (bodyTag < 0 ? 0 : body.IndexOf('>', bodyTag) + 1)
+                    : body.LastIndexOf("</body>", StringComparison.OrdinalIgnoreCase);
+                message.HTMLBody = body.Insert(at < 0 ? body.Length : at, html.ToString());
+            }
+            else
+            {
+                var text = new StringBuilder();
+                foreach (BoxResource resource in linked)
+                {
+                    text.AppendLine(string.Format("{0}: {1} ({2})", resource.Name, resource.SharedLink.Url, AccessString(resource)));
+                }
+                if (footer.Length > 0)
+                {
+                    text.AppendLine(footer);
+                }
+                message.Body = startOf ? text + Environment.NewLine + message.Body : message.Body + Environment.NewLine + text;
+            }
         }
 
         /// <summary>

@@ -20,6 +20,16 @@ namespace Box.OutLook_AddIn
         /// <summary>
         /// Private member.
         /// </summary>
+        private static ThisAddIn _ThisAddIn;
+
+        /// <summary>
+        /// Private member.
+        /// </summary>
+        private static ThisRibbonCollection _ThisRibbonCollection;
+
+        /// <summary>
+        /// Private member.
+        /// </summary>
         private static ThisFormRegionCollection _ThisFormRegionCollection;
 
         /// <summary>

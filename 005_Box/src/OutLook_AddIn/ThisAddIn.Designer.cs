@@ -1,17 +1,10 @@
 using System;
 using System.Windows.Forms;
 using Box.Backstage;
-using Box.Backstage.CustomUserControls.UI;
-using Box.Backstage.Helpers;
 using Box.Backstage.Managers;
 using Box.Backstage.Models;
-using Box.Backstage.Presenters;
-using Box.Backstage.Presenters.Views;
-using Box.Backstage.Properties;
 using Box.Backstage.Services;
 using Box.Backstage.Utils;
-using Box.Backstage.ViewModels;
-using Box.Cryptography;
 using Box.FileSharing;
 using Box.FileSharing.Providers.V2;
 using Box.GlobalLibrary;
@@ -20,16 +13,13 @@ using CalvaVan.Reporter.Metrics;
 using CalvaVan.Wrappers.Implementation;
 using Box.OutLook_AddIn.Managers;
 using Box.OutLook_AddIn.Ribbon;
-using Box.Word.AddIn.Resources;
 using Microsoft.Office.Interop.Outlook;
 using Newtonsoft.Json;
 using RestSharp.Deserializers;
 using SimpleInjector;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using CheckBox = System.Windows.Forms.CheckBox;
-using Box.OutLook_AddIn.Controllers;
 using System.Collections.Generic;
-using CalvaVan.Reporter.Interfaces;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Exception = System.Exception;
@@ -48,6 +38,110 @@ namespace Box.OutLook_AddIn
 {
     public sealed partial class ThisAddIn
     {
+        private BoxRibbon _ribbon;
+
+        /// <summary>
+        /// The UI thread's operation: links are written into mails on that thread.
+        /// </summary>
+        private System.ComponentModel.AsyncOperation _asyncOperation;
+
+        /// <summary>
+        /// True until ThisAddIn_Startup has built the services; the ribbon stays disabled meanwhile.
+        /// </summary>
+        internal bool Initializing { get; private set; } = true;
+
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            // Built in the order the constructors need; the managers find one another through
+            // ServiceLocator, the ribbon through the container.
+            IXmlSerializerWrapper xmlSerializer = Register<IXmlSerializerWrapper>(new XmlSerializerWrapper());
+            IDataStoreService dataStoreService = Register<IDataStoreService>(new DataStoreService(xmlSerializer));
+            IBoxV2 boxClient = Register<IBoxV2>(new BoxV2(new OfficeClientInfo(Constants.ClientId, Constants.ClientSecret), new RestClientFactory(), new BoxJsonDeserializer(NullValueHandling.Ignore)));
+            IBoxClientService clientService = Register<IBoxClientService>(new BoxClientService(boxClient, dataStoreService));
+            IAuthenticationService authenticationService = Register<IAuthenticationService>(new AuthenticationService(boxClient, dataStoreService, clientService));
+            IMessageService messageService = Register<IMessageService>(new MessageService());
+            IMetricsService metricsService = Register<IMetricsService>(new MetricsService(new CalvaVan.Wrappers.Implementation.CalvaVan(), Component.Outlook));
+            ILoginViewManager loginViewManager = Register<ILoginViewManager>(new LoginViewManager(boxClient, dataStoreService, authenticationService, clientService, messageService, metricsService, Component.Outlook));
+            IFilePickerViewManager filePickerViewManager = Register<IFilePickerViewManager>(new FilePickerViewManager(dataStoreService, clientService, messageService));
+            Register(new SettingsViewManager(dataStoreService, clientService));
+            filePickerViewManager.UserAction += thisAddin_OnUserAction;
+
+            _asyncOperation = System.ComponentModel.AsyncOperationManager.CreateOperation(null);
+            Subscribe();
+            _ribbon.ConfigureManagers();
+            metricsService.Start(CommonFunctions.GetMetricsIntervalMinutes());
+            SetDoNotDisableAddinList();
+
+            // The flag stays false while the add-in runs; only a clean shutdown sets it back.
+            if (CommonFunctions.AddInCrashedPreviously(Component.Outlook.ToString()))
+            {
+                SendCrashMetrics();
+            }
+            CommonFunctions.SetClosedSuccessfullyFlag(false, Component.Outlook.ToString());
+
+            if (loginViewManager.UserIsAuthenticated())
+            {
+                loginViewManager.FetchUser();
+            }
+            Initializing = false;
+            _ribbon.EnableRibbon();
+            Logging.LogDebug("Started");
+        }
+
+        private T Register<T>(T instance) where T : class
+        {
+            container.RegisterInstance<T>(instance);
+            ServiceLocator.Instance.RegisterInstance<T>(instance);
+            return instance;
+        }
+
+        /// <summary>
+        /// Hooks sending and new mail windows; called again whenever a dialog closes. Each handler
+        /// is removed before it is added, so it stays hooked once.
+        /// </summary>
+        internal void Subscribe()
+        {
+            Application.ItemSend -= Application_ItemSend;
+            Application.ItemSend += Application_ItemSend;
+            Application.Inspectors.NewInspector -= Inspectors_NewInspector;
+            Application.Inspectors.NewInspector += Inspectors_NewInspector;
+        }
+
+        /// <summary>
+        /// A mail being written gets its ComposeManager: it hears of attachments being added and
+        /// of the mail's window closing.
+        /// </summary>
+        private void Inspectors_NewInspector(Inspector inspector)
+        {
+            MailItem mailItem = inspector.CurrentItem as MailItem;
+            if (mailItem != null && !mailItem.Sent && !_mailItemToManagerMap.ContainsKey(mailItem))
+            {
+                ComposeManager manager = new ComposeManager(container.GetInstance<IDataStoreService>(), container.GetInstance<IBoxClientService>(),
+                    mailItem, container.GetInstance<IMessageService>());
+                manager.UserAction += thisAddin_OnUserAction;
+                mailItem.BeforeAttachmentAdd += manager.AttachmentAdded;
+                ((ItemEvents_10_Event)mailItem).Close += Inspectors_CloseInspector;
+                _mailItemToManagerMap.Add(mailItem, manager);
+            }
+        }
+
+        /// <summary>
+        /// Cancels the mail's uploads, closes its upload dialog and forgets the mail.
+        /// </summary>
+        private void RemoveFromMap(MailItem mailItem)
+        {
+            ComposeManager manager;
+            if (_mailItemToManagerMap.TryGetValue(mailItem, out manager))
+            {
+                manager.CancelAllUploads();
+                manager.CloseUploadDialog();
+                mailItem.BeforeAttachmentAdd -= manager.AttachmentAdded;
+                ((ItemEvents_10_Event)mailItem).Close -= Inspectors_CloseInspector;
+                manager.UserAction -= thisAddin_OnUserAction;
+                _mailItemToManagerMap.Remove(mailItem);
+            }
+        }
+
         internal void InvokeFuncOnMainThread(Action<IEnumerable<BoxResource>, MailItem, bool> method, IEnumerable<BoxResource> resources,
             MailItem mailMessage, bool startOf)
         {
@@ -90,7 +184,7 @@ namespace Box.OutLook_AddIn
                     .CurrentUserId;
                 metric.EnterpriseId = container.GetInstance<ILoginViewManager>()
                     .EnterpriseId;
-                metric.Result = e.Error ? Result.Fail : Result.Success;
+                metric.Result = e.Error ? Result.Error : Result.Success;
                 metric.ResultDetails = e.ErrorDetails;
                 container.GetInstance<IMetricsService>().RecordSingleMetricAsync(metric);
             }

@@ -7,26 +7,22 @@ using System.Security.Permissions;
 using System.Windows.Forms;
 using Box.Backstage;
 using Box.Backstage.Managers;
-using Box.Backstage.Presenters;
-using Box.Backstage.Presenters.Views;
-using Box.Backstage.Properties;
 using Box.Backstage.Services;
 using Box.Backstage.Utils;
 using Box.FileSharing;
 using Box.FileSharing.Providers.V2;
 using Box.GlobalLibrary;
 using CalvaVan.Reporter;
-using CalvaVan.Reporter.Interfaces;
 using CalvaVan.Reporter.Metrics;
 using CalvaVan.Wrappers.Implementation;
 using Box.OutLook_AddIn.Managers;
 using Box.OutLook_AddIn.Ribbon;
-using Box.Word.AddIn.Resources;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools.Outlook;
 using Newtonsoft.Json;
 using RestSharp.Deserializers;
 using SimpleInjector;
+using Container = SimpleInjector.Container;
 using Task = System.Threading.Tasks.Task;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using Exception = System.Exception;
@@ -40,6 +36,10 @@ namespace Box.OutLook_AddIn
     [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
+        internal Microsoft.Office.Interop.Outlook.Application Application;
+
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+
         #region Private Members
         /// <summary>
         /// Dependency container shared by the whole add-in; ribbon, metrics, login and message

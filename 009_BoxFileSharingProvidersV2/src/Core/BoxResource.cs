@@ -56,7 +56,7 @@ namespace Box.FileSharing
         }
 
         [JsonProperty("has_collaborations")]
-        public bool HasCollaborators { get; set; }
+        public bool? HasCollaborators { get; set; }
     }
 
     public class BoxWebLink : BoxResource

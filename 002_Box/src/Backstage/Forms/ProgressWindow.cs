@@ -94,7 +94,7 @@ namespace Box.Backstage.Forms
 
         #region constructor
 
-        public ProgressWindow(IBoxProgress<int> progress, CancellationTokenSource cancelToken, string fileName, bool isDownload)
+        public ProgressWindow(IBoxProgress<int> progress, CancellationTokenSource cancelToken, string fileName, bool isDownload = false)
         {
             InitializeComponent();
             InitializeResources(fileName, isDownload);

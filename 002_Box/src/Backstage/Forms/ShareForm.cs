@@ -27,8 +27,8 @@ namespace Box.Backstage.Forms
             this.AccessLevelComboBox.SelectedIndexChanged += new EventHandler(this.AccessLevelComboBox_SelectedIndexChanged);
             // These handlers are lambdas on long-lived services and are never unsubscribed, so the
             // services keep a reference to this form after it closes.
-            this.ShareViewManager.SharedLinkModified += (s, e) => OnShareLinkModified();
-            this.LoginViewManager.UserLoggedOut += (s, e) => this.Close();
+            ShareViewManager.SharedLinkModified += (s, e) => OnShareLinkModified();
+            LoginViewManager.UserLoggedOut += (s, e) => this.Close();
         }
 
         private void AccessLevelComboBox_SelectedIndexChanged(object sender, EventArgs e)
@@ -257,7 +257,7 @@ namespace Box.Backstage.Forms
             bool success = true;
             try
             {
-                this.ShareViewManager.OpenSharedLink();
+                ShareViewManager.OpenSharedLink();
             }
             catch (Exception ex)
             {
@@ -287,7 +287,7 @@ namespace Box.Backstage.Forms
 
         private void CopyLinkButton_Click(object sender, EventArgs e)
         {
-            this.ShareViewManager.CopyLink();
+            ShareViewManager.CopyLink();
         }
 
         private void EmailLinkButton_Click(object sender, EventArgs e)
@@ -297,7 +297,7 @@ namespace Box.Backstage.Forms
             bool success = true;
             try
             {
-                this.ShareViewManager.EmailShareLink(true);
+                ShareViewManager.EmailShareLink(true);
             }
             catch (Exception ex)
             {
@@ -327,11 +327,11 @@ namespace Box.Backstage.Forms
             {
                 // Programmatic updates from RefreshUiElements land here too; only a real
                 // difference from the current permission sends a change and a log entry.
-                if(this.AllowDownloadingCheckBox.Checked != this.ShareViewManager.SharedLink.Permissions.CanDownload)
+                if(this.AllowDownloadingCheckBox.Checked != ShareViewManager.SharedLink.Permissions.CanDownload)
                 {
                     // Sends the current CanPreview value with the new CanDownload value so that
                     // preview access stays as it is.
-                    this.ShareViewManager.ChangePermission(new BoxPermission
+                    ShareViewManager.ChangePermission(new BoxPermission
                     {
                         CanDownload = this.AllowDownloadingCheckBox.Checked,
                         CanPreview = ShareViewManager.SharedLink.Permissions.CanPreview

@@ -95,7 +95,7 @@ namespace Box.Backstage.Forms
         // function fired when the form with authorization page is loaded
         private void V2AuthenticationForm_Load(object sender, EventArgs e)
         {
-            string authUrl = "https://account.box.com/api/oauth2/authorize?response_type=code"
+            string authUrl = Constants.AuthorizeUrl + "?response_type=code"
                              + "&client_id=" + System.Web.HttpUtility.UrlEncode("YOUR_CLIENT_ID") + "&state=" + _stateString;
             authorizationPage.Navigate(new Uri(authUrl));
         }

@@ -121,7 +121,7 @@ namespace Box.Backstage.Forms
             try
             {
                 webview2.CoreWebView2.Settings.IsStatusBarEnabled = false;
-                string authUrl = "https://account.box.com/api/oauth2/authorize?response_type=code"
+                string authUrl = Constants.AuthorizeUrl + "?response_type=code"
                              + "&client_id=" + System.Web.HttpUtility.UrlEncode("YOUR_CLIENT_ID") + "&state=" + _stateString;
                 webview2.CoreWebView2.Navigate(new Uri(authUrl).AbsoluteUri.ToString());
             }

@@ -836,7 +836,7 @@ namespace Box.Backstage.Managers
 
             switch (userChoice)
             {
-                case ErrorSavingFileLockedMessageBox.UserChoices.UnlockAndSave:
+                case ErrorSavingFileLockedMessageBox.UserChoices.Unlock:
                     if (this.FileLockUnlockManager.UnlockSync())
                     {
                         // The item is retried only if the unlock succeeded; otherwise it is

@@ -240,7 +240,7 @@ namespace Box.Backstage.Managers
         {
             var loginMetric = new LoginFlowMetric(component)
             {
-                LoginFlow = oldDialog ? CalvaVan.Reporter.LoginFlow.OAuth : CalvaVan.Reporter.LoginFlow.WebView2
+                LoginFlow = oldDialog ? CalvaVan.Reporter.LoginFlow.IE11 : CalvaVan.Reporter.LoginFlow.WebView2
             };
 
             if (!oldDialog)

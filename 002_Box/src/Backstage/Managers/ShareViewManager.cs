@@ -421,14 +421,14 @@ namespace Box.Backstage.Managers
                 elapsed = sw.ElapsedMilliseconds;
                 // Reported as a success before the form is shown, so failures inside the modal
                 // form are not reported here.
-                OnUserAction(new UserActionEventArgs(actionName, !failure, errorDetails, elapsed));
+                OnUserAction(new UserActionEventArgs(actionName, failure, errorDetails, elapsed));
                 form.ShowDialog();
             }
             catch (Exception ex)
             {
                 failure = true;
                 errorDetails = ex.ToString();
-                OnUserAction(new UserActionEventArgs(actionName, !failure, errorDetails, elapsed));
+                OnUserAction(new UserActionEventArgs(actionName, failure, errorDetails, elapsed));
                 throw;
             }
         }
@@ -488,7 +488,7 @@ namespace Box.Backstage.Managers
             finally
             {
                 // Runs in finally, so the metric is sent for both a successful and a failed copy.
-                OnUserAction(new UserActionEventArgs("CopySharedLinkButtonClicked", success, errorDetails, sw.Elapsed.TotalMilliseconds));
+                OnUserAction(new UserActionEventArgs("CopySharedLinkButtonClicked", !success, errorDetails, sw.Elapsed.TotalMilliseconds));
             }
         }
 
@@ -499,7 +499,7 @@ namespace Box.Backstage.Managers
 
         public void ReportUserAction(string actionName, bool success, string errorDetails, double time)
         {
-            OnUserAction(new UserActionEventArgs(actionName, success, errorDetails, time));
+            OnUserAction(new UserActionEventArgs(actionName, !success, errorDetails, time));
         }
 
         private string LinkAccessString()

@@ -208,7 +208,7 @@ namespace Box.Backstage.Services
 
         public void AddAndSaveRecent(LocalRecent recent, string userId)
         {
-            AddAndSaveRecent(recent, "pptRecents.xml", LocalRecents, userId);
+            AddAndSaveRecent(recent, Constants.RecentsFileName, LocalRecents, userId);
         }
 
         /// <summary>
@@ -657,7 +657,7 @@ namespace Box.Backstage.Services
             {
                 if (!string.IsNullOrWhiteSpace(UserDataPath))
                 {
-                    return Path.Combine(UserDataPath, "pptRecents.xml");
+                    return Path.Combine(UserDataPath, Constants.RecentsFileName);
                 }
                 return string.Empty;
 

@@ -507,7 +507,7 @@ namespace Box.Backstage.Utils
             }
         }
 
-        public static int Max(IEnumerable<int> values)
+        public static int Max(params int[] values)
         {
             // Throws InvalidOperationException on an empty sequence.
             return values.Max();

@@ -12,6 +12,7 @@ namespace Box.PowerPoint.AddIn
     using CalvaVan.Reporter.Metrics;
     using Microsoft.Office.Interop.PowerPoint;
     using Microsoft.Office.Tools;
+    using Newtonsoft.Json;
     using RestSharp.Deserializers;
     using SimpleInjector;
     using System;
@@ -148,7 +149,7 @@ namespace Box.PowerPoint.AddIn
             UserActionMetric userActionMetric = new UserActionMetric(Component.PowerPoint, e.ActionName, e.TimeToProcessUserAction){
                     UserId = this.container.GetInstance<IDataStoreService>().CurrentUserId,
                     EnterpriseId = this.container.GetInstance<ILoginViewManager>().EnterpriseId,
-                    Result = e.Error ? Result.Failure : Result.Success,
+                    Result = e.Error ? Result.Error : Result.Success,
                     ResultDetails = e.ErrorDetails
                 };
 
@@ -161,12 +162,75 @@ namespace Box.PowerPoint.AddIn
             {
                 UserId = this.container.GetInstance<IDataStoreService>().CurrentUserId,
                 EnterpriseId = this.container.GetInstance<ILoginViewManager>().EnterpriseId,
-                Result = e.Result ? Result.Success : Result.Failure,
+                Result = e.Result ? Result.Success : Result.Error,
                 ResultDetails = e.ResultDetails,
                 TotalTime = e.TotalTime,
             };
 
             this.container.GetInstance<IMetricsService>().RecordSingleMetricAsync(assetPerformanceMetric);
+        }
+
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            // Made on the UI thread with its handle created first, so that thread has the
+            // synchronization context the managers below schedule their continuations on.
+            SyncronizationContextForm syncronizationContextForm = new SyncronizationContextForm();
+            System.IntPtr handle = syncronizationContextForm.Handle;
+
+            // Built in the order the constructors need: the managers look up the login and file
+            // view managers, and the lock manager the events manager, through ServiceLocator.
+            this.container = new Container();
+            IXmlSerializerWrapper xmlSerializer = this.Register<IXmlSerializerWrapper>(new XmlSerializerWrapper());
+            IDataStoreService dataStoreService = this.Register<IDataStoreService>(new DataStoreService(xmlSerializer));
+            IBoxV2 boxClient = this.Register<IBoxV2>(new BoxV2(new OfficeClientInfo(Constants.ClientId, Constants.ClientSecret), new RestClientFactory(), new BoxJsonDeserializer(NullValueHandling.Ignore)));
+            IBoxClientService clientService = this.Register<IBoxClientService>(new BoxClientService(boxClient, dataStoreService));
+            IAuthenticationService authenticationService = this.Register<IAuthenticationService>(new AuthenticationService(boxClient, dataStoreService, clientService));
+            IMessageService messageService = this.Register<IMessageService>(new MessageService());
+            IMetricsService metricsService = this.Register<IMetricsService>(new MetricsService(new global::CalvaVan.Wrappers.Implementation.CalvaVan(), Component.PowerPoint));
+            this.Register<ISyncronizationContext>(syncronizationContextForm);
+            ILoginViewManager loginViewManager = this.Register<ILoginViewManager>(new LoginViewManager(boxClient, dataStoreService, authenticationService, clientService, messageService, metricsService, Component.PowerPoint));
+            IFileViewManager fileViewManager = this.Register<IFileViewManager>(new FileViewManager(dataStoreService, clientService, messageService, loginViewManager));
+            this.Register<IRecentsViewManager>(new RecentsViewManager(dataStoreService, clientService, loginViewManager));
+            IFilePickerViewManager filePickerViewManager = this.Register<IFilePickerViewManager>(new FilePickerViewManager(dataStoreService, clientService, messageService));
+            IShareViewManager shareViewManager = this.Register<IShareViewManager>(new ShareViewManager(clientService, messageService));
+            IEventsManager eventsManager = this.Register<IEventsManager>(new EventsManager(new LongPollLockUnlockManager(new LongPollManager(clientService))));
+            this.Register<IFileLockUnlockManager>(new FileLockUnlockManager(clientService, loginViewManager, syncronizationContextForm, messageService));
+
+            this.Application.AfterPresentationOpen += this.Application_DocumentChanged;
+            this.Application.PresentationSave += this.Application_PresentationSave;
+            this.Application.PresentationBeforeClose += this.Application_PresentationBeforeClose;
+            fileViewManager.FileTransferCompleted += this.ThisAddIn_FileTransferCompleted;
+            fileViewManager.UploadFailed += this.ThisAddIn_UploadFailed;
+            fileViewManager.SendMetrics += this.ThisAddIn_SendMetrics;
+            filePickerViewManager.UserAction += this.ThisAddIn_UserAction;
+            shareViewManager.UserAction += this.ThisAddIn_UserAction;
+
+            metricsService.Start(CommonFunctions.GetMetricsIntervalMinutes());
+            // Cached downloads sit under <local application data>\Box\Box for Office\<user>.
+            new CacheService().Start(CommonFunctions.CheckCacheIntervalMinutes(), CommonFunctions.DaysToKeepFilesInCache(),
+                System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), @"Box\Box for Office"));
+            eventsManager.SubscribeUnsubscribeForEvents();
+            this._ribbon.Initialize();
+
+            // The flag stays false while the add-in runs; only a clean shutdown sets it back.
+            if (CommonFunctions.AddInCrashedPreviously(Component.PowerPoint.ToString()))
+            {
+                this.SendCrashMetrics();
+            }
+            CommonFunctions.SetClosedSuccessfullyFlag(false, Component.PowerPoint.ToString());
+
+            if (loginViewManager.UserIsAuthenticated())
+            {
+                loginViewManager.FetchUser();
+            }
+            Logging.LogDebug("Started");
+        }
+
+        private T Register<T>(T instance) where T : class
+        {
+            this.container.RegisterInstance<T>(instance);
+            ServiceLocator.Instance.RegisterInstance<T>(instance);
+            return instance;
         }
 
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)

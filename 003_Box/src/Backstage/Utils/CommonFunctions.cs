@@ -691,7 +691,7 @@ namespace Box.Backstage.Utils
             catch (SemaphoreFullException) { }
         }
 
-        public static int Max(IEnumerable<int> values)
+        public static int Max(params int[] values)
         {
             // Enumerable.Max throws InvalidOperationException when the sequence is empty.
             return values.Max();

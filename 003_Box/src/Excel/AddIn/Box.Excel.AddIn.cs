@@ -35,7 +35,7 @@ namespace Box.Excel.AddIn {
     [global::Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObjectAttribute(0)]
     [global::System.Security.Permissions.PermissionSetAttribute(global::System.Security.Permissions.SecurityAction.Demand, Name="FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase {
-        private const CalvaVan.Reporter.Component component = CalvaVan.Reporter.Component.Excel;
+        private const global::CalvaVan.Reporter.Component component = global::CalvaVan.Reporter.Component.Excel;
 
         [GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "17.0.0.0")]
         object missing = global::System.Type.Missing;
@@ -171,7 +171,7 @@ namespace Box.Excel.AddIn {
                 !fileViewManager.IsSaveAsOperation &&
                 success == true)
             {
-                ServiceLocator.Instance.GetService<IFileViewManager>().InitiateUpload(isOperationSync: false);
+                ServiceLocator.Instance.GetService<IFileViewManager>().InitiateUpload(viewOnBox: false);
             }
         }
 
@@ -222,6 +222,71 @@ namespace Box.Excel.AddIn {
             metric.Result = e.Error ? Result.Error : Result.Success;
             metric.ResultDetails = e.ErrorDetails;
             container.GetInstance<IMetricsService>().RecordSingleMetricAsync(metric);
+        }
+
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            // Made on the UI thread with its handle created first, so that thread has the
+            // synchronization context the managers below schedule their continuations on.
+            SyncronizationContextForm syncronizationContextForm = new SyncronizationContextForm();
+            IntPtr handle = syncronizationContextForm.Handle;
+            // Uploads release it when they end, closing or not.
+            ClosingDocumentSemaphore = new Semaphore(0, 1);
+
+            // Built in the order the constructors need: the managers look up the login and file
+            // view managers, and the lock manager the events manager, through ServiceLocator.
+            container = new SimpleInjector.Container();
+            IXmlSerializerWrapper xmlSerializer = Register<IXmlSerializerWrapper>(new XmlSerializerWrapper());
+            IDataStoreService dataStoreService = Register<IDataStoreService>(new DataStoreService(xmlSerializer));
+            IBoxV2 boxClient = Register<IBoxV2>(new BoxV2(new OfficeClientInfo(Constants.ClientId, Constants.ClientSecret), new RestClientFactory(), new BoxJsonDeserializer(NullValueHandling.Ignore)));
+            IBoxClientService clientService = Register<IBoxClientService>(new BoxClientService(boxClient, dataStoreService));
+            IAuthenticationService authenticationService = Register<IAuthenticationService>(new AuthenticationService(boxClient, dataStoreService, clientService));
+            IMessageService messageService = Register<IMessageService>(new MessageService());
+            IMetricsService metricsService = Register<IMetricsService>(new MetricsService(new global::CalvaVan.Wrappers.Implementation.CalvaVan(), component));
+            Register<ISyncronizationContext>(syncronizationContextForm);
+            ILoginViewManager loginViewManager = Register<ILoginViewManager>(new LoginViewManager(boxClient, dataStoreService, authenticationService, clientService, messageService, metricsService, component));
+            IFileViewManager fileViewManager = Register<IFileViewManager>(new FileViewManager(dataStoreService, clientService, messageService, loginViewManager));
+            Register<IRecentsViewManager>(new RecentsViewManager(dataStoreService, clientService, loginViewManager));
+            IFilePickerViewManager filePickerViewManager = Register<IFilePickerViewManager>(new FilePickerViewManager(dataStoreService, clientService, messageService));
+            IShareViewManager shareViewManager = Register<IShareViewManager>(new ShareViewManager(clientService, messageService));
+            IEventsManager eventsManager = Register<IEventsManager>(new EventsManager(new LongPollLockUnlockManager(new LongPollManager(clientService))));
+            Register<IFileLockUnlockManager>(new FileLockUnlockManager(clientService, loginViewManager, syncronizationContextForm, messageService));
+
+            Application.WorkbookActivate += Application_WorkbookActivate;
+            Application.WorkbookBeforeClose += Application_WorkbookBeforeClose;
+            Application.WorkbookAfterSave += Application_WorkbookAfterSave;
+            fileViewManager.FileTransferCompleted += ThisAddIn_FileTransferCompleted;
+            fileViewManager.UploadFailed += ThisAddIn_UploadFailed;
+            fileViewManager.SendMetrics += ThisAddIn_SendMetrics;
+            filePickerViewManager.UserAction += ThisAddIn_UserAction;
+            shareViewManager.UserAction += ThisAddIn_UserAction;
+
+            metricsService.Start(CommonFunctions.GetMetricsIntervalMinutes());
+            // Cached downloads sit under <local application data>\Box\Box for Office\<user>.
+            new CacheService().Start(CommonFunctions.CheckCacheIntervalMinutes(), CommonFunctions.DaysToKeepFilesInCache(),
+                System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Box\Box for Office"));
+            eventsManager.SubscribeUnsubscribeForEvents();
+            _ribbon.Initialize();
+
+            // The flag stays false while the add-in runs; only a clean shutdown sets it back.
+            if (CommonFunctions.AddInCrashedPreviously(component.ToString()))
+            {
+                SendCrashMetrics();
+            }
+            CommonFunctions.SetClosedSuccessfullyFlag(false, component.ToString());
+
+            if (loginViewManager.UserIsAuthenticated())
+            {
+                loginViewManager.FetchUser();
+            }
+            Logging.LogDebug("Started");
+        }
+
+        private T Register<T>(T instance) where T : class
+        {
+            container.RegisterInstance<T>(instance);
+            ServiceLocator.Instance.RegisterInstance<T>(instance);
+            return instance;
         }
 
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)

@@ -327,11 +327,11 @@ namespace Box.Backstage.Managers
 				Task<IBoxResponse<BoxFile>> uploadFileTask = null;
 				if (newFileUpload)
 				{
-					userActionName = Metrics.Reporter.EventType.UploadFileFinished.ToString();
+					userActionName = CalvaVan.Reporter.EventType.UploadFileFinished.ToString();
 				}
 				else
 				{
-					userActionName = Metrics.Reporter.EventType.UploadNewVersionFinished.ToString();
+					userActionName = CalvaVan.Reporter.EventType.UploadNewVersionFinished.ToString();
 				}
 
 				try

@@ -6,7 +6,6 @@ using Box.Backstage.Controls;
 using Box.Backstage.Services;
 using Box.Backstage.Utils;
 using Box.FileSharing;
-using Box.GlobalLibrary.Logging;
 using Box.OutLook_AddIn.Properties;
 
 namespace Box.OutLook_AddIn.Forms

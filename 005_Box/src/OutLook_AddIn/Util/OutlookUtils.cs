@@ -1,4 +1,3 @@
-using Box.OutLook_AddIn.General;
 using Microsoft.Office.Interop.Outlook;
 using System.Collections.Generic;
 using System.Linq;
@@ -178,7 +177,7 @@ namespace Box.OutLook_AddIn.Util
         /// <summary>
         /// This returns 0 for a null message and counts only attachments that are not inline.
         /// </summary>
-        public static int ValidAttachmentsCount(MailItem message)
+        public static int ValidAttachmentsCount(this MailItem message)
         {
             if (message != null)
             {

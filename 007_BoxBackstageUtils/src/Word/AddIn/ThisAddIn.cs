@@ -5,11 +5,14 @@ namespace Box.Word.AddIn
     using Box.Backstage.Managers;
     using Box.Backstage.Services;
     using Box.Backstage.Utils;
+    using Box.FileSharing;
+    using Box.FileSharing.Providers.V2;
     using Box.GlobalLibrary;
     using CalvaVan.Reporter;
     using CalvaVan.Reporter.Metrics;
     using Microsoft.Office.Interop.Word;
     using Microsoft.Office.Tools;
+    using Newtonsoft.Json;
     using SimpleInjector;
     using System;
     using System.Threading;
@@ -146,6 +149,69 @@ namespace Box.Word.AddIn
             };
 
             this.container.GetInstance<IMetricsService>().RecordSingleMetricAsync(assetPerformanceMetric);
+        }
+
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            // Made on the UI thread with its handle created first, so that thread has the
+            // synchronization context the managers below schedule their continuations on.
+            SyncronizationContextForm syncronizationContextForm = new SyncronizationContextForm();
+            System.IntPtr handle = syncronizationContextForm.Handle;
+
+            // Built in the order the constructors need: the managers look up the login and file
+            // view managers, and the lock manager the events manager, through ServiceLocator.
+            this.container = new Container();
+            IXmlSerializerWrapper xmlSerializer = this.Register<IXmlSerializerWrapper>(new XmlSerializerWrapper());
+            IDataStoreService dataStoreService = this.Register<IDataStoreService>(new DataStoreService(xmlSerializer));
+            IBoxV2 boxClient = this.Register<IBoxV2>(new BoxV2(new OfficeClientInfo(Constants.ClientId, Constants.ClientSecret), new RestClientFactory(), new BoxJsonDeserializer(NullValueHandling.Ignore)));
+            IBoxClientService clientService = this.Register<IBoxClientService>(new BoxClientService(boxClient, dataStoreService));
+            IAuthenticationService authenticationService = this.Register<IAuthenticationService>(new AuthenticationService(boxClient, dataStoreService, clientService));
+            IMessageService messageService = this.Register<IMessageService>(new MessageService());
+            IMetricsService metricsService = this.Register<IMetricsService>(new MetricsService(new global::CalvaVan.Wrappers.Implementation.CalvaVan(), Component.Word));
+            this.Register<ISyncronizationContext>(syncronizationContextForm);
+            ILoginViewManager loginViewManager = this.Register<ILoginViewManager>(new LoginViewManager(boxClient, dataStoreService, authenticationService, clientService, messageService, metricsService, Component.Word));
+            IFileViewManager fileViewManager = this.Register<IFileViewManager>(new FileViewManager(dataStoreService, clientService, messageService, loginViewManager));
+            this.Register<IRecentsViewManager>(new RecentsViewManager(dataStoreService, clientService, loginViewManager));
+            IFilePickerViewManager filePickerViewManager = this.Register<IFilePickerViewManager>(new FilePickerViewManager(dataStoreService, clientService, messageService));
+            IShareViewManager shareViewManager = this.Register<IShareViewManager>(new ShareViewManager(clientService, messageService));
+            IEventsManager eventsManager = this.Register<IEventsManager>(new EventsManager(new LongPollLockUnlockManager(new LongPollManager(clientService))));
+            this.Register<IFileLockUnlockManager>(new FileLockUnlockManager(clientService, loginViewManager, syncronizationContextForm, messageService));
+
+            this.Application.DocumentChange += this.Application_DocumentChange;
+            this.Application.DocumentBeforeSave += this.Application_DocumentBeforeSave;
+            this.Application.DocumentBeforeClose += this.Application_DocumentBeforeClose;
+            fileViewManager.FileTransferCompleted += this.ThisAddIn_FileTransferCompleted;
+            fileViewManager.UploadFailed += this.ThisAddIn_UploadFailed;
+            fileViewManager.SendMetrics += this.ThisAddIn_SendMetrics;
+            filePickerViewManager.UserAction += this.ThisAddIn_UserAction;
+            shareViewManager.UserAction += this.ThisAddIn_UserAction;
+
+            metricsService.Start(CommonFunctions.GetMetricsIntervalMinutes());
+            // Cached downloads sit under <local application data>\Box\Box for Office\<user>.
+            new CacheService().Start(CommonFunctions.CheckCacheIntervalMinutes(), CommonFunctions.DaysToKeepFilesInCache(),
+                System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), @"Box\Box for Office"));
+            eventsManager.SubscribeUnsubscribeForEvents();
+            this._ribbon.Initialize();
+
+            // The flag stays false while the add-in runs; only a clean shutdown sets it back.
+            if (CommonFunctions.AddInCrashedPreviously(Component.Word.ToString()))
+            {
+                this.SendCrashMetrics();
+            }
+            CommonFunctions.SetClosedSuccessfullyFlag(false, Component.Word.ToString());
+
+            if (loginViewManager.UserIsAuthenticated())
+            {
+                loginViewManager.FetchUser();
+            }
+            Logging.LogDebug("Started");
+        }
+
+        private T Register<T>(T instance) where T : class
+        {
+            this.container.RegisterInstance<T>(instance);
+            ServiceLocator.Instance.RegisterInstance<T>(instance);
+            return instance;
         }
 
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)

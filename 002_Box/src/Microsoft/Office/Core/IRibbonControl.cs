@@ -13,5 +13,8 @@ namespace Microsoft.Office.Core
     {
         [DispId(1)]
         string Id { [DispId(1), MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        [DispId(2)]
+        object Context { [DispId(2), MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
     }
 }
