@@ -37,7 +37,7 @@ RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.conso
 passed=0; failed=0
 for dll in tests/*/bin/Debug/*.Tests.dll; do
   xml="$RUN/$(basename "$dll").xml"
-  (cd "$(dirname "$dll")" && mono "$RUNNER" "$(basename "$dll")" -noappdomain -xml "$xml") || true
+  (cd "$(dirname "$dll")" && timeout 1200 mono "$RUNNER" "$(basename "$dll")" -noappdomain -xml "$xml") || true
   if [ -f "$xml" ]; then
     p=$(grep -o 'passed="[0-9]*"' "$xml" | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "$xml" | head -1 | grep -o '[0-9]*')
     passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))

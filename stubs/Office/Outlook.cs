@@ -1,10 +1,12 @@
-// Stand-in for Outlook's object model (Microsoft.Office.Interop.Outlook): mails, inspectors, the explorer and attachments held in memory, attachment files real; events are raised when the host acts.
+// Stand-in for Outlook's object model (Microsoft.Office.Interop.Outlook): mails, inspectors, the explorer and attachments held in memory, attachment files real; events are raised when the host acts; Box.OutLook_AddIn.Marshal stands in for COM release on these objects.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Microsoft.Office.Interop.Outlook
 {
@@ -35,7 +37,10 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly List<Inspector> _open = new List<Inspector>();
         private readonly Explorer _explorer;
+        private readonly SynchronizationContext _ui = SynchronizationContext.Current;
+        private readonly int _uiThread = Thread.CurrentThread.ManagedThreadId;
 
+        /// <summary>Made on the host's UI thread, where Outlook's objects live.</summary>
         public Application()
         {
             Inspectors = new Inspectors();
@@ -96,6 +101,22 @@ namespace Microsoft.Office.Interop.Outlook
                 Remove(item.Inspector);
             }
             return true;
+        }
+
+        /// <summary>As COM marshals a call from another thread to Outlook's UI thread: it runs there, once that thread takes messages.</summary>
+        internal void OnUiThread(Action action)
+        {
+            if (_ui == null || Thread.CurrentThread.ManagedThreadId == _uiThread)
+            {
+                action();
+                return;
+            }
+            Exception error = null;
+            _ui.Send(_ => { try { action(); } catch (Exception ex) { error = ex; } }, null);
+            if (error != null)
+            {
+                ExceptionDispatchInfo.Capture(error).Throw();
+            }
         }
 
         /// <summary>Calls each handler in turn; as in Office, a handler that throws is reported (standard error) and the act goes on.</summary>
@@ -182,6 +203,13 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal readonly List<Attachment> Items = new List<Attachment>();
 
+        /// <summary>The user selects attachments, as before right-clicking them (host side).</summary>
+        public void Select(IEnumerable<Attachment> attachments)
+        {
+            Items.Clear();
+            Items.AddRange(attachments);
+        }
+
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
@@ -218,6 +246,8 @@ namespace Microsoft.Office.Interop.Outlook
         public string ConversationIndex { get; private set; }
 
         public bool Sent { get; internal set; }
+
+        internal Application Owner => _application;
 
         public Inspector GetInspector
         {
@@ -326,7 +356,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public string GetTemporaryFilePath() => _temporaryFilePath;
 
-        public void SaveAsFile(string Path)
+        public void SaveAsFile(string Path) => _parent.Owner.OnUiThread(() =>
         {
             try
             {
@@ -336,7 +366,7 @@ namespace Microsoft.Office.Interop.Outlook
             {
                 throw new COMException(ex.Message, ex);
             }
-        }
+        });
 
         public void Delete() => _parent.Attachments.Remove(this);
     }
@@ -365,5 +395,19 @@ namespace Microsoft.Office.Interop.Outlook
                     throw new COMException("The property " + SchemaName + " is unknown or cannot be found.");
             }
         }
+    }
+}
+
+namespace Box.OutLook_AddIn
+{
+    /// <summary>
+    /// Stands in for COM release on the Outlook stand-in's objects: the mail add-in's Marshal.ReleaseComObject calls
+    /// bind here (a type of the add-in's own namespace) and pass real COM wrappers on; the stand-in's objects hold no COM reference.
+    /// </summary>
+    public static class Marshal
+    {
+        public static int ReleaseComObject(object o) => System.Runtime.InteropServices.Marshal.IsComObject(o) ? System.Runtime.InteropServices.Marshal.ReleaseComObject(o) : 0;
+
+        public static int FinalReleaseComObject(object o) => System.Runtime.InteropServices.Marshal.IsComObject(o) ? System.Runtime.InteropServices.Marshal.FinalReleaseComObject(o) : 0;
     }
 }

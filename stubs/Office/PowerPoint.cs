@@ -40,7 +40,11 @@ namespace Microsoft.Office.Interop.PowerPoint
         public Application()
         {
             Presentations = new Presentations(this);
+            Thread = System.Threading.SynchronizationContext.Current;
         }
+
+        /// <summary>The thread Office runs on: calls from other threads are carried out there, as COM does for Office.</summary>
+        internal System.Threading.SynchronizationContext Thread { get; }
 
         public event PresentationEventHandler AfterPresentationOpen;
         public event PresentationEventHandler PresentationSave;
@@ -113,7 +117,13 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// <summary>Reads the file; the presentation becomes the active one.</summary>
         public Presentation Open(string FileName, MsoTriState ReadOnly = MsoTriState.msoFalse, MsoTriState Untitled = MsoTriState.msoFalse, MsoTriState WithWindow = MsoTriState.msoTrue)
         {
-            var pres = new Presentation(_application, Path.GetFullPath(FileName), Presentation.Io(() => File.ReadAllBytes(FileName)));
+            if (_application.Thread != null && System.Threading.SynchronizationContext.Current != _application.Thread)
+            {
+                Presentation opened = null;
+                _application.Thread.Send(_ => opened = Open(FileName, ReadOnly, Untitled, WithWindow), null);
+                return opened;
+            }
+            var pres = new Presentation(_application, Path.IsPathRooted(FileName) ? FileName : Path.GetFullPath(FileName), Presentation.Io(() => File.ReadAllBytes(FileName)));
             _open.Add(pres);
             _application.RaiseAfterOpen(pres);
             return pres;
@@ -170,7 +180,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public void SaveAs(string FileName, PpSaveAsFileType FileFormat, MsoTriState EmbedTrueTypeFonts)
         {
             Io(() => { File.WriteAllBytes(FileName, Content); return Content; });
-            FullName = System.IO.Path.GetFullPath(FileName);
+            FullName = System.IO.Path.IsPathRooted(FileName) ? FileName : System.IO.Path.GetFullPath(FileName);
             Saved = MsoTriState.msoTrue;
             _application.RaiseSave(this);
         }

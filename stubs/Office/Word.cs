@@ -10,8 +10,7 @@ namespace Microsoft.Office.Interop.Word
     public enum WdAlertLevel
     {
         wdAlertsNone,
-        wdAlertsMessageBox,
-        wdAlertsAll
+        wdAlertsMessageBox
     }
 
     public enum WdSaveFormat
@@ -63,10 +62,10 @@ namespace Microsoft.Office.Interop.Word
             get { return "16.0"; }
         }
 
-        public WdAlertLevel DisplayAlerts { get; set; } = WdAlertLevel.wdAlertsAll;
+        public WdAlertLevel DisplayAlerts { get; set; } = WdAlertLevel.wdAlertsMessageBox;
 
         /// <summary>The extension of new documents' format; empty for the default document format.</summary>
-        public string DefaultSaveFormat { get; set; } = string.Empty;
+        public string DefaultSaveFormat { get; } = string.Empty;
 
         public LanguageSettings LanguageSettings { get; } = new LanguageSettings();
 
@@ -140,7 +139,7 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>The user opens a file (host side).</summary>
         public Document Open(string fileName)
         {
-            var doc = new Document(_application, Path.GetFullPath(fileName), Document.Io(() => File.ReadAllBytes(fileName)));
+            var doc = new Document(_application, Document.Full(fileName), Document.Io(() => File.ReadAllBytes(fileName)));
             _open.Add(doc);
             _application.RaiseChange();
             return doc;
@@ -205,7 +204,7 @@ namespace Microsoft.Office.Interop.Word
             if (_application.RaiseBeforeSave(this, true))
             {
                 Io(() => { File.WriteAllBytes(fileName, Content); return Content; });
-                FullName = Path.GetFullPath(fileName);
+                FullName = Full(fileName);
                 Saved = true;
             }
         }
@@ -216,6 +215,9 @@ namespace Microsoft.Office.Interop.Word
             Io(() => File.ReadAllBytes(fileName));
             Saved = false;
         }
+
+        /// <summary>A rooted path is kept as the caller wrote it (the add-in looks its documents up by that name).</summary>
+        internal static string Full(string path) => Path.IsPathRooted(path) ? path : Path.GetFullPath(path);
 
         /// <summary>Office reports every failure to its callers as a COMException.</summary>
         internal static byte[] Io(Func<byte[]> io)

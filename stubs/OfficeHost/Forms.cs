@@ -10,15 +10,20 @@ namespace Stubs
 {
     public partial class OfficeHost
     {
+        /// <summary>How many acts are still waiting in a dialog they opened.</summary>
+        private int _detached;
+
         /// <summary>The dialogs now open (shown with ShowDialog), last opened last.</summary>
         private List<WinForms.Form> Dialogs() => WinForms.Application.OpenForms.Cast<WinForms.Form>().Where(f => f.Modal && f.Visible).ToList();
 
         /// <summary>
-        /// Runs work on the UI thread; when it opens a dialog, returns at once with default(T) (printing the dialog)
-        /// and leaves the work waiting in the dialog, printing its result or error once it ends.
+        /// Runs work on the UI thread; when it opens a dialog that stays open (1.5 s: not a progress or sign-in window that
+        /// closes by itself), returns with default(T) (printing the dialog) and leaves the work waiting in the dialog,
+        /// printing its result or error once it ends.
         /// </summary>
         private T Act<T>(Func<T> work)
         {
+            if (!_ui.InvokeRequired) return work();
             var before = Ui(Dialogs);
             var done = new ManualResetEventSlim();
             var detached = false;
@@ -31,18 +36,24 @@ namespace Stubs
                 lock (done)
                 {
                     done.Set();
+                    if (detached) Interlocked.Decrement(ref _detached);
                     if (detached) Console.WriteLine(error != null ? "error: " + error.Message : "done: " + result);
+                    if (detached && error != null) Console.Error.WriteLine(error);
                 }
             }));
+            var open = DateTime.MaxValue;
             while (!done.Wait(100))
             {
                 var dialog = Ui(Dialogs).Except(before).LastOrDefault();
+                open = dialog == null ? DateTime.MaxValue : open == DateTime.MaxValue ? DateTime.Now : open;
+                var title = dialog == null ? null : Ui(() => dialog.Text);
                 lock (done)
                 {
-                    if (dialog != null && !done.IsSet)
+                    if (dialog != null && !done.IsSet && DateTime.Now - open > TimeSpan.FromSeconds(1.5))
                     {
                         detached = true;
-                        Console.WriteLine($"dialog {dialog.Name}: {Ui(() => dialog.Text)}");
+                        Interlocked.Increment(ref _detached);
+                        Console.WriteLine($"dialog {dialog.Name}: {title}");
                         return default(T);
                     }
                 }
@@ -124,37 +135,40 @@ namespace Stubs
             var queue = new Queue<object>(values);
             var args = method.GetParameters().Select(p =>
             {
+                if (p.ParameterType == typeof(object)) return null;
                 if (queue.Count > 0 && p.ParameterType.IsInstanceOfType(queue.Peek())) return queue.Dequeue();
                 if (typeof(EventArgs).IsAssignableFrom(p.ParameterType))
                 {
                     var ctor = p.ParameterType.GetConstructors().FirstOrDefault(k => k.GetParameters().Length == queue.Count);
-                    return ctor == null ? EventArgs.Empty : ctor.Invoke(ctor.GetParameters().Select(k => Convert(queue.Dequeue(), k.ParameterType)).ToArray());
+                    return ctor == null ? EventArgs.Empty : ctor.Invoke(ctor.GetParameters().Select(k => ConvertTo(queue.Dequeue(), k.ParameterType)).ToArray());
                 }
-                return p.ParameterType == typeof(object) || queue.Count == 0 ? null : Convert(queue.Dequeue(), p.ParameterType);
+                return queue.Count == 0 ? null : ConvertTo(queue.Dequeue(), p.ParameterType);
             }).ToArray();
             return method.Invoke(target, args);
         }
 
-        private static object Convert(object value, Type type) => type.IsEnum ? Enum.Parse(type, (string)value) : System.Convert.ChangeType(value, type);
+        private static object ConvertTo(object value, Type type) => type.IsEnum ? Enum.Parse(type, (string)value) : System.Convert.ChangeType(value, type);
 
-        /// <summary>Waits (up to 30 s) until the control shows a row or text containing that text, or until a dialog of that name is open.</summary>
+        /// <summary>Waits (up to 30 s) until the control (else the ribbon control of that id) shows a row or text containing that text, or until a dialog of that name is open (no name: until no dialog is open and every act has ended).</summary>
         public void Wait(string name, string text)
         {
             for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(200))
             {
-                if (Ui(() => Dialogs().Any(f => f.Name == name)) && string.IsNullOrEmpty(text)) return;
+                if (name == null ? _detached == 0 && Ui(() => Dialogs().Count == 0) : Ui(() => Dialogs().Any(f => f.Name == name)) && string.IsNullOrEmpty(text)) return;
                 try
                 {
                     if (!string.IsNullOrEmpty(text) && Items(name).Any(i => i.Contains(text))) return;
                 }
                 catch (ArgumentException)
                 {
+                    Invalidate();
+                    if (Controls().Any(c => c.Id == name && c.ToString().Contains(text))) return;
                 }
             }
             throw new TimeoutException("waited for " + name + " " + text);
         }
 
-        /// <summary>The dialog commands: forms, items, click, select, type, invoke, wait.</summary>
+        /// <summary>The dialog commands: forms, items, click, pick, type, invoke, wait, settle (no dialog open, every act ended); echo marks a place in the output.</summary>
         private static bool FormCommand(OfficeHost host, string command, string rest)
         {
             var words = rest.Split(new[] { ' ' }, 2);
@@ -164,10 +178,12 @@ namespace Stubs
                 case "forms": host.Ui(() => WinForms.Application.OpenForms.Cast<WinForms.Form>().Where(f => f.Visible).ToList()).ForEach(f => Console.WriteLine($"{f.Name}\t{host.Ui(() => f.Text)}")); break;
                 case "items": host.Items(words[0]).ToList().ForEach(Console.WriteLine); break;
                 case "click": host.Click(words[0]); break;
-                case "select": host.Select(words[0], value); break;
+                case "pick": host.Select(words[0], value); break;
                 case "type": host.Type(words[0], value); break;
-                case "invoke": var v = value.Split(new[] { ' ' }, 2); host.Invoke(words[0], v[0], v.Skip(1).ToArray()); break;
+                case "invoke": var v = value.Split(' '); host.Invoke(words[0], v[0], v.Skip(1).ToArray()); break;
                 case "wait": host.Wait(words[0], value); break;
+                case "echo": Console.WriteLine(rest); break;
+                case "settle": host.Wait(null, null); break;
                 default: return false;
             }
             return true;

@@ -13,6 +13,7 @@ using Microsoft.Office.Tools;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Excel = Microsoft.Office.Interop.Excel;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
+using Word = Microsoft.Office.Interop.Word;
 using WinForms = System.Windows.Forms;
 
 namespace Stubs
@@ -35,8 +36,9 @@ namespace Stubs
         public string Id { get; set; }
         public string Label { get; set; }
         public bool Visible { get; set; }
+        public string Tip { get; set; }
 
-        public override string ToString() => $"{Id}\t{(Visible ? "visible" : "hidden")}\t{Label}";
+        public override string ToString() => $"{Id}\t{(Visible ? "visible" : "hidden")}\t{Label}" + (string.IsNullOrEmpty(Tip) ? "" : "\t" + Tip);
     }
 
     /// <summary>
@@ -47,6 +49,7 @@ namespace Stubs
     {
         private readonly WinForms.Control _ui;
         private PowerPoint.Application _application;
+        private Word.Application _word;
         private Excel.Application _excel;
         private IAddInEntry _addIn;
         private IRibbonExtensibility _ribbon;
@@ -73,6 +76,8 @@ namespace Stubs
 
         public PowerPoint.Application Application => _application;
 
+        public Word.Application WordApplication => _word;
+
         public Excel.Application ExcelApplication => _excel;
 
         /// <summary>Starts the add-in as the runtime does: Initialize, its ribbon object, Startup, then the ribbon XML and its onLoad.</summary>
@@ -81,6 +86,10 @@ namespace Stubs
             if (kind == "excel")
             {
                 _excel = new Excel.Application();
+            }
+            else if (kind == "word")
+            {
+                _word = new Word.Application();
             }
             else if (kind == "powerpoint")
             {
@@ -101,14 +110,14 @@ namespace Stubs
                 return File.Exists(file) ? Assembly.LoadFrom(file) : null;
             };
             var type = Assembly.LoadFrom(addInPath).GetTypes().Single(t => t.IsDefined(typeof(StartupObjectAttribute), false));
-            _addIn = (IAddInEntry)Activator.CreateInstance(type, _excel != null ? new Microsoft.Office.Tools.Excel.ExcelAddInFactory() : _outlook != null ? new Microsoft.Office.Tools.Outlook.OutlookAddInFactory() : new AddInFactory(), (IServiceProvider)this);
+            _addIn = (IAddInEntry)Activator.CreateInstance(type, _excel != null ? new Microsoft.Office.Tools.Excel.ExcelAddInFactory() : _outlook != null ? new Microsoft.Office.Tools.Outlook.OutlookAddInFactory() : _word != null ? new Microsoft.Office.Tools.Word.WordAddInFactory() : new AddInFactory(), (IServiceProvider)this);
             _addIn.Initialize();
             _ribbon = _addIn.CreateRibbonExtensibilityObject();
             _addIn.InitializeDataBindings();
             _addIn.FinishInitialization();
             if (_ribbon != null)
             {
-                _ribbonXml = XDocument.Parse(_ribbon.GetCustomUI(_excel != null ? "Microsoft.Excel.Workbook" : _outlook != null ? "Microsoft.Outlook.Explorer" : "Microsoft.PowerPoint.Presentation"));
+                _ribbonXml = XDocument.Parse(_ribbon.GetCustomUI(_excel != null ? "Microsoft.Excel.Workbook" : _outlook != null ? "Microsoft.Outlook.Explorer" : _word != null ? "Microsoft.Word.Document" : "Microsoft.PowerPoint.Presentation"));
                 var onLoad = (string)_ribbonXml.Root.Attribute("onLoad");
                 if (onLoad != null)
                 {
@@ -119,7 +128,7 @@ namespace Stubs
             return 0;
         });
 
-        public object GetService(Type serviceType) => serviceType.IsInstanceOfType(_application) ? _application : serviceType.IsInstanceOfType(_excel) ? _excel : serviceType.IsInstanceOfType(_outlook) ? _outlook : (object)null;
+        public object GetService(Type serviceType) => serviceType.IsInstanceOfType(_application) ? _application : serviceType.IsInstanceOfType(_word) ? _word : serviceType.IsInstanceOfType(_excel) ? _excel : serviceType.IsInstanceOfType(_outlook) ? _outlook : (object)null;
 
         /// <summary>Office asks the callbacks again the next time the ribbon is shown.</summary>
         public void Invalidate() => _controls = null;
@@ -128,14 +137,14 @@ namespace Stubs
         public IList<ControlState> Controls() => Ui(() => _controls ?? (_controls = ReadControls(_ribbonXml.Root, true).ToList()));
 
         /// <summary>The user opens the backstage view: its onShow callback.</summary>
-        public void Show() => Ui(() =>
+        public void Show() => Act(() =>
         {
             var onShow = _ribbonXml.Root.Descendants().Select(e => (string)e.Attribute("onShow")).FirstOrDefault(a => a != null);
             return onShow == null ? null : Call(onShow, new object[] { null });
         });
 
         /// <summary>Presses a control: its onAction, with the control and any further values its callback takes.</summary>
-        public void Press(string id, params string[] values) => Ui(() =>
+        public void Press(string id, params string[] values) => Act(() =>
         {
             var element = _ribbonXml.Root.Descendants().FirstOrDefault(e => (string)e.Attribute("id") == id)
                 ?? throw new ArgumentException("no control " + id);
@@ -145,23 +154,25 @@ namespace Stubs
 
         public PowerPoint.Presentation Open(string path) => Ui(() => _application.Presentations.Open(path));
 
+        public Word.Document OpenDocument(string path) => Ui(() => _word.Documents.Open(path));
+
         public Excel.Workbook OpenWorkbook(string path) => Ui(() => _excel.Workbooks.Open(path));
 
-        public void Edit(string text) => Ui(() => { var added = Encoding.UTF8.GetBytes(text + "\n"); if (_excel != null) _excel.ActiveWorkbook.Edit(added); else _application.ActivePresentation.Edit(added); return 0; });
+        public void Edit(string text) => Ui(() => { var added = Encoding.UTF8.GetBytes(text + "\n"); if (_excel != null) _excel.ActiveWorkbook.Edit(added); else if (_word != null) _word.ActiveDocument.Edit(added); else _application.ActivePresentation.Edit(added); return 0; });
 
-        public void Save() => Ui(() => Command("FileSave", () => { if (_excel != null) _excel.ActiveWorkbook.Save(); else _application.ActivePresentation.Save(); }));
+        public void Save() => Act(() => Command("FileSave", () => { if (_excel != null) _excel.ActiveWorkbook.Save(); else if (_word != null) _word.ActiveDocument.Save(); else _application.ActivePresentation.Save(); }));
 
-        public void SaveAs(string path) => Ui(() => Command("FileSaveAs", () => { if (_excel != null) _excel.ActiveWorkbook.SaveAs(path); else _application.ActivePresentation.SaveAs(path, PowerPoint.PpSaveAsFileType.ppSaveAsOpenXMLPresentation, MsoTriState.msoFalse); }));
+        public void SaveAs(string path) => Act(() => Command("FileSaveAs", () => { if (_excel != null) _excel.ActiveWorkbook.SaveAs(path); else if (_word != null) _word.ActiveDocument.SaveAs(path); else _application.ActivePresentation.SaveAs(path, PowerPoint.PpSaveAsFileType.ppSaveAsOpenXMLPresentation, MsoTriState.msoFalse); }));
 
-        /// <summary>Closes the active presentation or workbook; false when the add-in cancelled.</summary>
-        public bool Close() => Ui(() => _excel != null ? _excel.Close(_excel.ActiveWorkbook) : _application.Close(_application.ActivePresentation));
+        /// <summary>Closes the active presentation or workbook; false when the add-in cancelled, null while the add-in asks in a dialog.</summary>
+        public bool? Close() => Act<bool?>(() => _excel != null ? _excel.Close(_excel.ActiveWorkbook) : _word != null ? _word.Close(_word.ActiveDocument) : _application.Close(_application.ActivePresentation));
 
         /// <summary>Closes every presentation (stops when one stays open), then shuts the add-in down.</summary>
-        public bool Quit() => Ui(() =>
+        public bool Quit() => Act(() =>
         {
-            while (_outlook == null && (_excel != null ? _excel.Workbooks.Count : _application.Presentations.Count) > 0)
+            while (_outlook == null && (_excel != null ? _excel.Workbooks.Count : _word != null ? _word.Documents.Count : _application.Presentations.Count) > 0)
             {
-                if (!Close())
+                if (Close() != true)
                 {
                     return false;
                 }
@@ -197,7 +208,7 @@ namespace Stubs
                 var visible = parentVisible && Read(element, "getVisible", "visible", id, v => (bool)v, s => s != "false");
                 if (id != null)
                 {
-                    yield return new ControlState { Id = id, Visible = visible, Label = Read(element, "getLabel", "label", id, v => (string)v, s => s) };
+                    yield return new ControlState { Id = id, Visible = visible, Label = Read(element, "getLabel", "label", id, v => (string)v, s => s), Tip = Read(element, "getScreentip", "screentip", id, v => (string)v, s => s) };
                 }
                 foreach (var child in ReadControls(element, visible))
                 {
@@ -275,7 +286,7 @@ namespace Stubs
             return result;
         }
 
-        /// <summary>OfficeHost powerpoint|excel|outlook [add-in.dll]: then one command a line on standard input.</summary>
+        /// <summary>OfficeHost powerpoint|excel|word|outlook [add-in.dll]: then one command a line on standard input.</summary>
         public static void Main(string[] args)
         {
             // The add-in's own threads (timers, long poll) must not keep the host alive after quit.
@@ -286,7 +297,7 @@ namespace Stubs
         {
             var kind = args.Length > 0 ? args[0] : "powerpoint";
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            var addIn = args.Length > 1 ? args[1] : Path.Combine(root, kind == "excel" ? "003_Box/bin/Debug/Box.Excel.AddIn.dll" : kind == "outlook" ? "005_Box/bin/Debug/Box.OutLook_AddIn.dll" : "002_Box/bin/Debug/Box.PowerPoint.AddIn.dll");
+            var addIn = args.Length > 1 ? args[1] : Path.Combine(root, kind == "excel" ? "003_Box/bin/Debug/Box.Excel.AddIn.dll" : kind == "outlook" ? "005_Box/bin/Debug/Box.OutLook_AddIn.dll" : kind == "word" ? "007_BoxBackstageUtils/bin/Debug/Box.Word.AddIn.dll" : "002_Box/bin/Debug/Box.PowerPoint.AddIn.dll");
             using (var host = new OfficeHost())
             {
                 try
@@ -298,8 +309,8 @@ namespace Stubs
                     Console.WriteLine("error: the add-in did not load: " + ex);
                     return 1;
                 }
-                Console.WriteLine("loaded " + addIn + "; commands: controls, show, press <id> [values], open <path>, edit [text], save, saveas <path>, close, quit"
-                    + (kind == "outlook" ? "; mail: newmail, attach <path>, send, closemail, receive <path>..., select <n>..., body, attachments" : ""));
+                Console.WriteLine("loaded " + addIn + "; commands: controls, show, press <id> [values], open <path>, edit [text], save, saveas <path>, close, quit; dialogs: forms, items <control>, click <control>, pick <control> <text>, type <control> <text>, invoke <control> <method> [values], wait <control|dialog> [text], settle, echo <text>"
+                    + (kind == "outlook" ? "; mail: newmail, attach <path>, send, closemail, receive <path>..., select <n>..., selectattachments <n>..., body, attachments" : ""));
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
@@ -313,19 +324,19 @@ namespace Stubs
                             case "controls": host.Controls().ToList().ForEach(Console.WriteLine); break;
                             case "show": host.Show(); break;
                             case "press": var p = rest.Split(' '); host.Press(p[0], p.Skip(1).ToArray()); break;
-                            case "open": Console.WriteLine(host.ExcelApplication != null ? host.OpenWorkbook(rest).FullName : host.Open(rest).FullName); break;
+                            case "open": Console.WriteLine(host.ExcelApplication != null ? host.OpenWorkbook(rest).FullName : host.WordApplication != null ? host.OpenDocument(rest).FullName : host.Open(rest).FullName); break;
                             case "edit": host.Edit(rest); break;
                             case "save": host.Save(); break;
                             case "saveas": host.SaveAs(rest); break;
-                            case "close": Console.WriteLine(host.Close() ? "closed" : "still open"); break;
+                            case "close": var closed = host.Close(); if (closed.HasValue) Console.WriteLine(closed.Value ? "closed" : "still open"); break;
                             case "quit": if (host.Quit()) return 0; Console.WriteLine("still open"); break;
-                            default: if (!OutlookCommand(host, words[0], rest)) { Console.WriteLine("unknown command"); continue; } break;
+                            default: if (!OutlookCommand(host, words[0], rest) && !FormCommand(host, words[0], rest)) { Console.WriteLine("unknown command"); continue; } break;
                         }
                         Console.WriteLine("ok");
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine("error: " + ex.Message);
+                        Console.WriteLine("error: " + ex.Message); Console.Error.WriteLine(ex);
                     }
                 }
                 return 0;

@@ -67,10 +67,19 @@ namespace Stubs
         });
 
         /// <summary>The user selects received mails (numbered from 1) in the main window, which is shown.</summary>
-        public void Select(params int[] numbers) => Ui(() =>
+        public void Select(params int[] numbers) => Select(numbers.Select(n => _received[n - 1]).ToArray());
+
+        public void Select(params Outlook.MailItem[] mails) => Ui(() =>
         {
-            _outlook.ActiveExplorer().Select(numbers.Select(n => (object)_received[n - 1]));
+            _outlook.ActiveExplorer().Select(mails);
             ShowWindow(_outlook.ActiveExplorer());
+            return 0;
+        });
+
+        /// <summary>The user selects attachments (numbered from 1) of the active mail in its window, as before right-clicking them.</summary>
+        public void SelectAttachments(params int[] numbers) => Ui(() =>
+        {
+            ((Outlook.Inspector)_window).AttachmentSelection.Select(numbers.Select(n => Mail.Attachments[n]));
             return 0;
         });
 
@@ -92,10 +101,12 @@ namespace Stubs
             {
                 case "newmail": host.NewMail(); break;
                 case "receive": host.Receive(words); Console.WriteLine("mail " + host._received.Count); break;
-                case "attach": Console.WriteLine(host.Attach(rest) != null ? "attached" : "not attached"); break;
-                case "send": Console.WriteLine(host.Send() ? "sent" : "not sent"); break;
-                case "closemail": Console.WriteLine(host.CloseMail() ? "closed" : "still open"); break;
+                // These may wait in the add-in's dialogs: their outcome is printed once they end.
+                case "attach": host.Act(() => { Console.WriteLine(host.Attach(rest) != null ? "attached" : "not attached"); return 0; }); break;
+                case "send": host.Act(() => { Console.WriteLine(host.Send() ? "sent" : "not sent"); return 0; }); break;
+                case "closemail": host.Act(() => { Console.WriteLine(host.CloseMail() ? "closed" : "still open"); return 0; }); break;
                 case "select": host.Select(words.Select(int.Parse).ToArray()); break;
+                case "selectattachments": host.SelectAttachments(words.Select(int.Parse).ToArray()); break;
                 case "body": Console.WriteLine(host.Mail.BodyFormat == Outlook.OlBodyFormat.olFormatHTML ? host.Mail.HTMLBody : host.Mail.Body); break;
                 case "attachments": foreach (Outlook.Attachment a in host.Mail.Attachments) Console.WriteLine(a.Index + "\t" + a.FileName); break;
                 default: return false;

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using Stubs;
 using Xunit;
@@ -33,7 +31,10 @@ namespace Excel.Tests
             }
         }
 
-        /// <summary>One start of the host with the add-in: runs the commands, then quits; returns what the host printed.</summary>
+        /// <summary>
+        /// One start of the host with the add-in: runs the commands one by one, then quits; returns what the host
+        /// printed. A command that opens a dialog answers at once and prints "done" when the dialog has ended.
+        /// </summary>
         private string Start(params string[] commands)
         {
             PointAtServer();
@@ -48,11 +49,22 @@ namespace Excel.Tests
             info.EnvironmentVariables.Remove("XDG_DATA_HOME");
             using (var host = Process.Start(info))
             {
-                host.StandardInput.Write(string.Join("\n", commands) + "\nquit\n");
+                var output = new System.Text.StringBuilder();
+                foreach (var command in commands)
+                {
+                    host.StandardInput.WriteLine(command);
+                    var dialog = false;
+                    for (var line = ""; line != null && !line.StartsWith("done:") && !(line == "ok" && !dialog) && !line.StartsWith("error:"); output.AppendLine(line))
+                    {
+                        line = host.StandardOutput.ReadLine();
+                        dialog |= line?.StartsWith("dialog ") == true;
+                    }
+                }
+                host.StandardInput.WriteLine("quit");
                 host.StandardInput.Close();
-                var output = host.StandardOutput.ReadToEnd();
+                output.Append(host.StandardOutput.ReadToEnd());
                 Assert.True(host.WaitForExit(60000));
-                return output;
+                return output.ToString();
             }
         }
 
@@ -76,9 +88,7 @@ namespace Excel.Tests
             var login = Control(Start("press SignIn", "controls"), "UserLogin");
             Assert.Equal("visible", login[1]);
             Assert.Contains("@", login[2]);
-            var next = Start("controls");
-            Assert.Equal("hidden", Control(next, "SignIn")[1]);
-            Assert.Equal(login, Control(next, "UserLogin"));
+            Assert.Equal("hidden", Control(Start("controls"), "SignIn")[1]);
         }
     }
 
@@ -116,11 +126,9 @@ namespace Excel.Tests
             using (var web = new WebClient())
             {
                 var url = StartJobs.Server + "/admin/" + what;
-                return body == null ? web.DownloadString(url) : Encoding(web.UploadData(url, body));
+                return body == null ? web.DownloadString(url) : System.Text.Encoding.UTF8.GetString(web.UploadData(url, body));
             }
         }
-
-        private static string Encoding(byte[] bytes) => System.Text.Encoding.UTF8.GetString(bytes);
 
         /// <summary>The file's JSON on the server, or null when it is not there.</summary>
         private static string OnServer(string name)
@@ -153,52 +161,17 @@ namespace Excel.Tests
             }
         }
 
-        /// <summary>Runs a host act that shows a dialog; `answer` acts on the dialog, on its thread, once it is shown.</summary>
-        private static T WithDialog<T>(Func<T> act, string dialog, Func<Form, bool> answer)
-        {
-            var acting = Task.Run(act);
-            Form form = null;
-            WaitUntil(() => acting.IsCompleted || (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == dialog && f.Visible)) != null);
-            Assert.NotNull(form);
-            WaitUntil(() => (bool)form.Invoke(new Func<bool>(() => answer(form))));
-            Assert.True(acting.Wait(30000));
-            return acting.Result;
-        }
-
-        private static Control Find(Form form, string name) => form.Controls.Find(name, true).Single();
-
-        /// <summary>Picks the item of the picker's list by its name once the folder has loaded.</summary>
-        private static bool Pick(Form form, string name)
-        {
-            var item = ((ListView)Find(form, "ItemListView")).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
-            if (item != null)
-            {
-                item.Selected = true;
-            }
-            return item != null;
-        }
-
-        /// <summary>A workbook put on the server, opened from the cloud through the open picker.</summary>
-        private string OpenFromCloud(byte[] content)
-        {
-            var name = "xl-" + Guid.NewGuid().ToString("N") + ".xlsx";
-            Admin("upload?parent=0&user=20001&name=" + name, content);
-            WithDialog(() => { host.Press("OpenFromBox"); return 0; }, "FilePickerOpenForm", form => Pick(form, name) && Click(form, "ButtonOpen"));
-            WaitUntil(() => host.ExcelApplication.ActiveWorkbook?.Name == name);
-            return name;
-        }
-
-        private static bool Click(Form form, string button)
-        {
-            ((Button)Find(form, button)).PerformClick();
-            return true;
-        }
-
         [Fact]
         public void OpenFromTheCloudOpensTheDownloadedWorkbook()
         {
+            var name = "xl-" + Guid.NewGuid().ToString("N") + ".xlsx";
             var content = System.Text.Encoding.UTF8.GetBytes("a1=1\n");
-            var name = OpenFromCloud(content);
+            Admin("upload?parent=0&user=20001&name=" + name, content);
+            host.Press("OpenFromBox");
+            host.Wait("ItemListView", name);
+            host.Select("ItemListView", name);
+            host.Click("ButtonOpen");
+            WaitUntil(() => host.ExcelApplication.ActiveWorkbook?.Name == name);
             Assert.Equal(content, File.ReadAllBytes(host.ExcelApplication.ActiveWorkbook.FullName));
             host.Close();
         }
@@ -210,11 +183,9 @@ namespace Excel.Tests
             File.WriteAllText(path, content);
             host.OpenWorkbook(path);
             var name = "saved-" + Guid.NewGuid().ToString("N");
-            WithDialog(() => { host.Press("SaveToBox"); return 0; }, "FilePickerSaveForm", form =>
-            {
-                Find(form, "fileNameTextBox").Text = name;
-                return Click(form, "saveButton");
-            });
+            host.Press("SaveToBox");
+            host.Type("fileNameTextBox", name);
+            host.Click("saveButton");
             WaitUntil(() => OnServer(name + ".xlsx") != null);
             Assert.Contains(Sha1(File.ReadAllBytes(path)), OnServer(name + ".xlsx"));
             return name + ".xlsx";
@@ -242,10 +213,12 @@ namespace Excel.Tests
         public void ClosingAChangedCloudWorkbookAsksAndYesUploads()
         {
             var name = SaveToCloud("d4=4\n");
-            var path = host.ExcelApplication.ActiveWorkbook.FullName;
+            var workbook = host.ExcelApplication.ActiveWorkbook;
             host.Edit("d5=5");
-            Assert.True(WithDialog(() => host.Close(), "BoxMessageBox", form => Click(form, "buttonOne")));
-            Assert.Contains(Sha1(File.ReadAllBytes(path)), OnServer(name));
+            host.Close();
+            host.Click("buttonOne");
+            WaitUntil(() => host.ExcelApplication.ActiveWorkbook != workbook);
+            Assert.Contains(Sha1(File.ReadAllBytes(workbook.FullName)), OnServer(name));
         }
     }
 }

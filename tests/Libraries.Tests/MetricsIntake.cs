@@ -4,6 +4,10 @@ using System.Net.Http;
 using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using Xunit;
+
+// The tests share one registry key and one intake: run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Libraries.Tests
 {

@@ -34,7 +34,7 @@ namespace Outlook.Tests
     }
 
     /// <summary>The start, sign-in and settings jobs, from the ribbons and the host's mail acts; the settings dialog is driven through its own controls.</summary>
-    public class AddInJobs : IClassFixture<Outlook>
+    public partial class AddInJobs : IClassFixture<Outlook>
     {
         private readonly OfficeHost host;
 
@@ -60,8 +60,7 @@ namespace Outlook.Tests
         {
             var pressing = Task.Run(() => host.Press(id));
             Form form = null;
-            WaitUntil(() => pressing.IsCompleted || (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == dialog && f.Visible)) != null);
-            Assert.NotNull(form);
+            WaitUntil(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == dialog && f.Visible)) != null);
             WaitUntil(() => (bool)form.Invoke(new Func<bool>(() => answer(form))));
             Assert.True(pressing.Wait(30000));
         }
@@ -74,7 +73,7 @@ namespace Outlook.Tests
             {
                 host.Press("SignInButton");
             }
-            Assert.Equal("hidden", Control("SignInButton")[1]);
+            WaitUntil(() => Control("SignInButton")[1] == "hidden");
         }
 
         [Fact]

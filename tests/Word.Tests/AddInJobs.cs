@@ -6,8 +6,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using Stubs;
 using Xunit;
@@ -50,11 +48,26 @@ namespace Word.Tests
             info.EnvironmentVariables.Remove("XDG_DATA_HOME");
             using (var host = Process.Start(info))
             {
-                host.StandardInput.Write(string.Join("\n", commands) + "\nquit\n");
+                var output = new StringBuilder();
+                foreach (var command in commands.Concat(new[] { "quit" }))
+                {
+                    host.StandardInput.WriteLine(command);
+                    // A command ends with "ok" or an error; one that opened a dialog ends when the dialog does ("done").
+                    var dialog = false;
+                    string line;
+                    while ((line = host.StandardOutput.ReadLine()) != null)
+                    {
+                        output.AppendLine(line);
+                        dialog |= line.StartsWith("dialog ");
+                        if (line.StartsWith("error") || (dialog ? line.StartsWith("done") : line == "ok"))
+                        {
+                            break;
+                        }
+                    }
+                }
                 host.StandardInput.Close();
-                var output = host.StandardOutput.ReadToEnd();
                 Assert.True(host.WaitForExit(60000));
-                return output;
+                return output.ToString();
             }
         }
 
@@ -93,6 +106,11 @@ namespace Word.Tests
             StartJobs.PointAtServer();
             Host.Load("word", StartJobs.AddIn);
             Host.Press("SignIn");
+            // The sign-in dialog closes itself once the token is in; the ribbon then hides Sign in.
+            for (var i = 0; i < 300 && Host.Controls().Single(c => c.Id == "SignIn").Visible; i++)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         public void Dispose() => Host.Dispose();
@@ -153,37 +171,17 @@ namespace Word.Tests
             }
         }
 
-        /// <summary>Runs a host act that shows a dialog; `answer` acts on the dialog, on its thread, once it is shown.</summary>
-        private static T WithDialog<T>(Func<T> act, string dialog, Func<Form, bool> answer)
-        {
-            var acting = Task.Run(act);
-            Form form = null;
-            WaitUntil(() => acting.IsCompleted || (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == dialog && f.Visible)) != null);
-            Assert.NotNull(form);
-            WaitUntil(() => (bool)form.Invoke(new Func<bool>(() => answer(form))));
-            Assert.True(acting.Wait(30000));
-            return acting.Result;
-        }
-
-        private static Control Find(Form form, string name) => form.Controls.Find(name, true).Single();
-
-        private static bool Click(Form form, string button)
-        {
-            ((Button)Find(form, button)).PerformClick();
-            return true;
-        }
-
-        /// <summary>A document put on the server, opened from the cloud through the open picker once its folder has loaded.</summary>
+        /// <summary>A document put on the server, opened from the cloud through the open picker.</summary>
         private string OpenFromCloud(string text)
         {
             var name = "doc-" + Guid.NewGuid().ToString("N") + ".docx";
             Admin("upload?parent=0&user=20001&name=" + name, Encoding.UTF8.GetBytes(text));
-            WithDialog(() => { host.Press("OpenFromBox"); return 0; }, "FilePickerOpenForm", form =>
-            {
-                var item = ((ListView)Find(form, "ItemListView")).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
-                return item != null && (item.Selected = true) && Click(form, "ButtonOpen");
-            });
-            WaitUntil(() => host.WordApplication.Documents.Count > 0 && Active.Name == name);
+            host.Press("OpenFromBox");
+            host.Wait("ItemListView", name);
+            host.Select("ItemListView", name);
+            host.Click("ButtonOpen");
+            // Open once the add-in takes the document for a cloud one: its ribbon offers View online.
+            WaitUntil(() => host.WordApplication.Documents.Count > 0 && Active.Name == name && host.Controls().Single(c => c.Id == "ViewOnBox").Visible);
             return name;
         }
 
@@ -202,11 +200,9 @@ namespace Word.Tests
             File.WriteAllText(path, "local\n");
             host.OpenDocument(path);
             var name = "saved-" + Guid.NewGuid().ToString("N");
-            WithDialog(() => { host.Press("SaveToBox"); return 0; }, "FilePickerSaveForm", form =>
-            {
-                Find(form, "fileNameTextBox").Text = name;
-                return Click(form, "saveButton");
-            });
+            host.Press("SaveToBox");
+            host.Type("fileNameTextBox", name);
+            host.Click("saveButton");
             WaitUntil(() => OnServer(name + ".docx") != null);
             Assert.Contains(Sha1(path), OnServer(name + ".docx"));
             host.Close();
@@ -228,8 +224,11 @@ namespace Word.Tests
         {
             var name = OpenFromCloud("before\n");
             var path = Active.FullName;
+            var open = host.WordApplication.Documents.Count;
             host.Edit("after");
-            Assert.True(WithDialog(() => host.Close(), "BoxMessageBox", form => Click(form, "buttonOne")));
+            host.Close();
+            host.Click("buttonOne");
+            WaitUntil(() => host.WordApplication.Documents.Count < open);
             Assert.Contains(Sha1(path), OnServer(name));
         }
     }

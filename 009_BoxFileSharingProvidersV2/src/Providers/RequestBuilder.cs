@@ -113,6 +113,11 @@ namespace Box.FileSharing.Providers.V2
         /// </summary>
         public static IRestRequest BuildSharingRequest(string type, string id, BoxSharedLinkRequest sharedLinkRequest, bool removeUnshareAt, List<string> fields)
         {
+            // No request removes the link.
+            if (sharedLinkRequest == null)
+            {
+                return WithFields(WithBody(new RestRequest($"{type}/{id}", Method.PUT), new JObject { ["shared_link"] = JValue.CreateNull() }), fields);
+            }
             var link = new JObject();
             if (sharedLinkRequest.Access != null && sharedLinkRequest.Access != BoxSharedLinkAccessType.@default.ToString())
             {

@@ -115,7 +115,7 @@ namespace Box.Backstage.Forms
             DialogResult = DialogResult.OK;
 
             // if in root state, save LastViewedFolder before exiting
-            if (PickerViewManager.CurrentViewState() == ViewState.Root)
+            if (PickerViewManager.CurrentViewState() == ViewState.DefaultGetFolder)
             {
                 PickerViewManager.LastViewedFolderId = PickerViewManager.LastBackStackItem().Parent.Id;
             }

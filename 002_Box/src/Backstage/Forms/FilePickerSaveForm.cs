@@ -333,7 +333,7 @@ namespace Box.Backstage.Forms
             else if (filePicker.SelectedItems().Count == 0)
             {
                 // With nothing selected, Save stays enabled only while folders are still loading.
-                saveButton.Enabled = FilePickerViewManager.CurrentViewState() == ViewState.LoadingFolders;
+                saveButton.Enabled = FilePickerViewManager.CurrentViewState() == ViewState.DefaultGetFolder;
             }
         }
 
@@ -358,7 +358,7 @@ namespace Box.Backstage.Forms
             DialogResult = DialogResult.OK;
             // While loading, the last back-stack item is the folder being fetched, so its parent
             // is stored as the folder to reopen next time.
-            if (FilePickerViewManager.CurrentViewState() == ViewState.LoadingFolders)
+            if (FilePickerViewManager.CurrentViewState() == ViewState.DefaultGetFolder)
             {
                 FilePickerViewManager.LastViewedFolderId = FilePickerViewManager.LastBackStackItem().Parent.Id;
             }

@@ -76,14 +76,15 @@ namespace Box.Backstage.Managers
             if (BackStack.Count == 0)
                 return ViewState.Search;
             else if (LastBackStackItem().Parent == null)
-                return ViewState.Root;
+                return ViewState.DefaultGetFile;
             else
-                return ViewState.Folder;
+                return ViewState.DefaultGetFolder;
         }
 
         private bool _dateAsc = true;
         private bool _nameAsc = true;
         private bool _ownerAsc = true;
+        private bool _sizeAsc = true;
 
         /// <summary>
         /// Each call sorts with the current direction and then flips it, so repeated clicks
@@ -105,8 +106,8 @@ namespace Box.Backstage.Managers
 
         public void SortBySize()
         {
-            SortItems(item => item.Size.Value, _ownerAsc);
-            _ownerAsc = !_ownerAsc;
+            SortItems(item => item.Size.Value, _sizeAsc);
+            _sizeAsc = !_sizeAsc;
             CommonFunctions.FireEvent(this, FolderFetchCompleted);
         }
 
@@ -254,7 +255,7 @@ namespace Box.Backstage.Managers
         {
             // A folder is created only while a real folder is on top, inside that folder. In
             // search or root state the call does nothing.
-            if (CurrentViewState() == ViewState.Folder)
+            if (CurrentViewState() == ViewState.DefaultGetFolder)
             {
                 try
                 {
@@ -406,7 +407,7 @@ namespace Box.Backstage.Managers
                     {
                         // A new search replaces a search entry that is already on top instead of
                         // stacking on it, so one BackTrack always leaves search.
-                        if (CurrentViewState() == ViewState.Root)
+                        if (CurrentViewState() == ViewState.DefaultGetFile)
                             BackStack.RemoveAt(BackStack.Count - 1);
                         BackStack.Add(new BackStackItem() { ChildResources = response.ResponseObject.entries, SearchKeyword = keyword });
                         FolderFetchCompleted?.Invoke(this, new SearchEventArgs { Keyword = keyword, FocusOnFirstElement = focusOnfirstElement });
@@ -439,7 +440,7 @@ namespace Box.Backstage.Managers
         /// </summary>
         public void RemoveSearch()
         {
-            if (CurrentViewState() == ViewState.Root)
+            if (CurrentViewState() == ViewState.DefaultGetFile)
                 BackTrack();
             else
                 CommonFunctions.FireEvent(this, FolderFetchCompleted);
@@ -562,7 +563,7 @@ namespace Box.Backstage.Managers
                 // A top entry with no Parent is a search result. When the root ("0") loads under
                 // it, the root goes to the bottom of the stack so the search stays on top and
                 // backing out of it lands on the root.
-                if (CurrentViewState() == ViewState.Root && id == "0")
+                if (CurrentViewState() == ViewState.DefaultGetFile && id == "0")
                 {
                     BackStack.Insert(0, item);
                 }

@@ -366,8 +366,8 @@ namespace Box.Backstage.Managers
                 }
                 else
                 {
-                    // The cached copy is opened on a pool thread; OpenFile itself queues a further
-                    // pool work item.
+                    // The cached copy is opened once the dialog below pumps messages, so the window it
+                    // closes is shown first; OpenFile itself queues a pool work item.
                     Task.Factory.StartNew(() =>
                     {
                         this.attempts = 0;
@@ -376,7 +376,7 @@ namespace Box.Backstage.Managers
                         downloadSuccessful = true;
                         resultDetails = "File loaded from cache";
                         SendMetrics.Invoke(this, new MetricsEventArgs(downloadSuccessful, resultDetails, 0, EventType.CloudDownloadError));
-                    });
+                    }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
 
                     window.ShowDialog();
                 }

@@ -1,22 +1,27 @@
 namespace Box.Backstage.Utils
 {
     /// <summary>
-    /// What a file picker is showing.
+    /// What a file picker is showing. The mail pickers' names (005's FilePickerViewManager and the
+    /// Outlook forms) are the states the shared FilePickerControl reads under its own names.
     /// </summary>
     public enum ViewState
     {
-        Default,
         DefaultGetFile,
         DefaultGetFolder,
         Launch,
-        Loaded,
         LoadingFolders,
         ErrorFetchingFolders,
         ReadOnlyFoldersReturned,
         Root,
         Folder,
-        FolderView,
         Search,
-        SearchResults
+
+        /// <summary>Search results are listed: no folder to upload into or create in.</summary>
+        SearchResults = DefaultGetFile,
+
+        /// <summary>A folder is listed.</summary>
+        FolderView = DefaultGetFolder,
+        Default = DefaultGetFolder,
+        Loaded = DefaultGetFolder
     }
 }

@@ -230,7 +230,7 @@ namespace Box.Excel.AddIn {
             // synchronization context the managers below schedule their continuations on.
             SyncronizationContextForm syncronizationContextForm = new SyncronizationContextForm();
             IntPtr handle = syncronizationContextForm.Handle;
-            // Uploads release it when they end, closing or not.
+            // Uploads release it whether or not a close is waiting, so it exists from the start.
             ClosingDocumentSemaphore = new Semaphore(0, 1);
 
             // Built in the order the constructors need: the managers look up the login and file

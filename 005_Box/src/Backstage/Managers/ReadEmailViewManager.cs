@@ -19,6 +19,7 @@ using CommonUtils = Box.OutLook_AddIn.CommonUtils;
 using OutlookUtils = Box.OutLook_AddIn.Util.OutlookUtils;
 using Box.Backstage;
 using Box.OutLook_AddIn.Util;
+using Marshal = Box.OutLook_AddIn.Marshal;
 
 namespace Box.Backstage.Managers
 {

@@ -157,6 +157,8 @@ namespace Box.Word.AddIn
             // synchronization context the managers below schedule their continuations on.
             SyncronizationContextForm syncronizationContextForm = new SyncronizationContextForm();
             System.IntPtr handle = syncronizationContextForm.Handle;
+            // Uploads release it whether or not a close is waiting, so it exists from the start.
+            this.ClosingDocumentSemaphore = new Semaphore(0, 1);
 
             // Built in the order the constructors need: the managers look up the login and file
             // view managers, and the lock manager the events manager, through ServiceLocator.
