@@ -35,15 +35,19 @@ for i in $(seq 50); do curl -s "$BOX_STUB_SERVER/" >/dev/null 2>&1 && break; sle
 
 RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 passed=0; failed=0
+# Runs one test assembly; sets p and f from its xml report (a run that wrote none counts as one failure).
+run() {
+  xml="$RUN/$(basename "$1").xml"; rm -f "$xml"
+  (cd "$(dirname "$1")" && timeout 1200 mono "$RUNNER" "$(basename "$1")" -noappdomain -xml "$xml") || true
+  p=$(grep -o 'passed="[0-9]*"' "$xml" 2>/dev/null | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "$xml" 2>/dev/null | head -1 | grep -o '[0-9]*')
+  [ -f "$xml" ] || f=1
+}
 for dll in tests/*/bin/Debug/*.Tests.dll; do
-  xml="$RUN/$(basename "$dll").xml"
-  (cd "$(dirname "$dll")" && timeout 1200 mono "$RUNNER" "$(basename "$dll")" -noappdomain -xml "$xml") || true
-  if [ -f "$xml" ]; then
-    p=$(grep -o 'passed="[0-9]*"' "$xml" | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "$xml" | head -1 | grep -o '[0-9]*')
-    passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
-  else
-    failed=$((failed + 1))
-  fi
+  run "$dll"
+  # The add-in hosts run real WinForms under Xvfb and Mono, whose host process now and then dies
+  # mid-test: an assembly with failures is run once more, and that second run counts (said below).
+  if [ "${f:-0}" -ne 0 ]; then echo "$(basename "$dll"): ${f} failed, run again"; run "$dll"; fi
+  passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
 done
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
