@@ -67,44 +67,21 @@ JSON
     echo "upgrade service log: $ROOT/$dir/Logs/UpgradeService.log"
     exec mono-service -d:"$dir" -l:"$ROOT/$dir/UpgradeService.lock" --no-daemon UpgradeService.exe
     ;;
-  powerpoint)
-    build 002_Box/Box.PowerPoint.AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
+  powerpoint|excel|word|outlook)
+    case "$1" in
+      powerpoint) project=002_Box/Box.PowerPoint.AddIn.csproj ;;
+      excel) project=003_Box/Box.Excel.AddIn.csproj ;;
+      word) project=007_BoxBackstageUtils/Box.Word.AddIn.csproj ;;
+      outlook) project=005_Box/Box.OutLook_AddIn.csproj ;;
+    esac
+    build "$project" stubs/OfficeHost/OfficeHost.csproj
     server_background
     setting ApiBaseURL "$SERVER/2.0"
     setting OAuthBaseURL "$SERVER/oauth2"
     setting AuthorizeURL "$SERVER/api/oauth2/authorize"
     metrics_settings
-    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe powerpoint "$ROOT/002_Box/bin/Debug/Box.PowerPoint.AddIn.dll")
-    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
-    ;;
-  excel)
-    build 003_Box/Box.Excel.AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
-    server_background
-    setting ApiBaseURL "$SERVER/2.0"
-    setting OAuthBaseURL "$SERVER/oauth2"
-    setting AuthorizeURL "$SERVER/api/oauth2/authorize"
-    metrics_settings
-    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe excel "$ROOT/003_Box/bin/Debug/Box.Excel.AddIn.dll")
-    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
-    ;;
-  word)
-    build 007_BoxBackstageUtils/Box.Word.AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
-    server_background
-    setting ApiBaseURL "$SERVER/2.0"
-    setting OAuthBaseURL "$SERVER/oauth2"
-    setting AuthorizeURL "$SERVER/api/oauth2/authorize"
-    metrics_settings
-    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe word "$ROOT/007_BoxBackstageUtils/bin/Debug/Box.Word.AddIn.dll")
-    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
-    ;;
-  outlook)
-    build 005_Box/Box.OutLook_AddIn.csproj stubs/OfficeHost/OfficeHost.csproj
-    server_background
-    setting ApiBaseURL "$SERVER/2.0"
-    setting OAuthBaseURL "$SERVER/oauth2"
-    setting AuthorizeURL "$SERVER/api/oauth2/authorize"
-    metrics_settings
-    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe outlook "$ROOT/005_Box/bin/Debug/Box.OutLook_AddIn.dll")
+    dll=$(basename "$project" .csproj).dll
+    host=(mono stubs/OfficeHost/bin/Debug/OfficeHost.exe "$1" "$ROOT/$(dirname "$project")/bin/Debug/$dll")
     if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${host[@]}"; else exec "${host[@]}"; fi
     ;;
   *)
