@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Box.GlobalLibrary;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using RestSharp;
 using RestSharp.Deserializers;
@@ -19,8 +18,8 @@ namespace Box.FileSharing.Providers.V2
     public class BoxV2 : IBoxV2
     {
         // Read from HKLM\Software\Box\Box for Office (ApiBaseURL, OAuthBaseURL), defaulting to the service's addresses.
-        private readonly string BOX_API_URL = Setting("ApiBaseURL", "https://api.box.com/2.0");
-        private readonly string OAUTH2_API_URL = Setting("OAuthBaseURL", "https://api.box.com/oauth2");
+        private readonly string BOX_API_URL = RegistryUtilities.Setting("ApiBaseURL", "https://api.box.com/2.0");
+        private readonly string OAUTH2_API_URL = RegistryUtilities.Setting("OAuthBaseURL", "https://api.box.com/oauth2");
         private readonly bool _tokenRefreshEnabled;
         public BoxV2(IV2ClientInfo clientInfo, IRestClientFactory restClientFactory, IDeserializer deserializer, bool tokenRefreshEnabled = true)
         {
@@ -29,14 +28,6 @@ namespace Box.FileSharing.Providers.V2
             RestClientFactory = restClientFactory;
             Deserializer = deserializer;
             _tokenRefreshEnabled = tokenRefreshEnabled;
-        }
-
-        private static string Setting(string name, string defaultValue)
-        {
-            using (var key = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box for Office"))
-            {
-                return key?.GetValue(name) as string ?? defaultValue;
-            }
         }
 
         public event EventHandler<TokenRefreshedEventArgs> TokenRefreshed;

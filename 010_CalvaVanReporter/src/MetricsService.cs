@@ -13,7 +13,6 @@ namespace CalvaVan.Reporter
     using CalvaVan.Reporter.Metrics;
     using CalvaVan.Wrappers;
     using CalvaVan.Wrappers.Interfaces;
-    using Microsoft.Win32;
     using Newtonsoft.Json;
 
     /// <summary>
@@ -160,8 +159,7 @@ namespace CalvaVan.Reporter
                 using (var httpReqMsg = new HttpRequestMessage())
                 {
                     // The registry value MetricsJsonURL overrides the address.
-                    httpReqMsg.RequestUri = new Uri(new RegistryUtilities().GetValue(Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry32, MetricsConfig.BoxForOfficeRegistryLocation, "MetricsJsonURL"), out string jsonUrl)
-                        ? jsonUrl : gen204_json_endpoint);
+                    httpReqMsg.RequestUri = new Uri(RegistryUtilities.Setting("MetricsJsonURL", gen204_json_endpoint));
                     httpReqMsg.Method = HttpMethod.Post;
                     // The endpoint receives a JSON array holding one dictionary of fields.
                     var content = new StringContent(JsonConvert.SerializeObject(new[] { metricData.Data }), System.Text.Encoding.UTF8, "application/json");

@@ -736,6 +736,14 @@ namespace Box.GlobalLibrary
     public class RegistryUtilities
     {
         /// <summary>
+        /// A setting under HKLM\Software\Box\Box for Office (32-bit view), or defaultValue when it is not set.
+        /// </summary>
+        public static string Setting(string valueName, string defaultValue)
+        {
+            return new RegistryUtilities().GetValue(RegistryHive.LocalMachine, RegistryView.Registry32, @"Software\Box\Box for Office", valueName, out string value) ? value : defaultValue;
+        }
+
+        /// <summary>
         /// Item1 is the hive, Item2 the view, Item3 the subkey path and Item4 the value name.
         /// </summary>
         public virtual bool GetValue(Tuple<RegistryHive, RegistryView, string, string> path, out string value)

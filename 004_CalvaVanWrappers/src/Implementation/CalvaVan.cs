@@ -1,6 +1,5 @@
 using CalvaVan.Wrappers.Interfaces;
 using Box.GlobalLibrary;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -99,8 +98,7 @@ namespace CalvaVan.Wrappers.Implementation
             Logging.LogInfo("Initializing the metrics collector");
 
             // Default values; the registry value MetricsCollectionURL overrides the address.
-            configuration.MetricCollectionURL = new RegistryUtilities().GetValue(Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry32, @"Software\Box\Box for Office", "MetricsCollectionURL"), out string collectionUrl)
-                ? collectionUrl : "https://metrics-collector.example/index.php?rm=gen204_sync_record";
+            configuration.MetricCollectionURL = RegistryUtilities.Setting("MetricsCollectionURL", "https://metrics-collector.example/index.php?rm=gen204_sync_record");
             // Caller-supplied callbacks win; otherwise this instance's delegates are used.
             configuration.PostCallback = configuration.PostCallback ?? postCallback;
             configuration.LogCallback = configuration.LogCallback ?? logCallback;
