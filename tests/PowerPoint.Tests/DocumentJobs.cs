@@ -220,7 +220,9 @@ namespace PowerPoint.Tests
                 "invoke ItemListView OnColumnClick 0", "invoke ItemListView OnColumnClick 0", "echo name", "items ItemListView",
                 "click NewFolderButton", "invoke ItemListView OnAfterLabelEdit 5 Reports", "wait ItemListView Reports", (Action)(() => Assert.NotNull(Find($"/{folder}/Reports"))),
                 "pick ItemListView Reports", "invoke ItemListView OnAfterLabelEdit 0 Renamed", "wait ItemListView Renamed", (Action)(() => Assert.NotNull(Find($"/{folder}/Renamed"))),
-                "pick ItemListView Renamed", "invoke filePicker contextMenuStrip_DeleteClicked", "wait BoxMessageBox", "click buttonRight", "click ButtonCancel");
+                "pick ItemListView Renamed", "invoke filePicker contextMenuStrip_DeleteClicked", "wait BoxMessageBox", "click buttonRight",
+                // The delete runs once the confirmation has closed: the test waits for the server's answer before the picker closes and the host quits.
+                (Action)(() => { for (var i = 0; i < 100 && Find($"/{folder}/Renamed") != null; i++) System.Threading.Thread.Sleep(100); }), "click ButtonCancel");
             Assert.Equal(new[] { "Sub", "B.pptx", "D.pptx", "C.pptx", "A.pptx" }, Rows(output, "size"));
             Assert.Equal(new[] { "Sub", "B.pptx", "C.pptx", "A.pptx", "D.pptx" }, Rows(output, "owner"));
             Assert.Equal(new[] { "D.pptx", "C.pptx", "B.pptx", "A.pptx", "Sub" }, Rows(output, "name"));
