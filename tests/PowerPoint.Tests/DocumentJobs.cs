@@ -149,6 +149,16 @@ namespace PowerPoint.Tests
         }
 
         [Fact]
+        public void AClosedShareDialogLeavesTheHostRunningWhenTheLinkIsFetchedAgain()
+        {
+            var folder = Seed("Deck.pptx=v1");
+            var output = Start(SignedIn, OpenFromCloud(folder, "Deck.pptx"), "press ShareFromBox", "wait ShareForm", "click EnableSharingLink", "wait LinkUrl /s/", "click CloseButton", "settle",
+                "show", "wait SharedLinkUrl visible", "settle", "controls", "echo still running");
+            Assert.Equal("visible", Control(output, "SharedLinkUrl")[1]);
+            Assert.Contains("still running", output);
+        }
+
+        [Fact]
         public void RecentsListTheOpenedFileAndItsFolderAndReopenThem()
         {
             var folder = Seed("Deck.pptx=v1");

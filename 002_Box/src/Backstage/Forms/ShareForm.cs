@@ -25,10 +25,11 @@ namespace Box.Backstage.Forms
             // Attached after the first UpdateUi so that filling the combo box and setting its
             // initial index does not send a permission change back to the manager.
             this.AccessLevelComboBox.SelectedIndexChanged += new EventHandler(this.AccessLevelComboBox_SelectedIndexChanged);
-            // These handlers are lambdas on long-lived services and are never unsubscribed, so the
-            // services keep a reference to this form after it closes.
-            ShareViewManager.SharedLinkModified += (s, e) => OnShareLinkModified();
-            LoginViewManager.UserLoggedOut += (s, e) => this.Close();
+            // These handlers are on long-lived services: the form takes them off when it closes.
+            EventHandler linkModified = (s, e) => OnShareLinkModified(), loggedOut = (s, e) => this.Close();
+            ShareViewManager.SharedLinkModified += linkModified;
+            LoginViewManager.UserLoggedOut += loggedOut;
+            this.FormClosed += (s, e) => { ShareViewManager.SharedLinkModified -= linkModified; LoginViewManager.UserLoggedOut -= loggedOut; };
         }
 
         private void AccessLevelComboBox_SelectedIndexChanged(object sender, EventArgs e)
