@@ -53,6 +53,8 @@ namespace Microsoft.Office.Interop.Excel
             Workbooks = new Workbooks(this);
         }
 
+        internal OfficeThread Thread { get; } = new OfficeThread();
+
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
         public event AppEvents_WorkbookAfterSaveEventHandler WorkbookAfterSave;
@@ -61,7 +63,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public string Version
         {
-            get { return "16.0"; }
+            get { return Thread.Run(() => "16.0"); }
         }
 
         public bool DisplayAlerts { get; set; } = true;
@@ -71,7 +73,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The workbook opened last that is still open; null when none is.</summary>
         public Workbook ActiveWorkbook
         {
-            get { return Workbooks.Count == 0 ? null : Workbooks.Last; }
+            get { return Thread.Run(() => Workbooks.Count == 0 ? null : Workbooks.Last); }
         }
 
         internal void RaiseActivate(Workbook wb) => WorkbookActivate?.Invoke(wb);
@@ -79,7 +81,7 @@ namespace Microsoft.Office.Interop.Excel
         internal void RaiseAfterSave(Workbook wb) => WorkbookAfterSave?.Invoke(wb, true);
 
         /// <summary>The user closes a workbook (host side): the add-ins may cancel; returns whether it closed. The one left active is activated.</summary>
-        public bool Close(Workbook wb)
+        public bool Close(Workbook wb) => Thread.Run(() =>
         {
             bool cancel = false;
             WorkbookBeforeClose?.Invoke(wb, ref cancel);
@@ -93,7 +95,7 @@ namespace Microsoft.Office.Interop.Excel
                 RaiseActivate(ActiveWorkbook);
             }
             return true;
-        }
+        });
     }
 
     public class Workbooks
@@ -109,7 +111,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count
         {
-            get { return _open.Count; }
+            get { return _application.Thread.Run(() => _open.Count); }
         }
 
         internal Workbook Last
@@ -120,13 +122,13 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Reads the file; the workbook becomes the active one.</summary>
         public Workbook Open(string Filename)
         {
-            return Activate(new Workbook(_application, Workbook.Full(Filename), Workbook.Io(() => File.ReadAllBytes(Filename))));
+            return _application.Thread.Run(() => Activate(new Workbook(_application, Workbook.Full(Filename), Workbook.Io(() => File.ReadAllBytes(Filename)))));
         }
 
         /// <summary>A new empty workbook that was never saved: its full name is its title only.</summary>
         public Workbook Add()
         {
-            return Activate(new Workbook(_application, "Book" + ++_added, new byte[0]));
+            return _application.Thread.Run(() => Activate(new Workbook(_application, "Book" + ++_added, new byte[0])));
         }
 
         private Workbook Activate(Workbook wb)
@@ -155,7 +157,13 @@ namespace Microsoft.Office.Interop.Excel
             Content = content;
         }
 
-        public string FullName { get; private set; }
+        private string _fullName;
+
+        public string FullName
+        {
+            get { return _application.Thread.Run(() => _fullName); }
+            private set { _fullName = value; }
+        }
 
         public string Name
         {
@@ -193,11 +201,11 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>Merges another version of the workbook: it must be readable, and leaves this one changed.</summary>
-        public void MergeWorkbook(object Filename)
+        public void MergeWorkbook(object Filename) => _application.Thread.Run(() =>
         {
             Io(() => File.ReadAllBytes((string)Filename));
             Saved = false;
-        }
+        });
 
         /// <summary>Closes the workbook as the host does (its add-ins are asked first); changes are not saved.</summary>
         public void Close(object SaveChanges = null)

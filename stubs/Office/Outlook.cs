@@ -4,9 +4,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using System.Threading;
+using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Outlook
 {
@@ -37,8 +36,6 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly List<Inspector> _open = new List<Inspector>();
         private readonly Explorer _explorer;
-        private readonly SynchronizationContext _ui = SynchronizationContext.Current;
-        private readonly int _uiThread = Thread.CurrentThread.ManagedThreadId;
 
         /// <summary>Made on the host's UI thread, where Outlook's objects live.</summary>
         public Application()
@@ -104,20 +101,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         /// <summary>As COM marshals a call from another thread to Outlook's UI thread: it runs there, once that thread takes messages.</summary>
-        internal void OnUiThread(Action action)
-        {
-            if (_ui == null || Thread.CurrentThread.ManagedThreadId == _uiThread)
-            {
-                action();
-                return;
-            }
-            Exception error = null;
-            _ui.Send(_ => { try { action(); } catch (Exception ex) { error = ex; } }, null);
-            if (error != null)
-            {
-                ExceptionDispatchInfo.Capture(error).Throw();
-            }
-        }
+        internal OfficeThread Thread { get; } = new OfficeThread();
 
         /// <summary>Calls each handler in turn; as in Office, a handler that throws is reported (standard error) and the act goes on.</summary>
         internal static void Raise<T>(T handlers, Action<T> call) where T : class
@@ -224,7 +208,7 @@ namespace Microsoft.Office.Interop.Outlook
             _application = application;
             Sent = sent;
             ConversationIndex = conversationIndex;
-            Attachments = new Attachments(this);
+            _attachments = new Attachments(this);
         }
 
         public event ItemEvents_10_BeforeAttachmentAddEventHandler BeforeAttachmentAdd;
@@ -235,9 +219,16 @@ namespace Microsoft.Office.Interop.Outlook
             remove { _close -= value; }
         }
 
-        public Attachments Attachments { get; private set; }
+        private readonly Attachments _attachments;
+        private OlBodyFormat _bodyFormat = OlBodyFormat.olFormatHTML;
 
-        public OlBodyFormat BodyFormat { get; set; } = OlBodyFormat.olFormatHTML;
+        public Attachments Attachments => _application.Thread.Run(() => _attachments);
+
+        public OlBodyFormat BodyFormat
+        {
+            get { return _application.Thread.Run(() => _bodyFormat); }
+            set { _bodyFormat = value; }
+        }
 
         public string HTMLBody { get; set; } = "<html><body></body></html>";
 
@@ -293,12 +284,12 @@ namespace Microsoft.Office.Interop.Outlook
 
         public int Count
         {
-            get { return _items.Count; }
+            get { return _parent.Owner.Thread.Run(() => _items.Count); }
         }
 
         public Attachment this[int Index]
         {
-            get { return _items[Index - 1]; }
+            get { return _parent.Owner.Thread.Run(() => _items[Index - 1]); }
         }
 
         /// <summary>Attaches a copy of the file; BeforeAttachmentAdd handlers may cancel (then null).</summary>
@@ -337,17 +328,18 @@ namespace Microsoft.Office.Interop.Outlook
         internal Attachment(MailItem parent, string fileName, string temporaryFilePath)
         {
             _parent = parent;
-            Parent = parent;
-            FileName = fileName;
+            _fileName = fileName;
             _temporaryFilePath = temporaryFilePath;
             PropertyAccessor = new PropertyAccessor(this);
         }
 
-        public string FileName { get; private set; }
+        private readonly string _fileName;
+
+        public string FileName => _parent.Owner.Thread.Run(() => _fileName);
 
         public int Index { get; internal set; }
 
-        public dynamic Parent { get; private set; }
+        public dynamic Parent => _parent.Owner.Thread.Run(() => _parent);
 
         public PropertyAccessor PropertyAccessor { get; private set; }
 
@@ -356,7 +348,9 @@ namespace Microsoft.Office.Interop.Outlook
 
         public string GetTemporaryFilePath() => _temporaryFilePath;
 
-        public void SaveAsFile(string Path) => _parent.Owner.OnUiThread(() =>
+        internal Application Owner => _parent.Owner;
+
+        public void SaveAsFile(string Path) => _parent.Owner.Thread.Run(() =>
         {
             try
             {
@@ -381,7 +375,7 @@ namespace Microsoft.Office.Interop.Outlook
             _attachment = attachment;
         }
 
-        public object GetProperty(string SchemaName)
+        public object GetProperty(string SchemaName) => _attachment.Owner.Thread.Run<object>(() =>
         {
             switch (SchemaName.Substring(SchemaName.LastIndexOf('/') + 1).ToLowerInvariant())
             {
@@ -394,7 +388,7 @@ namespace Microsoft.Office.Interop.Outlook
                 default:
                     throw new COMException("The property " + SchemaName + " is unknown or cannot be found.");
             }
-        }
+        });
     }
 }
 

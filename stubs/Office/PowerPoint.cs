@@ -40,11 +40,9 @@ namespace Microsoft.Office.Interop.PowerPoint
         public Application()
         {
             Presentations = new Presentations(this);
-            Thread = System.Threading.SynchronizationContext.Current;
         }
 
-        /// <summary>The thread Office runs on: calls from other threads are carried out there, as COM does for Office.</summary>
-        internal System.Threading.SynchronizationContext Thread { get; }
+        internal OfficeThread Thread { get; } = new OfficeThread();
 
         public event PresentationEventHandler AfterPresentationOpen;
         public event PresentationEventHandler PresentationSave;
@@ -117,16 +115,13 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// <summary>Reads the file; the presentation becomes the active one.</summary>
         public Presentation Open(string FileName, MsoTriState ReadOnly = MsoTriState.msoFalse, MsoTriState Untitled = MsoTriState.msoFalse, MsoTriState WithWindow = MsoTriState.msoTrue)
         {
-            if (_application.Thread != null && System.Threading.SynchronizationContext.Current != _application.Thread)
+            return _application.Thread.Run(() =>
             {
-                Presentation opened = null;
-                _application.Thread.Send(_ => opened = Open(FileName, ReadOnly, Untitled, WithWindow), null);
-                return opened;
-            }
-            var pres = new Presentation(_application, Path.IsPathRooted(FileName) ? FileName : Path.GetFullPath(FileName), Presentation.Io(() => File.ReadAllBytes(FileName)));
-            _open.Add(pres);
-            _application.RaiseAfterOpen(pres);
-            return pres;
+                var pres = new Presentation(_application, Path.IsPathRooted(FileName) ? FileName : Path.GetFullPath(FileName), Presentation.Io(() => File.ReadAllBytes(FileName)));
+                _open.Add(pres);
+                _application.RaiseAfterOpen(pres);
+                return pres;
+            });
         }
 
         internal void Remove(Presentation pres) => _open.Remove(pres);

@@ -50,6 +50,8 @@ namespace Microsoft.Office.Interop.Word
             Documents = new Documents(this);
         }
 
+        internal OfficeThread Thread { get; } = new OfficeThread();
+
         /// <summary>A document was opened, or closed so that another one (or none) is active.</summary>
         public event DocumentChangeEventHandler DocumentChange;
         public event DocumentBeforeCloseEventHandler DocumentBeforeClose;
@@ -59,7 +61,7 @@ namespace Microsoft.Office.Interop.Word
 
         public string Version
         {
-            get { return "16.0"; }
+            get { return Thread.Run(() => "16.0"); }
         }
 
         public WdAlertLevel DisplayAlerts { get; set; } = WdAlertLevel.wdAlertsMessageBox;
@@ -74,11 +76,14 @@ namespace Microsoft.Office.Interop.Word
         {
             get
             {
-                if (Documents.Count == 0)
+                return Thread.Run(() =>
                 {
-                    throw new COMException("No document is open.");
-                }
-                return Documents.Last;
+                    if (Documents.Count == 0)
+                    {
+                        throw new COMException("No document is open.");
+                    }
+                    return Documents.Last;
+                });
             }
         }
 
@@ -93,7 +98,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>The user closes a document (host side): the add-ins may cancel; returns whether it closed.</summary>
-        public bool Close(Document doc)
+        public bool Close(Document doc) => Thread.Run(() =>
         {
             bool cancel = false;
             DocumentBeforeClose?.Invoke(doc, ref cancel);
@@ -104,7 +109,7 @@ namespace Microsoft.Office.Interop.Word
             Documents.Remove(doc);
             RaiseChange();
             return true;
-        }
+        });
     }
 
     public class Documents
@@ -119,7 +124,7 @@ namespace Microsoft.Office.Interop.Word
 
         public int Count
         {
-            get { return _open.Count; }
+            get { return _application.Thread.Run(() => _open.Count); }
         }
 
         internal Document Last
@@ -137,13 +142,13 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>The user opens a file (host side).</summary>
-        public Document Open(string fileName)
+        public Document Open(string fileName) => _application.Thread.Run(() =>
         {
             var doc = new Document(_application, Document.Full(fileName), Document.Io(() => File.ReadAllBytes(fileName)));
             _open.Add(doc);
             _application.RaiseChange();
             return doc;
-        }
+        });
 
         internal void Remove(Document doc) => _open.Remove(doc);
     }
@@ -159,7 +164,13 @@ namespace Microsoft.Office.Interop.Word
             Content = content;
         }
 
-        public string FullName { get; private set; }
+        private string _fullName;
+
+        public string FullName
+        {
+            get { return _application.Thread.Run(() => _fullName); }
+            private set { _fullName = value; }
+        }
 
         public string Name
         {
@@ -210,11 +221,11 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>Merges another version of the document: it must be readable, and leaves this one changed.</summary>
-        public void Merge(string fileName, ref object mergeTarget, ref object missing1, ref object missing2, ref object missing3)
+        public void Merge(string fileName, ref object mergeTarget, ref object missing1, ref object missing2, ref object missing3) => _application.Thread.Run(() =>
         {
             Io(() => File.ReadAllBytes(fileName));
             Saved = false;
-        }
+        });
 
         /// <summary>A rooted path is kept as the caller wrote it (the add-in looks its documents up by that name).</summary>
         internal static string Full(string path) => Path.IsPathRooted(path) ? path : Path.GetFullPath(path);
