@@ -1,4 +1,5 @@
 /* Stand-in for the native metrics collector (MetricsCollector64.dll / MetricsCollector.dll): records kept in the data file, FlushMetrics posts them through the Post callback. */
+#include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -22,7 +23,7 @@ enum { LOG_DEBUG, LOG_INFO, LOG_WARNING, LOG_ERROR }; /* the numbering of Loggin
 static MetricsConfiguration config;
 static int initialized;
 
-int ShutdownMetricsCollector(void);
+static int shutdown_collector(void);
 
 static void log_message(int level, const char *message)
 {
@@ -78,7 +79,7 @@ static void put_pairs(FILE *f, const char *name, const KeyValuePair *pairs)
     fputc('}', f);
 }
 
-int InitializeMetricsCollector(MetricsConfiguration configuration)
+static int initialize(MetricsConfiguration configuration)
 {
     if (initialized)
         return 1;
@@ -98,7 +99,7 @@ int InitializeMetricsCollector(MetricsConfiguration configuration)
     if (!f) {
         log_message(LOG_ERROR, "Metrics collector: the data file can't be opened");
         initialized = 1;
-        ShutdownMetricsCollector();
+        shutdown_collector();
         return 2;
     }
     fclose(f);
@@ -108,7 +109,7 @@ int InitializeMetricsCollector(MetricsConfiguration configuration)
 }
 
 /* One record a line, already in its JSON form. */
-int RecordMetric(const char *moduleName, const char *metricName, int metricType, int metricValue, const KeyValuePair *keyValuePairs, const KeyValuePair *tags)
+static int record(const char *moduleName, const char *metricName, int metricType, int metricValue, const KeyValuePair *keyValuePairs, const KeyValuePair *tags)
 {
     FILE *f = initialized ? fopen(config.MetricDataPath, "a") : NULL;
     if (!f)
@@ -126,7 +127,7 @@ int RecordMetric(const char *moduleName, const char *metricName, int metricType,
 }
 
 /* Posts every stored record at once; only an accepted post (200, 201, 202) removes them. */
-int FlushMetrics(void)
+static int flush(void)
 {
     char *records = initialized ? read_file(config.MetricDataPath, 0) : NULL;
     if (!records)
@@ -172,7 +173,7 @@ int FlushMetrics(void)
     return status;
 }
 
-int ShutdownMetricsCollector(void)
+static int shutdown_collector(void)
 {
     if (!initialized)
         return 0;
@@ -186,3 +187,12 @@ int ShutdownMetricsCollector(void)
     initialized = 0;
     return 0;
 }
+
+/* The exports: any thread of the process may call them, one at a time (the callbacks run inside). */
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+#define LOCKED(call) { pthread_mutex_lock(&lock); int result = call; pthread_mutex_unlock(&lock); return result; }
+
+int InitializeMetricsCollector(MetricsConfiguration configuration) LOCKED(initialize(configuration))
+int RecordMetric(const char *moduleName, const char *metricName, int metricType, int metricValue, const KeyValuePair *keyValuePairs, const KeyValuePair *tags) LOCKED(record(moduleName, metricName, metricType, metricValue, keyValuePairs, tags))
+int FlushMetrics(void) LOCKED(flush())
+int ShutdownMetricsCollector(void) LOCKED(shutdown_collector())

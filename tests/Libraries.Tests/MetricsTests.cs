@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using CalvaVan.Reporter;
 using CalvaVan.Reporter.Metrics;
 using Xunit;
@@ -37,6 +40,47 @@ namespace Libraries.Tests
             Assert.Equal("OpenFromBox", (string)record["name"]);
             Assert.Equal("Word", (string)record["values"]["office_app"]);
             Assert.NotNull(nextPayload);
+        }
+
+        [Fact]
+        public void MetricsRecordedAtOnceAreFlushedToTheIntake()
+        {
+            // As in an add-in: each act records its metric on its own task, while other threads allocate.
+            var calvaVan = new CalvaVan.Wrappers.Implementation.CalvaVan();
+            var service = new MetricsService(calvaVan, Component.PowerPoint);
+            var metrics = Enumerable.Range(1, 10).Select(i => new UserActionMetric(Component.PowerPoint, "RecordedAtOnce", i)).ToList();
+            using (var recording = new CancellationTokenSource())
+            {
+                var allocating = Task.Run(() =>
+                {
+                    while (!recording.IsCancellationRequested)
+                    {
+                        var garbage = new byte[64][];
+                        for (var i = 0; i < garbage.Length; i++)
+                        {
+                            garbage[i] = new byte[1024];
+                        }
+                    }
+                });
+                Task.WaitAll(metrics.Select(metric => Task.Run(() => service.RecordSingleMetric(metric))).ToArray());
+                recording.Cancel();
+                allocating.Wait();
+            }
+
+            // An act whose Record comes after another act's Shutdown records nothing (the acts share
+            // one session); the collector's data file holds the metrics that were recorded.
+            var dataFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), MetricsConfig.BoxForOfficeMetricsFolder, MetricsConfig.MetricsDatabaseFileName).Replace('\\', '/');
+            var recorded = metrics.Where(metric => File.ReadAllText(dataFile).Contains(metric.EventGuid.ToString())).ToList();
+            // Overlapping acts can also leave a session open, with the address its Init read while
+            // other threads read the registry (Mono's registry can miss it then): end it as Stop does,
+            // so the flush opens its own.
+            calvaVan.Shutdown();
+            service.Start(1);
+            var missing = recorded.Where(metric => MetricsIntake.WaitFor("gen204_sync_record", metric.EventGuid.ToString()) == null).ToList();
+            service.Stop();
+
+            Assert.NotEmpty(recorded);
+            Assert.Empty(missing);
         }
 
         [Fact]

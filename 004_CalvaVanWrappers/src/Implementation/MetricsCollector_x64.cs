@@ -22,7 +22,7 @@ namespace CalvaVan.Wrappers.Implementation
         /// Cdecl must match the native exports; a mismatch corrupts the stack on the calls below.
         /// </summary>
         [DllImport(metricsDLLPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "InitializeMetricsCollector"), DefaultDllImportSearchPathsAttribute(DllImportSearchPath.AssemblyDirectory)]
-        private static extern int InitializeMetricsCollector_x64(MetricsConfiguration configuration);
+        private static extern int InitializeMetricsCollector_x64(NativeMetricsConfiguration configuration);
 
         [DllImport(metricsDLLPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "RecordMetric"), DefaultDllImportSearchPathsAttribute(DllImportSearchPath.AssemblyDirectory)]
         private static extern int RecordMetric_x64(string moduleName, string metricName, int metricType, int metricValue, KeyValuePair[] keyValuePairs, KeyValuePair[] tags);
@@ -45,7 +45,7 @@ namespace CalvaVan.Wrappers.Implementation
 
         public int InitializeMetricsCollector(MetricsConfiguration configuration)
         {
-            return InitializeMetricsCollector_x64(configuration);
+            return NativeMetricsConfiguration.Pass(configuration, InitializeMetricsCollector_x64);
         }
 
         public int RecordMetric(string moduleName, string metricName, int metricType, int metricValue, KeyValuePair[] keyValuePairs, KeyValuePair[] tags)

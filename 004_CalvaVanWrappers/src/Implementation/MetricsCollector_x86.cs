@@ -22,7 +22,7 @@ namespace CalvaVan.Wrappers.Implementation
         /// Cdecl must match the native exports, as in the x64 binding.
         /// </summary>
         [DllImport(metricsDLLPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "InitializeMetricsCollector"), DefaultDllImportSearchPathsAttribute(DllImportSearchPath.AssemblyDirectory)]
-        private static extern int InitializeMetricsCollector_x86(MetricsConfiguration configuration);
+        private static extern int InitializeMetricsCollector_x86(NativeMetricsConfiguration configuration);
 
         [DllImport(metricsDLLPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "RecordMetric"), DefaultDllImportSearchPathsAttribute(DllImportSearchPath.AssemblyDirectory)]
         private static extern int RecordMetric_x86(string moduleName, string metricName, int metricType, int metricValue, KeyValuePair[] keyValuePairs, KeyValuePair[] tags);
@@ -44,7 +44,7 @@ namespace CalvaVan.Wrappers.Implementation
 
         public int InitializeMetricsCollector(MetricsConfiguration configuration)
         {
-            return InitializeMetricsCollector_x86(configuration);
+            return NativeMetricsConfiguration.Pass(configuration, InitializeMetricsCollector_x86);
         }
 
         public int RecordMetric(string moduleName, string metricName, int metricType, int metricValue, KeyValuePair[] keyValuePairs, KeyValuePair[] tags)
