@@ -191,11 +191,12 @@ namespace PowerPoint.Tests
                 .SelectMany(r => (JToken.Parse((string)r["body"]) as JObject)?["records"] ?? new JArray()).Count(r => (string)r["name"] == name);
             var names = new[] { "FilePickerOpenButtonClicked", "CloudDownloadErrorPerformanceMetric", "LoginFlow" };
             var before = names.Select(count).ToArray();
-            // The collector keeps the records (written in the background); the next start sends them soon after it starts.
+            // The collector keeps the records (written in the background); a flush 5 s after a start sends them, in this start or the next,
+            // so the next start waits until every one has arrived.
             Start(SignedIn, OpenFromCloud(folder, "Deck.pptx"), (Action)(() => System.Threading.Thread.Sleep(3000)));
             Start((Action)(() =>
             {
-                for (var i = 0; i < 100 && count(names[0]) == before[0]; i++) System.Threading.Thread.Sleep(200);
+                for (var i = 0; i < 100 && names.Where((name, k) => count(name) == before[k]).Any(); i++) System.Threading.Thread.Sleep(200);
             }));
             Assert.All(names.Select((name, i) => count(name) - before[i]), added => Assert.True(added > 0));
         }
