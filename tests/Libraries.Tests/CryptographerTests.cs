@@ -10,10 +10,11 @@ namespace Libraries.Tests
         {
             using (var cryptographer = new Cryptographer())
             {
-                var cipherText = cryptographer.Encrypt("{\"access_token\":\"T1\"}");
+                // A token long enough that the base64 cipher text never holds it by chance.
+                var cipherText = cryptographer.Encrypt("{\"access_token\":\"T1secretAccessToken\"}");
 
-                Assert.DoesNotContain("T1", cipherText);
-                Assert.Equal("{\"access_token\":\"T1\"}", cryptographer.Decrypt(cipherText));
+                Assert.DoesNotContain("T1secretAccessToken", cipherText);
+                Assert.Equal("{\"access_token\":\"T1secretAccessToken\"}", cryptographer.Decrypt(cipherText));
             }
         }
     }
