@@ -69,8 +69,8 @@ namespace Libraries.Tests
 
             // An act whose Record comes after another act's Shutdown records nothing (the acts share
             // one session); the collector's data file holds the metrics that were recorded.
-            var dataFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), MetricsConfig.BoxForOfficeMetricsFolder, MetricsConfig.MetricsDatabaseFileName).Replace('\\', '/');
-            var recorded = metrics.Where(metric => File.ReadAllText(dataFile).Contains(metric.EventGuid.ToString())).ToList();
+            var data = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), MetricsConfig.BoxForOfficeMetricsFolder, MetricsConfig.MetricsDatabaseFileName).Replace('\\', '/'));
+            var recorded = metrics.Where(metric => data.Contains(metric.EventGuid.ToString())).ToList();
             // Overlapping acts can also leave a session open, with the address its Init read while
             // other threads read the registry (Mono's registry can miss it then): end it as Stop does,
             // so the flush opens its own.
