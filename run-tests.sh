@@ -28,7 +28,7 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:97
 fi
 PORT=${BOX_STUB_PORT:-18765}
-mkdir -p "$RUN/server"
+mkdir -p "$RUN/server" "$RUN/home"
 mono stubs/Server/bin/Debug/Server.exe "$PORT" "$RUN/server" >"$RUN/server.log" 2>&1 & pids+=($!)
 export BOX_STUB_SERVER="http://127.0.0.1:$PORT"
 for i in $(seq 50); do curl -s "$BOX_STUB_SERVER/" >/dev/null 2>&1 && break; sleep 0.2; done
@@ -38,7 +38,8 @@ passed=0; failed=0
 # Runs one test assembly; sets p and f from its xml report (a run that wrote none counts as one failure).
 run() {
   xml="$RUN/$(basename "$1").xml"; rm -f "$xml"
-  (cd "$(dirname "$1")" && timeout 1200 mono "$RUNNER" "$(basename "$1")" -noappdomain -xml "$xml") || true
+  # A home of this run's own: Mono's file dialog starts in the folder its ~/.mono/mwf_config names from an earlier run.
+  (cd "$(dirname "$1")" && HOME="$RUN/home" timeout 1200 mono "$RUNNER" "$(basename "$1")" -noappdomain -xml "$xml") || true
   p=$(grep -o 'passed="[0-9]*"' "$xml" 2>/dev/null | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "$xml" 2>/dev/null | head -1 | grep -o '[0-9]*')
   [ -f "$xml" ] || f=1
 }
