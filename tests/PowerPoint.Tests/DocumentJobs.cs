@@ -187,18 +187,22 @@ namespace PowerPoint.Tests
         public void MetricsOfTheJobsReachTheIntake()
         {
             var folder = Seed("Deck.pptx=v1");
-            Func<string, int> count = name => JArray.Parse(Http.GetStringAsync(Server + "/metrics/received").Result)
-                .SelectMany(r => (JToken.Parse((string)r["body"]) as JObject)?["records"] ?? new JArray()).Count(r => (string)r["name"] == name);
             var names = new[] { "FilePickerOpenButtonClicked", "CloudDownloadErrorPerformanceMetric", "LoginFlow" };
-            var before = names.Select(count).ToArray();
+            Func<int[]> counts = () =>
+            {
+                var records = JArray.Parse(Http.GetStringAsync(Server + "/metrics/received").Result)
+                    .SelectMany(r => (JToken.Parse((string)r["body"]) as JObject)?["records"] ?? new JArray()).ToList();
+                return names.Select(name => records.Count(r => (string)r["name"] == name)).ToArray();
+            };
+            var before = counts();
             // The collector keeps the records (written in the background); a flush 5 s after a start sends them, in this start or the next,
             // so the next start waits until every one has arrived.
             Start(SignedIn, OpenFromCloud(folder, "Deck.pptx"), (Action)(() => System.Threading.Thread.Sleep(3000)));
             Start((Action)(() =>
             {
-                for (var i = 0; i < 100 && names.Where((name, k) => count(name) == before[k]).Any(); i++) System.Threading.Thread.Sleep(200);
+                for (var i = 0; i < 100 && counts().Where((count, k) => count == before[k]).Any(); i++) System.Threading.Thread.Sleep(200);
             }));
-            Assert.All(names.Select((name, i) => count(name) - before[i]), added => Assert.True(added > 0));
+            Assert.All(counts().Select((count, i) => count - before[i]), added => Assert.True(added > 0));
         }
 
         [Fact]
