@@ -93,8 +93,7 @@ namespace Box.Desktop.DeviceId
         public override int GetHashCode()
         {
             var hashCode = -1641113734;
-            hashCode = hashCode * -1521134295 + Version.GetHashCode();
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ComputerSystemProductUUID);
+            hashCode = hashCode * -1521134295 + (ComputerSystemProductUUID == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(ComputerSystemProductUUID));
             return hashCode;
         }
 
