@@ -322,7 +322,7 @@ namespace Box.GlobalLibrary
                     permissions, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
 
                 dirAccessRules.SetAccessRule(inheritAccessRule);
-                dirAccessRules.SetAccessRule(objectAccessRule);
+                dirAccessRules.AddAccessRule(objectAccessRule);
 
                 // The ACL is written back once, after both rules are set; any failure in reading,
                 // building or writing returns false without rethrowing.
@@ -1043,13 +1043,15 @@ namespace Box.GlobalLibrary
 
             try
             {
-                // Each appender is read as a FileAppender and the folder of the last one is kept.
+                // Each FileAppender is read and the folder of the last one is kept.
                 // On any error the folder found before the error, or an empty string, is returned.
                 log4net.Appender.IAppender[] appenders = log4net.LogManager.GetRepository().GetAppenders();
                 localApplicationDataPath = "";
                 foreach (IAppender appender in appenders)
                 {
-                    localApplicationDataPath = Path.GetDirectoryName((appender as FileAppender).File);
+                    FileAppender fileAppender = appender as FileAppender;
+                    if (fileAppender != null)
+                        localApplicationDataPath = Path.GetDirectoryName(fileAppender.File);
                 }
                 return localApplicationDataPath;
             }
