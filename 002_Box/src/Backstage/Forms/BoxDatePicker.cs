@@ -39,7 +39,7 @@ namespace Box.Backstage.Forms
       // Subscribed before currentSelection is applied, so the accessible name follows the preset
       // value.
       datePicker.ValueChanged += DatePicker_ValueChanged;
-      if (currentSelection != null)
+      if (currentSelection != null && currentSelection >= datePicker.MinDate)
       {
         datePicker.Value = (DateTime) currentSelection;
       }
