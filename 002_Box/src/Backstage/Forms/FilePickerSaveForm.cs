@@ -198,8 +198,8 @@ namespace Box.Backstage.Forms
 
         /// <summary>
         /// Resetting DataSource to null first makes the combo rebind to a fresh list. OnResize
-        /// calls this on every resize, so the selected format goes back to the first entry each
-        /// time.
+        /// calls this only while the combo has no data source, so later resizes keep the selected
+        /// format.
         /// </summary>
         private void PopulateSupportedExtensions()
         {
@@ -476,7 +476,10 @@ namespace Box.Backstage.Forms
             fileNameTextBox.Size = new Size(extensionsCombo.Width, fileNameTextBox.Height);
             // The picker gets all of the height above the name row, plus 10 pixels.
             filePicker.ResizeControl(ClientSize, (ClientSize.Height - fileNameTextBox.Location.Y) + 10);
-            PopulateSupportedExtensions();
+            if (extensionsCombo.DataSource == null)
+            {
+                PopulateSupportedExtensions();
+            }
         }
 
         private void cancelButton_Click(object sender, EventArgs e)
