@@ -218,8 +218,8 @@ namespace Box.Backstage.Managers
                     Logging.LogInfo("New Version of the file exists in the server");
                     try
                     {
-                        // A synchronous throw from DownloadFile leaves task null, and the cache
-                        // branch below is then taken.
+                        // A synchronous throw from DownloadFile leaves task null, and the method
+                        // then returns without opening any file.
                         task = this.clientService.DownloadFile(fileInfo.Id, fullFileName, fileInfo.Sha1, tokenSource.Token, progress, downloadWithRefresh);
                     }
                     catch (BoxException e)
@@ -235,6 +235,7 @@ namespace Box.Backstage.Managers
                         }
 
                         SendMetrics.Invoke(this, new MetricsEventArgs(downloadSuccessful, resultDetails, 0, EventType.CloudDownloadError));
+                        return;
                     }
                 }
 
@@ -403,7 +404,7 @@ namespace Box.Backstage.Managers
 
                 // force delete the created file on box
                 if (queueItem.UploadRequest != null
-                    && task.Exception is null
+                    && task.Status == TaskStatus.RanToCompletion
                     && task.Result?.ResponseObject != null
                     && queueItem.UploadRequest.DestinationFolder != null)
                 {
@@ -1056,8 +1057,9 @@ namespace Box.Backstage.Managers
                     Logging.LogDebug("Raise Document changed event");
                     CommonFunctions.FireEvent(this, this.DocumentChanged);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Logging.LogException(e);
                 }
             });
         }
