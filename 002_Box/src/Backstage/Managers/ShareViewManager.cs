@@ -204,10 +204,10 @@ namespace Box.Backstage.Managers
                         finally
                         {
                             // Fires on success and on every failure, so the view always leaves its
-                            // loading state. GettingSharedInfo is cleared only after the event, so
-                            // handlers still see it as true.
-                            CommonFunctions.FireEvent(this, SharedLinkModified);
+                            // loading state. GettingSharedInfo is cleared before the event, so
+                            // handlers see it as false.
                             GettingSharedInfo = false;
+                            CommonFunctions.FireEvent(this, SharedLinkModified);
                         }
                     }));
                 }
@@ -453,8 +453,8 @@ namespace Box.Backstage.Managers
                     footer,
                     footerLink);
                 var emailSubject = string.Format(CommonFunctions.GetString("FileHasBeenSharedWithYou"), fileName);
-                // Subject and body are inserted into the mailto URI without encoding.
-                var mailTo = $"mailto:?subject={emailSubject}&body={emailBody}";
+                // Subject and body are percent-encoded before being inserted into the mailto URI.
+                var mailTo = $"mailto:?subject={Uri.EscapeDataString(emailSubject)}&body={Uri.EscapeDataString(emailBody)}";
 
                 // With false, the message is built but no mail client is started.
                 if(startDefaultClientMailProcess)
