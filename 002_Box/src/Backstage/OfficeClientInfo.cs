@@ -104,9 +104,10 @@ namespace Box.Backstage
             }
             set
             {
-                // The setter writes only the base property, so once _proxy is filled this getter
-                // keeps returning the AutoProxy.
+                // The setter writes both the base property and _proxy, so this getter returns the
+                // assigned proxy.
                 base.Proxy = value;
+                _proxy = value;
             }
         }
     }
