@@ -88,12 +88,14 @@ namespace Box.Backstage.Services
         /// </summary>
         public void LoadDataForUser(BoxUser user, IOAuthSession session)
         {
+            bool mutexTaken = false;
             try
             {
                 // While this instance writes its own files, events are off so it does not reload
                 // them. The finally turns events back on even if loading throws.
                 _sessionWatcher.EnableRaisingEvents = false;
                 GetMutex();
+                mutexTaken = true;
                 // Must be set before UserDataPath, AuthPath and the default-file helpers are used,
                 // because they all derive from it. _user is set only here, and the default-file
                 // helpers write nothing without it.
@@ -122,11 +124,17 @@ namespace Box.Backstage.Services
                     }
                 }
                 AuthSession = session;
-                SaveCurrentAuthSessionToFile();
-                ReleaseMutex();
+                if (AuthSession != null)
+                {
+                    SaveCurrentAuthSessionToFile();
+                }
             }
             finally
             {
+                if (mutexTaken)
+                {
+                    ReleaseMutex();
+                }
                 _sessionWatcher.EnableRaisingEvents = true;
             }
         }
@@ -527,8 +535,8 @@ namespace Box.Backstage.Services
                 if (_user != null && _retryReadingSettings)
                 {
                     CreateDefaultSettingsAndRecents();
-                    LoadSettings();
                     _retryReadingSettings = false;
+                    LoadSettings();
                 }
                 else
                     throw;
