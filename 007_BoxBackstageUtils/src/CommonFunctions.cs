@@ -545,7 +545,7 @@ namespace Box.Backstage.Utils
             {
                 // LanguageSettings returns the UI language as an LCID number, which is passed
                 // straight to the CultureInfo constructor.
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Globals.ThisAddIn.Application.LanguageSettings[MsoAppLanguageID.msoLanguageIDUI]);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Globals.ThisAddIn.Application.LanguageSettings.get_LanguageID(MsoAppLanguageID.msoLanguageIDUI));
             }
             catch(Exception e)
             {

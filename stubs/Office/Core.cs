@@ -48,9 +48,9 @@ namespace Microsoft.Office.Core
     {
         private readonly int _uiLanguage = CultureInfo.CurrentUICulture.LCID;
 
-        public int this[MsoAppLanguageID id]
+        public int get_LanguageID(MsoAppLanguageID id)
         {
-            get { return _uiLanguage; }
+            return _uiLanguage;
         }
     }
 }

@@ -485,7 +485,7 @@ namespace Box.Backstage.Utils
             {
                 // The Office UI language ID is turned into a CultureInfo. If that fails, the
                 // thread keeps its previous culture and only a log entry is left.
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Globals.ThisAddIn.Application.LanguageSettings[MsoAppLanguageID.msoLanguageIDUI]);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Globals.ThisAddIn.Application.LanguageSettings.get_LanguageID(MsoAppLanguageID.msoLanguageIDUI));
             }
             catch (Exception ex)
             {

@@ -667,7 +667,7 @@ namespace Box.Backstage.Utils
             {
                 // The Excel UI language ID is turned into a CultureInfo. If that fails, the thread
                 // keeps its previous UI culture and the error is logged.
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Globals.ThisAddIn.Application.LanguageSettings[MsoAppLanguageID.msoLanguageIDUI]);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Globals.ThisAddIn.Application.LanguageSettings.get_LanguageID(MsoAppLanguageID.msoLanguageIDUI));
             }
             catch (Exception ex)
             {
