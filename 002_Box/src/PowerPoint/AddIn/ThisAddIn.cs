@@ -53,7 +53,7 @@ namespace Box.PowerPoint.AddIn
                 ClosingDocumentSemaphore = new Semaphore(0, 1);
                 if (FileViewManager.ActiveDocumentIsBoxFile)
                 {
-                    if (Application.ActivePresentation.Saved == Office.MsoTriState.msoFalse)
+                    if (pres.Saved == Office.MsoTriState.msoFalse)
                     {
                         Logging.LogDebug("Document is box file and has unsaved changes");
                         BoxMessageBox messageBox = new BoxMessageBox(System.Windows.Forms.MessageBoxButtons.YesNoCancel);
@@ -64,7 +64,7 @@ namespace Box.PowerPoint.AddIn
                                 Logging.LogDebug("save changes");
                                 try
                                 {
-                                    Application.ActivePresentation.Save();
+                                    pres.Save();
                                 }
                                 catch (System.Runtime.InteropServices.COMException)
                                 {
@@ -91,7 +91,7 @@ namespace Box.PowerPoint.AddIn
                                 Logging.LogDebug("discard changes");
                                 // Marking the presentation as saved stops PowerPoint from asking
                                 // again with its own save prompt after the user chose to discard.
-                                Application.ActivePresentation.Saved = Office.MsoTriState.msoTrue;
+                                pres.Saved = Office.MsoTriState.msoTrue;
                                 break;
                             default:
                                 Logging.LogDebug("cancel dialog. Keep document opened in current state.");
