@@ -20,6 +20,7 @@ namespace Microsoft.Office.Interop.Excel
         xlExcel12,
         xlHtml,
         xlOpenDocumentSpreadsheet,
+        xlOpenXMLAddIn,
         xlOpenXMLStrictWorkbook,
         xlOpenXMLTemplate,
         xlOpenXMLTemplateMacroEnabled,

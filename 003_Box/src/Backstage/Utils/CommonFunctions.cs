@@ -393,7 +393,7 @@ namespace Box.Backstage.Utils
                 _saveFormats.Add(sd);
                 sd = new SavingFileFormat() { FileFormat = XlFileFormat.xlSYLK, Description = GetString("ExcelExtensionSYLK"), Extensions = new List<string>() { "slk" } };
                 _saveFormats.Add(sd);
-                sd = new SavingFileFormat() { FileFormat = XlFileFormat.xlAddIn, Description = GetString("ExcelExtensionAddin"), Extensions = new List<string>() { "xlam" } };
+                sd = new SavingFileFormat() { FileFormat = XlFileFormat.xlOpenXMLAddIn, Description = GetString("ExcelExtensionAddin"), Extensions = new List<string>() { "xlam" } };
                 _saveFormats.Add(sd);
                 sd = new SavingFileFormat() { FileFormat = XlFileFormat.xlAddIn, Description = GetString("ExcelExtensionFormatAddin"), Extensions = new List<string>() { "xla" } };
                 _saveFormats.Add(sd);
