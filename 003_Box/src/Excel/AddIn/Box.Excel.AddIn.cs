@@ -95,7 +95,7 @@ namespace Box.Excel.AddIn {
                 ClosingDocumentSemaphore = new Semaphore(0, 1);
                 if (ServiceLocator.Instance.GetService<IFileViewManager>().ActiveDocumentIsBoxFile)
                 {
-                    if (!Application.ActiveWorkbook.Saved)
+                    if (!wb.Saved)
                     {
                         Logging.LogDebug("Document is box file and has unsaved changes");
                         BoxMessageBox msgBox = new BoxMessageBox(MessageBoxButtons.YesNoCancel);
@@ -103,8 +103,8 @@ namespace Box.Excel.AddIn {
                         if (result == DialogResult.Yes)
                         {
                             Logging.LogDebug("save changes");
-                            Application.ActiveWorkbook.Save();
-                            if (!Application.ActiveWorkbook.Saved)
+                            wb.Save();
+                            if (!wb.Saved)
                             {
                                 cancel = true;
                             }
@@ -117,7 +117,7 @@ namespace Box.Excel.AddIn {
                         else if (result == DialogResult.No)
                         {
                             Logging.LogDebug("discard changes");
-                            Application.ActiveWorkbook.Saved = true;
+                            wb.Saved = true;
                         }
                         else
                         {
