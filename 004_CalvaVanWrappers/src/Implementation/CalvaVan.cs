@@ -254,14 +254,14 @@ namespace CalvaVan.Wrappers.Implementation
             try
             {
                 // Update the created time to the time the data is being sent to the endpoint
-                DateTime date = DateTime.Now;
-                // Seconds since 1970 from local time, not UTC; it fits an int until 2038.
+                DateTime date = DateTime.UtcNow;
+                // Seconds since 1970 from UTC time; it fits an int until 2038.
                 TimeSpan diff = date.Subtract(new DateTime(1970, 1, 1));
                 int nowInSeconds = (int)diff.TotalSeconds;
 
                 // Rewrites every "created" value of digits in quotes, for example
                 // "created":"1600000000" becomes the send time.
-                Regex regex = new Regex("(\"created\").:.\"[\\d]+\"");
+                Regex regex = new Regex("(\"created\")\\s*:\\s*\"[\\d]+\"");
                 payload = regex.Replace(payload, String.Format("\"created\" : \"{0}\"", nowInSeconds));
 
                 using (HttpRequestMessage request = new HttpRequestMessage())
