@@ -148,7 +148,10 @@ namespace Box.Backstage.Managers
 									CancellationToken = new CancellationTokenSource(),
 									Progress = new BoxProgress()
 								};
-								_uploadRequests.Add(request);
+								lock (_uploadRequests)
+								{
+									_uploadRequests.Add(request);
+								}
 								Logging.LogDebug("Upload attachment request");
 								Upload(request, true);
 							}
@@ -180,7 +183,10 @@ namespace Box.Backstage.Managers
 		{
 			//This invocation comes multiple times when we expand the mail from Inbox
 			//So clearing to avoid duplicate entries in the file share uploadrequests
-			_uploadRequests.Clear();
+			lock (_uploadRequests)
+			{
+				_uploadRequests.Clear();
+			}
 
 			Microsoft.Office.Interop.Outlook.Inspector inspector = OutlookAppGlobals.ThisAddIn.Application.ActiveInspector();
 			if (inspector != null)
@@ -219,7 +225,10 @@ namespace Box.Backstage.Managers
 		{
 			//This invocation comes multiple times when we expand the mail from Inbox
 			//So clearing to avoid duplicate entries in the file share uploadrequests
-			_uploadRequests.Clear();
+			lock (_uploadRequests)
+			{
+				_uploadRequests.Clear();
+			}
 
 			Microsoft.Office.Interop.Outlook.Explorer explorer = OutlookAppGlobals.ThisAddIn.Application.ActiveExplorer();
 			if (explorer != null)
@@ -246,11 +255,14 @@ namespace Box.Backstage.Managers
 		/// </summary>
 		public void CancelAllUploads()
 		{
-			foreach (BoxUploadRequest request in _uploadRequests)
+			lock (_uploadRequests)
 			{
-				if (request.CancellationToken.Token.CanBeCanceled)
+				foreach (BoxUploadRequest request in _uploadRequests)
 				{
-					request.CancellationToken.Cancel();
+					if (request.CancellationToken.Token.CanBeCanceled)
+					{
+						request.CancellationToken.Cancel();
+					}
 				}
 			}
 		}
@@ -259,7 +271,10 @@ namespace Box.Backstage.Managers
 		{
 			// Only Starting and Uploading count as pending. Complete, Canceled and Exception do
 			// not.
-			return _uploadRequests.Any(request => request.Status == UploadStatus.Starting || request.Status == UploadStatus.Uploading);
+			lock (_uploadRequests)
+			{
+				return _uploadRequests.Any(request => request.Status == UploadStatus.Starting || request.Status == UploadStatus.Uploading);
+			}
 		}
 
 		/// <summary>
@@ -458,6 +473,11 @@ namespace Box.Backstage.Managers
 							// The Id of this file is what UploadNewVersion targets when the user
 							// picks the new-version retry.
 							progressControl.UpdateWithNewVersionLink();
+						}
+						else
+						{
+							CommonFunctions.DeleteFile(request.Path);
+							progressControl.UploadFailed(new BoxException { StatusCode = HttpStatusCode.Conflict });
 						}
 					}
 					else
