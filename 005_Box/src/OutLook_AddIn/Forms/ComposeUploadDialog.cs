@@ -41,7 +41,7 @@ namespace Box.OutLook_AddIn.Forms {
         /// Nothing happens once disposal has begun.
         /// </summary>
         public void RemoveProgressControl(ComposeUploadProgressControl uploadControl) {
-            if (!Disposing) {
+            if (!Disposing && !IsDisposed) {
                 if (uploadPanel.InvokeRequired) {
                     UpdateUiDelegate d = RemoveControl;
                     Invoke(d, uploadControl);
