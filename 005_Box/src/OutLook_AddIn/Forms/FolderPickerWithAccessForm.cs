@@ -84,8 +84,9 @@ namespace Box.OutLook_AddIn.Forms
 
         private void FolderPickerWithAccessForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Closing by any route, whether OK, Cancel or the window close box, triggers the
-            // add-in's Subscribe call.
+            // Closing by any route, whether OK, Cancel or the window close box, removes the fetch
+            // handler and triggers the add-in's Subscribe call.
+            FilePickerViewManager.FolderFetchCompleted -= FilePickerViewManager_FolderFetchCompleted;
             Globals.ThisAddIn.Subscribe();
         }
 
@@ -188,9 +189,9 @@ namespace Box.OutLook_AddIn.Forms
         private void FilePickerViewManager_FolderFetchCompleted(object sender, EventArgs e)
         {
             // The handler is attached to the shared view manager, not to this form, so it can fire
-            // while the form is being torn down; the Disposing check skips updating controls in
-            // that case.
-            if (!this.Disposing) // make sure the form is not closed, else handle options accordingly
+            // while the form is being torn down or after it was disposed; the Disposing and
+            // IsDisposed checks skip updating controls in that case.
+            if (!this.Disposing && !this.IsDisposed) // make sure the form is not closed, else handle options accordingly
             {
                 // The fetch may complete off the UI thread; controls must then be touched through
                 // Invoke, which blocks until UpdatePicker has run on the UI thread.
@@ -268,9 +269,11 @@ namespace Box.OutLook_AddIn.Forms
                 }
                 // Selects the first entry so Result returns a concrete level; on the root branch
                 // that is the open level. If AllowedAccessLevels yields none of the three handled
-                // values, the list is empty and setting index 0 throws
-                // ArgumentOutOfRangeException.
-                accessComboBox.SelectedIndex = 0;
+                // values, the list is empty and no entry is selected.
+                if (accessComboBox.Items.Count > 0)
+                {
+                    accessComboBox.SelectedIndex = 0;
+                }
             }
         }
 
