@@ -377,8 +377,14 @@ namespace Box.OutLook_AddIn.Managers
                 if (_numSharedLinkFetched == totalJobs)
                 {
                     _writeToEmailSemaphore.WaitOne();
-                    Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), resources, Message, false);
-                    _writeToEmailSemaphore.Release();
+                    try
+                    {
+                        Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), resources, Message, false);
+                    }
+                    finally
+                    {
+                        _writeToEmailSemaphore.Release();
+                    }
                     _loadingIndicator.CloseWindow();
                 }
             }
@@ -409,7 +415,7 @@ namespace Box.OutLook_AddIn.Managers
                 request.Progress = new BoxProgress();
                 request.CancellationToken = new CancellationTokenSource();
 
-                request.Status = UploadStatus.Starting;
+                request.Status = UploadStatus.Uploading;
 
                 if (args.AsNewVersion)
                 {
@@ -556,8 +562,14 @@ namespace Box.OutLook_AddIn.Managers
                 if (sharedLink.Access.Value == request.AccessType)
                 {
                     _writeToEmailSemaphore.WaitOne();
-                    Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), new List<BoxResource> { request.File }, Message, false);
-                    _writeToEmailSemaphore.Release();
+                    try
+                    {
+                        Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), new List<BoxResource> { request.File }, Message, false);
+                    }
+                    finally
+                    {
+                        _writeToEmailSemaphore.Release();
+                    }
                     _uploadDialog.RemoveProgressControl(progressControl);
 
                     return;
@@ -585,8 +597,14 @@ namespace Box.OutLook_AddIn.Managers
                         // Links are written to the message on the add-in's main thread, one writer
                         // at a time, under the same semaphore the prompts and picker use.
                         _writeToEmailSemaphore.WaitOne();
-                        Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), new List<BoxResource> { request.File }, Message, false);
-                        _writeToEmailSemaphore.Release();
+                        try
+                        {
+                            Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), new List<BoxResource> { request.File }, Message, false);
+                        }
+                        finally
+                        {
+                            _writeToEmailSemaphore.Release();
+                        }
                         _uploadDialog.RemoveProgressControl(progressControl);
                     }
                 }
