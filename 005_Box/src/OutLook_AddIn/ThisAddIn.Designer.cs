@@ -319,7 +319,6 @@ namespace Box.OutLook_AddIn
                 if(mailItem != null)
                 {
                     Marshal.ReleaseComObject(mailItem);
-                    Marshal.ReleaseComObject(mailItem);
                     mailItem = null;
                 }
             }
