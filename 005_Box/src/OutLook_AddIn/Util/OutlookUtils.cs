@@ -205,7 +205,7 @@ namespace Box.OutLook_AddIn.Util
             Inspector currentInspector = Globals.ThisAddIn.Application.ActiveInspector();
             if (currentInspector != null)
             {
-                MailItem currentMessage = currentInspector.CurrentItem;
+                MailItem currentMessage = currentInspector.CurrentItem as MailItem;
                 try
                 {
                     return MailItemHasValidAttachments(currentMessage);
