@@ -32,7 +32,7 @@ namespace UpgradeService
         private static readonly Regex ExitCodeRegex = new Regex(@"MainEngineThread is returning (\d*)");
 
         /// <summary>
-        /// Creation time of the last log already reported. It starts as DateTime.MinValue, so the
+        /// Last write time of the last log already reported. It starts as DateTime.MinValue, so the
         /// first call processes any existing log.
         /// </summary>
         private DateTime lastLogMetricsTimestamp;
@@ -154,7 +154,7 @@ namespace UpgradeService
         /// <param name="metricsService">Metrics service used to send metrics</param>
         public void SendMetricsAboutPreviousInstallation(MetricsService metricsService)
         {
-            // At most one round of metrics is sent per log, identified by its creation time.
+            // At most one round of metrics is sent per log, identified by its last write time.
             // Nothing is sent when no log exists, when it was already handled, or when the exit
             // code is 0. All exceptions are logged and swallowed.
             try
@@ -243,7 +243,7 @@ namespace UpgradeService
 
             return new PreviousInstallationInfo
             {
-                CreationTime = File.GetCreationTime(firstLogPath),
+                CreationTime = File.GetLastWriteTime(firstLogPath),
                 ExitCode = ReadExitCodeFromLogs(),
                 FailedActions = GetListOfFailedActionsFromLogs(),
                 Type = GetInstallationTypeFromLogs()
