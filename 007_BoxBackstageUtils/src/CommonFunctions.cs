@@ -447,9 +447,9 @@ namespace Box.Backstage.Utils
         {
             try
             {
-                // Returns false only when reading the name throws. An empty name does not count as
-                // a failure here.
-                CommonFunctions.GetFullDocumentName();
+                // Returns false when reading the name throws or the name is empty because no
+                // document is open.
+                if (string.IsNullOrEmpty(CommonFunctions.GetFullDocumentName())) return false;
             }
             catch (Exception)
             {
