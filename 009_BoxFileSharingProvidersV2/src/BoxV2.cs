@@ -188,7 +188,7 @@ namespace Box.FileSharing.Providers.V2
         {
             // Blocks on the async call with .Result, so errors arrive wrapped in
             // AggregateException rather than as a bare BoxException.
-            return ExecuteV2Async<BoxCollection<Recent>>(() => RequestBuilder.BuildRecentsInformation(limit, fields)).Result;
+            return Task.Run(() => ExecuteV2Async<BoxCollection<Recent>>(() => RequestBuilder.BuildRecentsInformation(limit, fields))).Result;
         }
 
         public IBoxResponse<BoxCollection<BoxResource>> Search(string keyword, int limit, string type = null, List<string> ancestorIds = null, List<string> fields = null)
@@ -255,27 +255,27 @@ namespace Box.FileSharing.Providers.V2
         public IBoxResponse<BoxFile> CreateSharedLink(string id, BoxSharedLinkRequest sharedLinkRequest, bool removeUnshareAt = false,
             List<string> fields = null)
         {
-            // The request is built once and the same instance is returned to ExecuteV2, so an
-            // invalid_token retry resends this object with a second Authorization header added.
-            var request = RequestBuilder.BuildSharingRequest("files", id, sharedLinkRequest, removeUnshareAt, fields);
-            return ExecuteV2<BoxFile>(() => request);
+            // The request is built inside the factory, so an invalid_token retry sends a fresh
+            // request carrying only the new Authorization header.
+            return ExecuteV2<BoxFile>(() => RequestBuilder.BuildSharingRequest("files", id, sharedLinkRequest, removeUnshareAt, fields));
         }
 
         public IBoxResponse<BoxFolder> CreateSharedFolderLink(string id, BoxSharedLinkRequest sharedLinkRequest, bool removeUnshareAt = false,
             List<string> fields = null)
         {
-            var request = RequestBuilder.BuildSharingRequest("folders", id, sharedLinkRequest, removeUnshareAt, fields);
-            return ExecuteV2<BoxFolder>(() => request);
+            return ExecuteV2<BoxFolder>(() => RequestBuilder.BuildSharingRequest("folders", id, sharedLinkRequest, removeUnshareAt, fields));
         }
 
         public IBoxResponse<BoxFile> RemoveUnshareAt(string id)
         {
-            // The request is created once outside the lambda, so a retry reuses it and gains an
-            // extra Authorization header. The literal string "null" is sent as the unshared_at
-            // value.
-            var request = new RestRequest($"files/{id}", Method.PUT) { RequestFormat = DataFormat.Json };
-            request.AddBody(new { shared_link = new { unshared_at = "null" } });
-            return ExecuteV2<BoxFile>(() => request);
+            // The request is created inside the factory, so a retry sends a fresh request. A JSON
+            // null is sent as the unshared_at value.
+            return ExecuteV2<BoxFile>(() =>
+            {
+                var request = new RestRequest($"files/{id}", Method.PUT) { RequestFormat = DataFormat.Json };
+                request.AddParameter("application/json", JsonConvert.SerializeObject(new { shared_link = new { unshared_at = (string)null } }), ParameterType.RequestBody);
+                return request;
+            });
         }
 
         public IBoxResponse<BoxFolder> GetSharedLink(BoxFolder folder)
@@ -285,15 +285,13 @@ namespace Box.FileSharing.Providers.V2
 
         public IBoxResponse<BoxPreflight> PreFlightNewFile(string fileName, string parentId, long size)
         {
-            IRestRequest request = RequestBuilder.BuildPreFlightRequestNewFile(fileName, parentId, size);
-            IBoxResponse<BoxPreflight> response = ExecuteV2<BoxPreflight>(() => request);
+            IBoxResponse<BoxPreflight> response = ExecuteV2<BoxPreflight>(() => RequestBuilder.BuildPreFlightRequestNewFile(fileName, parentId, size));
             return new BoxResponse<BoxPreflight> { ResponseObject = response.ResponseObject, Success = response.StatusCode == HttpStatusCode.OK, StatusCode = response.StatusCode };
         }
 
         public IBoxResponse<BoxPreflight> PreFlightNewVersion(string fileId, long size)
         {
-            IRestRequest request = RequestBuilder.BuildPreFlightRequestNewVersion(fileId, size);
-            IBoxResponse<BoxPreflight> response = ExecuteV2<BoxPreflight>(() => request);
+            IBoxResponse<BoxPreflight> response = ExecuteV2<BoxPreflight>(() => RequestBuilder.BuildPreFlightRequestNewVersion(fileId, size));
             return new BoxResponse<BoxPreflight> { ResponseObject = response.ResponseObject, Success = response.StatusCode == HttpStatusCode.OK, StatusCode = response.StatusCode };
         }
 
@@ -576,8 +574,12 @@ namespace Box.FileSharing.Providers.V2
             catch (WebException ex)
             {
                 string text;
-                // ex.Response is null for connection-level failures, so this path then throws
-                // NullReferenceException instead of BoxException.
+                // ex.Response is null for connection-level failures, so the original WebException
+                // is rethrown then.
+                if (ex.Response == null)
+                {
+                    throw;
+                }
                 using (StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream()))
                 {
                     text = streamReader2.ReadToEnd();
