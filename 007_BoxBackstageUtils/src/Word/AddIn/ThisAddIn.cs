@@ -50,7 +50,7 @@ namespace Box.Word.AddIn
                 ClosingDocumentSemaphore = new Semaphore(0, 1);
                 if (FileViewManager.ActiveDocumentIsBoxFile)
                 {
-                    if (!Application.ActiveDocument.Saved)
+                    if (!doc.Saved)
                     {
                         Logging.LogDebug("Document is box file and has unsaved changes");
                         BoxMessageBox messageBox = new BoxMessageBox(System.Windows.Forms.MessageBoxButtons.YesNoCancel);
@@ -61,7 +61,7 @@ namespace Box.Word.AddIn
                                 Logging.LogDebug("save changes");
                                 try
                                 {
-                                    Application.ActiveDocument.Save();
+                                    doc.Save();
                                 }
                                 catch (System.Runtime.InteropServices.COMException)
                                 {
@@ -78,7 +78,7 @@ namespace Box.Word.AddIn
                                 break;
                             case System.Windows.Forms.DialogResult.No:
                                 Logging.LogDebug("discard changes");
-                                Application.ActiveDocument.Saved = true;
+                                doc.Saved = true;
                                 break;
                             default:
                                 Logging.LogDebug("cancel dialog. Keep document opened in current state.");
