@@ -405,8 +405,8 @@ namespace Box.Backstage.Utils
             try
             {
                 // Reading the active presentation throws when the COM application is not
-                // reachable. A plain empty name with no presentation still counts as open here.
-                GetFullDocumentName();
+                // reachable. An empty name means no presentation is open.
+                if (string.IsNullOrEmpty(GetFullDocumentName())) return false;
             }
             catch (Exception)
             {

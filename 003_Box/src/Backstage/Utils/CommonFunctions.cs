@@ -545,14 +545,14 @@ namespace Box.Backstage.Utils
         }
 
         /// <summary>
-        /// This is true whenever the name lookup does not throw, including when no workbook is
-        /// open, because the lookup then returns an empty string.
+        /// This is false when the name lookup throws, or returns an empty string because no
+        /// workbook is open.
         /// </summary>
         public static bool IsADocumentOpen()
         {
             try
             {
-                GetFullDocumentName();
+                if (string.IsNullOrEmpty(GetFullDocumentName())) return false;
             }
             catch (Exception)
             {
