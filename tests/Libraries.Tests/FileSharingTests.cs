@@ -216,6 +216,10 @@ namespace Libraries.Tests
             Assert.Equal(HttpStatusCode.OK, box.GetUser().StatusCode);
             Assert.Equal(1, refreshed);
             Assert.NotEqual("expired", box.Token.AccessToken);
+            // A resent shared-link request carries the new token alone.
+            var file = Upload(NewFolder(), "r.txt", "one");
+            box.Token = new OAuthSession { AccessToken = "expired", RefreshToken = box.Token.RefreshToken };
+            Assert.Equal(BoxSharedLinkAccessType.company, box.CreateSharedLink(file.Id, new BoxSharedLinkRequest { Access = "company" }).ResponseObject.SharedLink.Access);
 
             var failed = false;
             box.TokenRefreshFailed += (s, e) => failed = true;
