@@ -80,8 +80,12 @@ namespace PowerPoint.Tests
             var output = Start(SignedIn, "open " + local, "press SaveToBox", $"wait ItemListView {folder}", $"pick ItemListView {folder}", "click saveButton",
                 "wait ItemListView Deck.pptx", "type fileNameTextBox Quarterly", "pick extensionCombo PowerPoint Presentation", "click saveButton", "wait ViewOnBox visible",
                 "open " + local, "press SaveToBox", "wait ItemListView Quarterly.pptx", "type fileNameTextBox Deck", "click saveButton", "wait BoxMessageBox", "items label1",
-                "click buttonLeft", "wait ItemListView Deck.pptx", "click saveButton", "wait BoxMessageBox", "click buttonRight", "wait ViewOnBox visible");
+                "click buttonLeft", "wait ItemListView Deck.pptx", "click saveButton", "wait BoxMessageBox", "click buttonRight", "wait ViewOnBox visible",
+                "open " + local, "press SaveToBox", "wait ItemListView Deck.pptx", "type fileNameTextBox Legacy", "pick extensionCombo PowerPoint 97-2003 Presentation",
+                "invoke FilePickerSaveForm set_Width 900", "click saveButton", "wait ViewOnBox visible");
             Assert.Equal(10, (int)Find($"/{folder}/Quarterly.pptx")["size"]);
+            // The chosen format outlasts a resize of the dialog.
+            Assert.NotNull(Find($"/{folder}/Legacy.ppt"));
             Assert.Contains("Deck.pptx already exists. Overwrite it?", output);
             var deck = Find($"/{folder}/Deck.pptx");
             Assert.Equal(10, (int)deck["size"]);
