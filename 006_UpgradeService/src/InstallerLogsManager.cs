@@ -168,17 +168,17 @@ namespace UpgradeService
 
                 // this method may be called repeatedly but it should check logs only after new installation 
                 // to check whether the timestamp differs from the previous one we store it in a variable 
-                if (lastLogMetricsTimestamp == installationInfo.CreationTime)
+                if (lastLogMetricsTimestamp == installationInfo.LastWriteTime)
                 {
                     Logging.Log("Previous installation logs were already processed", Logging.LogLevel.Info);
                     return;
                 }
                 // Stored before any metric is sent, so a log is not reported twice even if sending
                 // fails.
-                lastLogMetricsTimestamp = installationInfo.CreationTime;
+                lastLogMetricsTimestamp = installationInfo.LastWriteTime;
 
                 Logging.Log($"Succesfully read information from previous installation logs. " +
-                    $"Created: {installationInfo.CreationTime}, Exit code {installationInfo.ExitCode}, " +
+                    $"Last written: {installationInfo.LastWriteTime}, Exit code {installationInfo.ExitCode}, " +
                     $"Actions failed: {installationInfo.FailedActions.Count}, " +
                     $"Installation type: {installationInfo.Type}", Logging.LogLevel.Info);
 
@@ -243,7 +243,7 @@ namespace UpgradeService
 
             return new PreviousInstallationInfo
             {
-                CreationTime = File.GetLastWriteTime(firstLogPath),
+                LastWriteTime = File.GetLastWriteTime(firstLogPath),
                 ExitCode = ReadExitCodeFromLogs(),
                 FailedActions = GetListOfFailedActionsFromLogs(),
                 Type = GetInstallationTypeFromLogs()

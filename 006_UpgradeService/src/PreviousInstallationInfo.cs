@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace UpgradeService
 {
     /// <summary>
-    /// Data parsed from the newest installer log. CreationTime identifies which log it came from.
+    /// Data parsed from the newest installer log. LastWriteTime identifies which log it came from.
     /// </summary>
     public class PreviousInstallationInfo
     {
-        public DateTime CreationTime;
+        public DateTime LastWriteTime;
         public int ExitCode;
         public List<string> FailedActions;
 
