@@ -114,14 +114,13 @@ namespace Box.Backstage.Utils
         public static void Merge(string fullPath)
         {
             WordDocument activeDocument = Globals.ThisAddIn.Application.ActiveDocument;
-            string fullPath1 = fullPath;
             // The merge target is the current document, so changes from the file at fullPath are
             // merged into the active document.
-            object range = Word.WdMergeTarget.wdMergeTargetCurrent;
+            object mergeTarget = Word.WdMergeTarget.wdMergeTargetCurrent;
             object missing1 = System.Type.Missing;
             object missing2 = System.Type.Missing;
             object missing3 = System.Type.Missing;
-            activeDocument.Merge(fullPath1, ref range, ref missing1, ref missing2, ref missing3);
+            activeDocument.Merge(fullPath, ref mergeTarget, ref missing1, ref missing2, ref missing3);
         }
 
 
@@ -155,9 +154,9 @@ namespace Box.Backstage.Utils
         {
             try
             {
-                WordApplication excelApp = Globals.ThisAddIn.Application;
+                WordApplication application = Globals.ThisAddIn.Application;
                 // Restores message-box alerts. Any failure is ignored, as when turning alerts off.
-                excelApp.DisplayAlerts = Word.WdAlertLevel.wdAlertsMessageBox;
+                application.DisplayAlerts = Word.WdAlertLevel.wdAlertsMessageBox;
             }
             catch
             {
@@ -166,8 +165,8 @@ namespace Box.Backstage.Utils
 
         public static void Save()
         {
-            WordApplication excelApp = Globals.ThisAddIn.Application;
-            excelApp.ActiveDocument.Save();
+            WordApplication application = Globals.ThisAddIn.Application;
+            application.ActiveDocument.Save();
         }
 
         public static string GetExtension()
@@ -207,12 +206,12 @@ namespace Box.Backstage.Utils
             object fileName = savePath;
             // The format value is passed as SaveAs's FileFormat argument. Every argument passed as
             // Type.Missing keeps Word's own default.
-            object range = saveFileFormat;
+            object fileFormat = saveFileFormat;
             object missing1 = System.Type.Missing;
             object missing2 = System.Type.Missing;
-            object lockComments = System.Type.Missing;
-            object missing3 = System.Type.Missing;
             object addToRecentFiles = System.Type.Missing;
+            object missing3 = System.Type.Missing;
+            object readOnlyRecommended = System.Type.Missing;
             object missing4 = System.Type.Missing;
             object missing5 = System.Type.Missing;
             object missing6 = System.Type.Missing;
@@ -222,7 +221,7 @@ namespace Box.Backstage.Utils
             object missing10 = System.Type.Missing;
             object missing11 = System.Type.Missing;
             object missing12 = System.Type.Missing;
-            activeDocument.SaveAs(ref fileName, ref range, ref missing1, ref missing2, ref lockComments, ref missing3, ref addToRecentFiles, ref missing4, ref missing5, ref missing6, ref missing7, ref missing8, ref missing9, ref missing10, ref missing11, ref missing12);
+            activeDocument.SaveAs(ref fileName, ref fileFormat, ref missing1, ref missing2, ref addToRecentFiles, ref missing3, ref readOnlyRecommended, ref missing4, ref missing5, ref missing6, ref missing7, ref missing8, ref missing9, ref missing10, ref missing11, ref missing12);
         }
 
         public static string GetFileNameWithExtension(string name)
@@ -405,32 +404,32 @@ namespace Box.Backstage.Utils
 
         public static bool IsDocumentSaved()
         {
-            WordApplication excelApp = Globals.ThisAddIn.Application;
+            WordApplication application = Globals.ThisAddIn.Application;
             // Reflects Word's dirty flag for the active document and throws when no document is
             // open.
-            return (bool)excelApp.ActiveDocument.Saved;
+            return application.ActiveDocument.Saved;
         }
 
         public static void SetDocumentAsUnsaved()
         {
-            WordApplication excelApp = Globals.ThisAddIn.Application;
+            WordApplication application = Globals.ThisAddIn.Application;
             // Marks the document dirty so Word treats it as having unsaved changes.
-            excelApp.ActiveDocument.Saved = false;
+            application.ActiveDocument.Saved = false;
         }
         public static void SetDocumentAsSaved()
         {
-            WordApplication excelApp = Globals.ThisAddIn.Application;
+            WordApplication application = Globals.ThisAddIn.Application;
             // Marks the document as saved so Word will not prompt about changes on close.
-            excelApp.ActiveDocument.Saved = true;
+            application.ActiveDocument.Saved = true;
         }
 
         public static void FireEvent(object obj, EventHandler eventHandler)
         {
             // The handler is copied to a local before the null check so it cannot change between
             // the check and the call. The handler receives null event args.
-            EventHandler delegfApplyMapping = eventHandler;
-            if (delegfApplyMapping != null)
-                delegfApplyMapping(obj, null);
+            EventHandler handler = eventHandler;
+            if (handler != null)
+                handler(obj, null);
         }
 
         public static string AppVersion()
@@ -861,7 +860,7 @@ namespace Box.Backstage.Utils
             var productClosedSuccessfullyFlagKeyName = closedSuccessfullyFlagKeyName + product;
             try
             {
-                var closedSuccessfully = false;
+                var lastSessionCrashed = false;
                 var boxApplicationKeyPath = Path.Combine("SOFTWARE", "Box\\Box for Office");
                 RegistryKey keyUser = Registry.CurrentUser.OpenSubKey(boxApplicationKeyPath);
                 if (keyUser != null && keyUser.GetValue(productClosedSuccessfullyFlagKeyName) != null)
@@ -869,9 +868,9 @@ namespace Box.Backstage.Utils
                     // A stored 0 means the last session did not close cleanly, so this returns
                     // true. A missing value or a read error returns false, so no crash is
                     // reported.
-                    closedSuccessfully = !Convert.ToBoolean(keyUser.GetValue(productClosedSuccessfullyFlagKeyName));
+                    lastSessionCrashed = !Convert.ToBoolean(keyUser.GetValue(productClosedSuccessfullyFlagKeyName));
                 }
-                return closedSuccessfully;
+                return lastSessionCrashed;
             }
             catch (Exception ex)
             {
