@@ -771,20 +771,20 @@ namespace Box.Backstage.Utils
             var registryKey = @"CheckCacheIntervalMinutes";
             // Defaults to 360 minutes when the key or value is missing. A parsed value outside
             // 1..360 is reset to 360, e.g. 720 becomes 360 and 0 becomes 360.
-            int intervalInMinutes = 360;
+            int intervalInMinutes = Constants.CheckCacheIntervalMinutes;
             RegistryKey keyUser = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
             if (
                 keyUser != null &&
                 keyUser.GetValue(registryKey) != null &&
                 Int32.TryParse(keyUser.GetValue(registryKey).ToString(), out intervalInMinutes))
             {
-                if (intervalInMinutes <= 0 || intervalInMinutes > 360)
+                if (intervalInMinutes <= 0 || intervalInMinutes > Constants.CheckCacheIntervalMinutes)
                 {
                     Logging.LogInfo(String.Format("Found CheckCacheIntervalMinutes:" +
                         " {0} is gratter than default value using default value: {1}",
                         intervalInMinutes,
-                        360));
-                    intervalInMinutes = 360;
+                        Constants.CheckCacheIntervalMinutes));
+                    intervalInMinutes = Constants.CheckCacheIntervalMinutes;
                 }
             }
             Logging.Log(String.Format("{0}:{1}", registryKey, intervalInMinutes));
@@ -815,20 +815,20 @@ namespace Box.Backstage.Utils
             var registryKey = @"DaysToKeepFilesInCache";
             // Defaults to 7 days. The value may be fractional, e.g. 0.5 for twelve hours. Values
             // below 0 or above 7 are reset to 7, while 0 itself is kept.
-            double daysToKeepFilesInCache = 7;
+            double daysToKeepFilesInCache = Constants.DaysToKeepFilesInCache;
             RegistryKey keyUser = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
             if (
                 keyUser != null &&
                 keyUser.GetValue(registryKey) != null &&
                 double.TryParse(keyUser.GetValue(registryKey).ToString(), out daysToKeepFilesInCache))
             {
-                if (daysToKeepFilesInCache < 0 || daysToKeepFilesInCache > 7)
+                if (daysToKeepFilesInCache < 0 || daysToKeepFilesInCache > Constants.DaysToKeepFilesInCache)
                 {
                     Logging.LogInfo(String.Format("Found DaysToKeepFilesInCache:" +
                         " {0} is gratter than default value using default value: {1}",
                         daysToKeepFilesInCache,
-                        7d));
-                    daysToKeepFilesInCache = 7;
+                        Constants.DaysToKeepFilesInCache));
+                    daysToKeepFilesInCache = Constants.DaysToKeepFilesInCache;
                 }
             }
             Logging.Log(String.Format("{0}:{1}", registryKey, daysToKeepFilesInCache));

@@ -510,7 +510,7 @@ namespace Box.Backstage.Controls
                         // The entry with Id "0" is the root and is shown under the localized
                         // all-files name; HomeButton_Click loads the same Id.
                         currentFolder.PathCollection
-                            .entries.Where(x => x.Id.Equals("0")).FirstOrDefault().Name =
+                            .entries.Where(x => x.Id.Equals(Constants.RootFolderId)).FirstOrDefault().Name =
                             CommonFunctions.GetString("AllFiles");
 
                         foreach (var folder in currentFolder.PathCollection.entries)
@@ -571,7 +571,7 @@ namespace Box.Backstage.Controls
         private void HomeButton_Click(object sender, EventArgs e)
         {
             loadingImage.Visible = true;
-            PickerViewManager.LoadFolder("0");
+            PickerViewManager.LoadFolder(Constants.RootFolderId);
         }
 
         private void InitializeImageList()

@@ -28,7 +28,7 @@ namespace Box.Backstage.Forms
             SearchTextBox.KeyDown += SearchTextBox_KeyDown;
             DeleteIcon.Click += DeleteIcon_Click;
             timer.Tick += StartSearch;
-            timer.Interval = 500;
+            timer.Interval = Constants.TimeToStartSearch;
         }
 
         //The get and set operator of the search box

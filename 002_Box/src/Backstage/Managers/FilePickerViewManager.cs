@@ -33,7 +33,7 @@ namespace Box.Backstage.Managers
             {
                 var lastViewedFolderId = dataStoreService.Settings.CustomFolderLocation;
                 if (string.IsNullOrEmpty(lastViewedFolderId))
-                    return "0";
+                    return Constants.RootFolderId;
                 return lastViewedFolderId;
             }
             set
@@ -376,10 +376,10 @@ namespace Box.Backstage.Managers
                 if (innerException.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {
                     ShowFetchingFailedError("ErrorFetchingFiles", ref skipErrorDialog);
-                    LoadFolder("0");
+                    LoadFolder(Constants.RootFolderId);
                     if (LastViewedFolderId.Equals(folderId))
                     {
-                        LastViewedFolderId = "0";
+                        LastViewedFolderId = Constants.RootFolderId;
                     }
                 }
                 else
@@ -480,7 +480,7 @@ namespace Box.Backstage.Managers
             }
             else
             {
-                LoadFolder("0");
+                LoadFolder(Constants.RootFolderId);
             }
         }
 
@@ -512,7 +512,7 @@ namespace Box.Backstage.Managers
             var filePickerOpenForm = new FilePickerOpenForm();
             if (string.IsNullOrEmpty(folderId))
             {
-                folderId = string.IsNullOrEmpty(LastViewedFolderId) ? "0" : LastViewedFolderId;
+                folderId = string.IsNullOrEmpty(LastViewedFolderId) ? Constants.RootFolderId : LastViewedFolderId;
             }
             // This time covers only setup before the folder request is sent, not the load itself.
             double preLoadTime = timer.ElapsedMilliseconds;
@@ -535,7 +535,7 @@ namespace Box.Backstage.Managers
             var filePickerSaveForm = new FilePickerSaveForm(this.FileViewManager.CurrentFileName(), isShareRequest, isViewRequest);
             if (string.IsNullOrEmpty(folderId))
             {
-                folderId = string.IsNullOrEmpty(LastViewedFolderId) ? "0" : LastViewedFolderId;
+                folderId = string.IsNullOrEmpty(LastViewedFolderId) ? Constants.RootFolderId : LastViewedFolderId;
             }
             LoadFolder(folderId);
             if (filePickerSaveForm.ShowDialog() == DialogResult.OK)
@@ -563,7 +563,7 @@ namespace Box.Backstage.Managers
                 // A top entry with no Parent is a search result. When the root ("0") loads under
                 // it, the root goes to the bottom of the stack so the search stays on top and
                 // backing out of it lands on the root.
-                if (CurrentViewState() == ViewState.DefaultGetFile && id == "0")
+                if (CurrentViewState() == ViewState.DefaultGetFile && id == Constants.RootFolderId)
                 {
                     BackStack.Insert(0, item);
                 }

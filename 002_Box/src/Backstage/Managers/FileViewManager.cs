@@ -797,7 +797,7 @@ namespace Box.Backstage.Managers
                     {
                         messageKey = "ErrorSavingFolderNotFound";
                         messageParameter = queueItem.UploadRequest.DestinationFolder.Name;
-                        destinationFolderId = "0";
+                        destinationFolderId = Constants.RootFolderId;
                     }
 
                     this.messageService.ShowDialog(MessageBoxButtons.OK, messageKey, messageParameter);

@@ -182,7 +182,7 @@ namespace Box.Backstage.Ribbon
                 for (int i = 0; i < resource.PathCollection.entries.Count; i++)
                 {
                     BoxFolder item = resource.PathCollection.entries[i];
-                    sb.Append(item.Id.Equals("0") ? CommonFunctions.GetString(key: "AllFiles") : item.Name);
+                    sb.Append(item.Id.Equals(Constants.RootFolderId) ? CommonFunctions.GetString(key: "AllFiles") : item.Name);
                     // The separator goes only between entries, never after the last one, so a
                     // single-entry path has no separator at all.
                     if (i < resource.PathCollection.entries.Count - 1)

@@ -85,7 +85,7 @@ namespace Box.Backstage.Services
         {
             // The result count is fixed at 300 here and is not exposed to callers.
             return ExecuteApiCall(
-                () => { return boxClient.Search(keyWord, 300, type, ancestorIds, fields); });
+                () => { return boxClient.Search(keyWord, Constants.MaxSearchResult, type, ancestorIds, fields); });
         }
 
         public IBoxResponse<BoxFile> RenameFile(BoxFile file, string newName)
@@ -145,7 +145,7 @@ namespace Box.Backstage.Services
 
         public IBoxResponse<BoxCollection<Recent>> GetRecentsForUser()
         {
-            return ExecuteApiCall(() => { return boxClient.GetRecents(300, Constants.Fields); });
+            return ExecuteApiCall(() => { return boxClient.GetRecents(Constants.MaxRecentsToFetch, Constants.Fields); });
         }
 
         public IBoxResponse<BoxPreflight> PreFlightNewFile(string fileName, string parentId, long size)

@@ -413,7 +413,7 @@ namespace Box.Backstage.Services
                 }
 
                 // remove last item if we have 20 or more items
-                if (recentsList.Count >= 20)
+                if (recentsList.Count >= Constants.MaxLocalRecentCount)
                 {
                     recentsList.RemoveAt(recentsList.Count - 1);
                 }
@@ -862,7 +862,7 @@ namespace Box.Backstage.Services
                 AskBeforeSend = GetBoolSetting("AskBeforeSend", true),
                 CheckUpdates = GetBoolSetting("CheckUpdates", true),
                 DisableUpdatesLink = GetBoolSetting("DisableUpdatesLink", false),
-                CustomFolderLocation = GetStrSetting("CustomFolderLocation", "0"),
+                CustomFolderLocation = GetStrSetting("CustomFolderLocation", Constants.RootFolderId),
                 EnableDetailedLogging = GetBoolSetting("EnableDetailedLogging", true)
             };
 

@@ -721,7 +721,7 @@ namespace Box.Backstage.Utils
             string key = "CheckCacheIntervalMinutes";
 
             // The default is 360 minutes, six hours, used when the key or subkey is missing.
-            int result = 360; // default to 6 hours
+            int result = Constants.CheckCacheIntervalMinutes; // default to 6 hours
 
             var registrySettings = Registry.LocalMachine.OpenSubKey(System.IO.Path.Combine("SOFTWARE", @"Box\Box for Office"));
 
@@ -733,15 +733,15 @@ namespace Box.Backstage.Utils
                 {
                     // The accepted range is 1 to 360 minutes. Zero, negatives and anything above
                     // six hours fall back to 360, e.g. 720 becomes 360 and 30 stays 30.
-                    if ((result <= 0) || (result > 360))
+                    if ((result <= 0) || (result > Constants.CheckCacheIntervalMinutes))
                     {
-                        Logging.LogInfo(string.Format("Found CheckCacheIntervalMinutes: {0} is gratter than default value using default value: {1}", result, 360));
-                        result = 360;
+                        Logging.LogInfo(string.Format("Found CheckCacheIntervalMinutes: {0} is gratter than default value using default value: {1}", result, Constants.CheckCacheIntervalMinutes));
+                        result = Constants.CheckCacheIntervalMinutes;
                     }
                 }
                 else
                 {
-                    result = 360;
+                    result = Constants.CheckCacheIntervalMinutes;
                 }
             }
 
@@ -789,7 +789,7 @@ namespace Box.Backstage.Utils
         {
             string key = "DaysToKeepFilesInCache";
 
-            double result = 7; // default to 7 days
+            double result = Constants.DaysToKeepFilesInCache; // default to 7 days
 
             var registrySettings = Registry.LocalMachine.OpenSubKey(System.IO.Path.Combine("SOFTWARE", @"Box\Box for Office"));
 
@@ -802,15 +802,15 @@ namespace Box.Backstage.Utils
                     // Zero is accepted here, unlike the cache interval, so cached files can be
                     // made eligible for deletion at once. The accepted range is 0 to 7 days,
                     // fractions included, e.g. 0.5 stays 0.5 and 10 becomes 7.
-                    if ((result < 0) || (result > 7))
+                    if ((result < 0) || (result > Constants.DaysToKeepFilesInCache))
                     {
-                        Logging.LogInfo(string.Format("Found DaysToKeepFilesInCache: {0} is gratter than default value using default value: {1}", result, 7));
-                        result = 7;
+                        Logging.LogInfo(string.Format("Found DaysToKeepFilesInCache: {0} is gratter than default value using default value: {1}", result, Constants.DaysToKeepFilesInCache));
+                        result = Constants.DaysToKeepFilesInCache;
                     }
                 }
                 else
                 {
-                    result = 7;
+                    result = Constants.DaysToKeepFilesInCache;
                 }
             }
 

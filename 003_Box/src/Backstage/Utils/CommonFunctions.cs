@@ -899,7 +899,7 @@ namespace Box.Backstage.Utils
             // The default is 360 minutes. A missing or non-integer value keeps 360. Values of 0 or
             // less, or above 360, are replaced with 360. For example, 500 becomes 360 and 30 stays
             // 30.
-            int cachescheduleinterval = 360;
+            int cachescheduleinterval = Constants.CheckCacheIntervalMinutes;
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
             if (registryKey != null)
             {
@@ -909,10 +909,10 @@ namespace Box.Backstage.Utils
                     )
                 {
                     cachescheduleinterval = parsedInterval;
-                    if (cachescheduleinterval <= 0 || cachescheduleinterval > 360)
+                    if (cachescheduleinterval <= 0 || cachescheduleinterval > Constants.CheckCacheIntervalMinutes)
                     {
-                        Logging.LogInfo(string.Format("Found CheckCacheIntervalMinutes: {0} is gratter than default value using default value: {1}", cachescheduleinterval, 360));
-                        cachescheduleinterval = 360;
+                        Logging.LogInfo(string.Format("Found CheckCacheIntervalMinutes: {0} is gratter than default value using default value: {1}", cachescheduleinterval, Constants.CheckCacheIntervalMinutes));
+                        cachescheduleinterval = Constants.CheckCacheIntervalMinutes;
                     }
                 }
             }
@@ -950,7 +950,7 @@ namespace Box.Backstage.Utils
             // The default is 7 days, and the accepted range is 0 to 7 inclusive, so 0 is kept.
             // Parsing uses the current culture, so "2.5" yields 2.5 only where "." is the decimal
             // separator.
-            double daysToKeepFilesInCache = 7;
+            double daysToKeepFilesInCache = Constants.DaysToKeepFilesInCache;
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
             if (registryKey != null)
             {
@@ -960,10 +960,10 @@ namespace Box.Backstage.Utils
                     )
                 {
                     daysToKeepFilesInCache = parsedDays;
-                    if (daysToKeepFilesInCache < 0 || daysToKeepFilesInCache > 7)
+                    if (daysToKeepFilesInCache < 0 || daysToKeepFilesInCache > Constants.DaysToKeepFilesInCache)
                     {
-                        Logging.LogInfo(string.Format("Found DaysToKeepFilesInCache: {0} is gratter than default value using default value: {1}", daysToKeepFilesInCache, 7));
-                        daysToKeepFilesInCache = 7;
+                        Logging.LogInfo(string.Format("Found DaysToKeepFilesInCache: {0} is gratter than default value using default value: {1}", daysToKeepFilesInCache, Constants.DaysToKeepFilesInCache));
+                        daysToKeepFilesInCache = Constants.DaysToKeepFilesInCache;
                     }
                 }
             }

@@ -46,7 +46,7 @@ namespace Box.Backstage.Forms
 			// after typing pauses. Typing "abc" with 200 ms gaps fires once, 500 ms after "c".
 			// This is a WinForms timer, so StartSearch runs on the UI thread.
 			this.timer.Tick += new EventHandler(this.StartSearch);
-			this.timer.Interval = 500;
+			this.timer.Interval = Constants.TimeToStartSearch;
 		}
 
 		/// <summary>

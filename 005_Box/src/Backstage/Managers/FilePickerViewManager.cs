@@ -71,7 +71,7 @@ namespace Box.Backstage.Managers
                 string result = dataStoreService.Settings.CustomFolderLocation;
                 if (string.IsNullOrEmpty(result))
                 {
-                    result = "0";
+                    result = Constants.RootFolderId;
                 }
                 return result;
             }
@@ -418,10 +418,10 @@ namespace Box.Backstage.Managers
                     ShowFetchingFailedError("ErrorFetchingFiles", ref skipErrorDialog);
                     // A folder that no longer exists sends the user back to the root, and it is
                     // dropped as the remembered location if it was stored there.
-                    LoadFolder("0", false);
+                    LoadFolder(Constants.RootFolderId, false);
                     if (LastViewedFolderId.Equals(folderId))
                     {
-                        LastViewedFolderId = "0";
+                        LastViewedFolderId = Constants.RootFolderId;
                     }
                 }
                 else
@@ -531,7 +531,7 @@ namespace Box.Backstage.Managers
             }
             else
             {
-                LoadFolder("0");
+                LoadFolder(Constants.RootFolderId);
             }
         }
 
@@ -608,7 +608,7 @@ namespace Box.Backstage.Managers
             {
                 // When the root finishes loading while a search is on top, it goes under the
                 // search so that backtracking from the search lands on the root.
-                if (CurrentViewState() == ViewState.SearchResults && id == "0")
+                if (CurrentViewState() == ViewState.SearchResults && id == Constants.RootFolderId)
                 {
                     BackStack.Insert(0, item);
                 }

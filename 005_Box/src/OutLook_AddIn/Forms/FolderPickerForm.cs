@@ -103,7 +103,7 @@ namespace Box.OutLook_AddIn.Forms
 
         private void InitializeResources()
         {
-            filePicker.Location = new Point(3, 3);
+            filePicker.Location = new Point(_defaultMargin, _defaultMargin);
             filePicker.Size = new Size(670, 300);
             Icon = CommonFunctions.GetObject("share_from_box1") as Icon;
             Text = string.Format(CommonFunctions.GetString("SavingToBoxDialogTitle"), _attachmentCount);

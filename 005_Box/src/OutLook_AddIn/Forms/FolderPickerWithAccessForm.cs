@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using Box.Backstage;
 using Box.Backstage.Controls;
 using Box.Backstage.Services;
 using Box.Backstage.Utils;
@@ -240,7 +241,7 @@ namespace Box.OutLook_AddIn.Forms
                 var parentFolder = this.FilePickerViewManager.LastBackStackItem().Parent as BoxResource;
 
                 //If Root i.e. parentFolder id = 0, allowed access levels will be empty, all levels of sharing be allowed by default
-                if(parentFolder.Id.Equals("0"))
+                if(parentFolder.Id.Equals(Constants.RootFolderId))
                 {
                     accessComboBox.Items.Add(new AccessComboItem($"{CommonFunctions.GetString("OpenAccessLabel")}", BoxSharedLinkAccessType.open));
                     accessComboBox.Items.Add(new AccessComboItem($"{CommonFunctions.GetString("CompanyAccessLabel")}", BoxSharedLinkAccessType.company));
@@ -321,7 +322,7 @@ namespace Box.OutLook_AddIn.Forms
         /// </summary>
         private void InitializeResources()
         {
-            filePicker.Location = new Point(3, 3);
+            filePicker.Location = new Point(_defaultMargin, _defaultMargin);
             filePicker.Size = new Size(670, 300);
 
             this.Icon = CommonFunctions.GetObject("share_from_box1") as Icon;
