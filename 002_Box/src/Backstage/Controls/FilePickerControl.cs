@@ -280,7 +280,7 @@ namespace Box.Backstage.Controls
                 if (selectedItem is BoxFolder folder)
                 {
                     loadingImage.Visible = true;
-                    PickerViewManager.LoadFolder(((BoxResource)folder).Id);
+                    PickerViewManager.LoadFolder(folder.Id);
                 }
                 else if (selectedItem is BoxFile)
                 {

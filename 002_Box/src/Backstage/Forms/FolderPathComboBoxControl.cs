@@ -34,7 +34,7 @@ namespace Box.Backstage.Forms
                 e.DrawFocusRectangle();
 
                 // A BoxFolder shows its Name; any other item shows its ToString text.
-                string name = (Items[e.Index] is BoxFolder) ? ((BoxResource)(Items[e.Index] as BoxFolder)).Name : Items[e.Index].ToString();
+                string name = (Items[e.Index] is BoxFolder) ? (Items[e.Index] as BoxFolder).Name : Items[e.Index].ToString();
 
                 Image image = CommonFunctions.GetObject("_16x16_folder_private") as Image;
                 if (image != null)

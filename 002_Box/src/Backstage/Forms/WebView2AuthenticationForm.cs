@@ -123,7 +123,7 @@ namespace Box.Backstage.Forms
                 webview2.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 string authUrl = Constants.AuthorizeUrl + "?response_type=code"
                              + "&client_id=" + System.Web.HttpUtility.UrlEncode("YOUR_CLIENT_ID") + "&state=" + _stateString;
-                webview2.CoreWebView2.Navigate(new Uri(authUrl).AbsoluteUri.ToString());
+                webview2.CoreWebView2.Navigate(new Uri(authUrl).AbsoluteUri);
             }
             catch (Exception ex)
             {

@@ -475,7 +475,7 @@ namespace Box.Backstage.Managers
                 }
                 else
                 {
-                    LoadFolder((item.Parent as BoxResource).Id, isRenameOrNewFolder);
+                    LoadFolder(item.Parent.Id, isRenameOrNewFolder);
                 }
             }
             else

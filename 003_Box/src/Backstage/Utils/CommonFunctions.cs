@@ -258,7 +258,7 @@ namespace Box.Backstage.Utils
             // default extension instead.
             var extension = DocumentHasNeverBeenSaved() ? string.Empty : DocumentExtension();
             Logging.LogDebug("extension={0}", extension);
-            return extension.ToString();
+            return extension;
         }
 
         //*****************************************************

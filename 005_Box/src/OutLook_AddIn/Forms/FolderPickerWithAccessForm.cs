@@ -238,7 +238,7 @@ namespace Box.OutLook_AddIn.Forms
             if (this.FilePickerViewManager.CurrentViewState() == ViewState.Default)
             {
                 //value of Parent of last BackStackItem is populated while fetching folder details
-                var parentFolder = this.FilePickerViewManager.LastBackStackItem().Parent as BoxResource;
+                var parentFolder = this.FilePickerViewManager.LastBackStackItem().Parent;
 
                 //If Root i.e. parentFolder id = 0, allowed access levels will be empty, all levels of sharing be allowed by default
                 if(parentFolder.Id.Equals(Constants.RootFolderId))
@@ -297,7 +297,7 @@ namespace Box.OutLook_AddIn.Forms
                 // The Parent of the last back-stack item is the folder on view; its Id is kept so
                 // a later picker can reopen at the same place. Both null-conditionals leave the Id
                 // null when the back stack is empty.
-                FilePickerViewManager.LastViewedFolderId = ((BoxResource)FilePickerViewManager.LastBackStackItem()?.Parent)?.Id;
+                FilePickerViewManager.LastViewedFolderId = FilePickerViewManager.LastBackStackItem()?.Parent?.Id;
                 this.Close();
             }
         }
