@@ -256,20 +256,20 @@ namespace UpgradeService
         /// A missing or out-of-range server rollout maps to 0, which keeps every machine with a
         /// valid ID from taking the upgrade.
         /// </summary>
-        private static int CanaryRolloutId(BoxUpgrade latestBoxTracks)
+        private static int CanaryRolloutId(BoxUpgrade latestBoxUpgrade)
         {
             int canaryRolloutId = 0;
-            if (!latestBoxTracks.Roullout.HasValue)
+            if (!latestBoxUpgrade.Roullout.HasValue)
             {
                 Logging.Log($"Rollout not found assuming rollout = {canaryRolloutId}", Logging.LogLevel.Info);
             }
-            else if ((latestBoxTracks.Roullout.Value >= minRolloutId) && (latestBoxTracks.Roullout.Value <= maxRolloutId))
+            else if ((latestBoxUpgrade.Roullout.Value >= minRolloutId) && (latestBoxUpgrade.Roullout.Value <= maxRolloutId))
             {
-                canaryRolloutId = latestBoxTracks.Roullout.Value;
+                canaryRolloutId = latestBoxUpgrade.Roullout.Value;
             }
             else
             {
-                Logging.Log($"Rollout = {latestBoxTracks.Roullout.Value} is out of range, assuming rollout = {canaryRolloutId}", Logging.LogLevel.Info);
+                Logging.Log($"Rollout = {latestBoxUpgrade.Roullout.Value} is out of range, assuming rollout = {canaryRolloutId}", Logging.LogLevel.Info);
             }
             return canaryRolloutId;
         }

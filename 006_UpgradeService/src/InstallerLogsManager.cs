@@ -126,12 +126,11 @@ namespace UpgradeService
             // the loop goes on.
             for (int i = LogCount - 2; i >= 0; i--)
             {
-                var index = i;
-                var prevIndex = i + 1;
+                var nextIndex = i + 1;
                 // prevLogPath is the newer file at index i, and nextLogPath is the older slot i +
                 // 1.
-                var prevLogPath = GetLogPath(index);
-                var nextLogPath = GetLogPath(prevIndex);
+                var prevLogPath = GetLogPath(i);
+                var nextLogPath = GetLogPath(nextIndex);
 
                 try
                 {

@@ -42,16 +42,16 @@ namespace UpgradeService
                 string autoConfigUrl;
                 string proxyServer;
                 string proxyBypass;
-                int port = 0;
+                int errorCode = 0;
 
-                bool found = WinINETProxyInfo.GetProxyConfig(out autoDetect, out autoConfigUrl, out proxyServer, out proxyBypass, out port);
+                bool found = WinINETProxyInfo.GetProxyConfig(out autoDetect, out autoConfigUrl, out proxyServer, out proxyBypass, out errorCode);
                 
                 // A proxy is built only from a PAC or auto-config URL. A static proxyServer from
                 // WinINET is ignored here and covered by the system proxy fallback.
                 if (found && !string.IsNullOrEmpty(autoConfigUrl))
                 {
                     // PAC/auto proxy configuration
-                    if (WinINETProxyInfo.GetDynamicProxy(autoDetect, autoConfigUrl, url, out proxyServer, out port))
+                    if (WinINETProxyInfo.GetDynamicProxy(autoDetect, autoConfigUrl, url, out proxyServer, out errorCode))
                     {
                         string address = proxyServer;
                         if (!string.IsNullOrEmpty(proxyServer))

@@ -455,13 +455,13 @@ namespace Box.FileSharing.Providers.V2
         /// </summary>
         private static void WriteFile(HttpWebRequest request, string path, string fileName, string parentId, CancellationToken cancellationToken, IBoxProgress<int> progress)
         {
-            var deserializer = new BoxJsonDeserializer(NullValueHandling.Ignore);
+            var serializer = new BoxJsonDeserializer(NullValueHandling.Ignore);
             using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // The boundary is derived from the current tick count in hex, for example
                 // ---------------------8d9c2b1a3f4e5a6.
                 string boundary = $"---------------------{DateTime.Now.Ticks.ToString("x", NumberFormatInfo.InvariantInfo)}";
-                var built = new StringBuilder();
+                var footerBuilder = new StringBuilder();
                 var sb = new StringBuilder();
                 if (!string.IsNullOrWhiteSpace(parentId))
                 {
@@ -473,7 +473,7 @@ namespace Box.FileSharing.Providers.V2
                     sb.Append("Content-Type: application/json");
                     sb.Append("\r\n");
                     sb.Append("\r\n");
-                    sb.Append(deserializer.Serialize(meta));
+                    sb.Append(serializer.Serialize(meta));
                     sb.Append("\r\n");
                 }
                 sb.Append("--" + boundary);
@@ -484,17 +484,17 @@ namespace Box.FileSharing.Providers.V2
                 sb.Append("\r\n");
                 sb.Append("\r\n");
 
-                built.Append("\r\n");
-                built.Append("--" + boundary + "--");
-                built.Append("\r\n");
+                footerBuilder.Append("\r\n");
+                footerBuilder.Append("--" + boundary + "--");
+                footerBuilder.Append("\r\n");
 
-                var fileNameHeader = Encoding.UTF8.GetBytes(sb.ToString());
-                var fileNameFooter = Encoding.UTF8.GetBytes(built.ToString());
+                var headerBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                var footerBytes = Encoding.UTF8.GetBytes(footerBuilder.ToString());
 
 
                 var length = fileStream.Length;
 
-                long contentLength = fileNameHeader.Length + length + fileNameFooter.Length;
+                long contentLength = headerBytes.Length + length + footerBytes.Length;
                 request.ContentType = "multipart/form-data; boundary=" + boundary;
                 request.Method = "POST";
                 request.ContentLength = contentLength;
@@ -504,7 +504,7 @@ namespace Box.FileSharing.Providers.V2
                 request.Headers.Add("Content-MD5", FileChecksumCalculator.ComputeSHA1(path));
                 using (var stream = request.GetRequestStream())
                 {
-                    stream.Write(fileNameHeader, 0, fileNameHeader.Length);
+                    stream.Write(headerBytes, 0, headerBytes.Length);
                     // The buffer is capped at 8 KB. A zero-length file gives a zero-length buffer,
                     // so Read returns 0 and only the header and footer are sent.
                     var buffer = new byte[(int)Math.Min(8 * 1024, length)];
@@ -525,7 +525,7 @@ namespace Box.FileSharing.Providers.V2
                     }
                     if (!cancellationToken.IsCancellationRequested)
                     {
-                        stream.Write(fileNameFooter, 0, fileNameFooter.Length);
+                        stream.Write(footerBytes, 0, footerBytes.Length);
                     }
                     else
                     {

@@ -82,9 +82,9 @@ namespace CalvaVan.Reporter
             var regInfo = new RegistryUtilities();
             try
             {
-                var currentValue = regInfo.GetValue(Tuple.Create(RegistryHive.LocalMachine, RegistryView.Default, registryKey, valueName), out result);
+                var found = regInfo.GetValue(Tuple.Create(RegistryHive.LocalMachine, RegistryView.Default, registryKey, valueName), out result);
 
-                if (currentValue)
+                if (found)
                 {
                     Logging.LogDebug($".Net Fwk version: {result}");
                 }

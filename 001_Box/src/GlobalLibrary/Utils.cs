@@ -1039,26 +1039,26 @@ namespace Box.GlobalLibrary
         /// <returns>log file info</returns>
         private static string getLogFileInfo()
         {
-            string localApplicationDataPath = string.Empty;
+            string logFolderPath = string.Empty;
 
             try
             {
                 // Each FileAppender is read and the folder of the last one is kept.
                 // On any error the folder found before the error, or an empty string, is returned.
                 log4net.Appender.IAppender[] appenders = log4net.LogManager.GetRepository().GetAppenders();
-                localApplicationDataPath = "";
+                logFolderPath = "";
                 foreach (IAppender appender in appenders)
                 {
                     FileAppender fileAppender = appender as FileAppender;
                     if (fileAppender != null)
-                        localApplicationDataPath = Path.GetDirectoryName(fileAppender.File);
+                        logFolderPath = Path.GetDirectoryName(fileAppender.File);
                 }
-                return localApplicationDataPath;
+                return logFolderPath;
             }
             catch (System.Exception ex)
             {
                 Logging.LogException(ex, Logging.GetModuleAndMethodName(1));
-                return localApplicationDataPath;
+                return logFolderPath;
             }
         }
 

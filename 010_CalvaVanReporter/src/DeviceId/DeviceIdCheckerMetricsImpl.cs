@@ -33,8 +33,7 @@ namespace CalvaVan.Reporter.DeviceId
 
         public override void RecordNewDeviceIdCreated([CallerFilePath] string filePath = null)
         {
-            string registryStoredDeviceId = MetricsHelper.GetInstallationId();
-            this.RecordMetric(EventType.DeviceIdNew, registryStoredDeviceId, filePath);
+            this.RecordMetric(EventType.DeviceIdNew, MetricsHelper.GetInstallationId(), filePath);
         }
 
         public override void RecordCheckSkippedNewerVersionFound([CallerFilePath] string filePath = null)

@@ -20,22 +20,22 @@ namespace Box.Desktop.DeviceId
                 throw new RegistryFailure("Empty registry key specified");
             }
 
-            using (var view32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var key32 = view32.OpenSubKey(registryKey))
+            using (var view64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var key64 = view64.OpenSubKey(registryKey))
             {
-                if (null == key32)
+                if (null == key64)
                 {
                     throw new RegistryFailure($"Registry key \"{registryKey}\" not found.");
                 }
 
                 // ExpandString and other kinds are rejected, not converted.
-                var valueKind = key32.GetValueKind(valueName);
+                var valueKind = key64.GetValueKind(valueName);
                 if (valueKind != RegistryValueKind.String)
                 {
                     throw new RegistryFailure($"Registry value kind for \"{valueName}\" is {valueKind} instead of string.");
                 }
 
-                var registryValue = key32.GetValue(valueName);
+                var registryValue = key64.GetValue(valueName);
                 if (null == registryValue)
                 {
                     throw new RegistryFailure($"Registry value \"{valueName}\" is null.");
@@ -55,21 +55,21 @@ namespace Box.Desktop.DeviceId
                 throw new RegistryFailure("Empty registry key specified");
             }
 
-            using (var view32 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
-            using (var key32 = view32.OpenSubKey(registryKey))
+            using (var view64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+            using (var key64 = view64.OpenSubKey(registryKey))
             {
-                if (null == key32)
+                if (null == key64)
                 {
                     throw new RegistryFailure($"Registry key \"{registryKey}\" not found.");
                 }
 
-                var valueKind = key32.GetValueKind(valueName);
+                var valueKind = key64.GetValueKind(valueName);
                 if (valueKind != RegistryValueKind.String)
                 {
                     throw new RegistryFailure($"Registry value kind for \"{valueName}\" is {valueKind} instead of string.");
                 }
 
-                var registryValue = key32.GetValue(valueName);
+                var registryValue = key64.GetValue(valueName);
                 if (null == registryValue)
                 {
                     throw new RegistryFailure($"Registry value \"{valueName}\" is null.");
@@ -83,30 +83,30 @@ namespace Box.Desktop.DeviceId
         /// CreateSubKey opens or creates the key, and a string value is stored as REG_SZ. Writing
         /// under HKLM needs write access there, otherwise this throws.
         /// </summary>
-        public virtual void SetHKLMRegistryString(string value, string subKeyName, string keyName)
+        public virtual void SetHKLMRegistryString(string value, string subKeyName, string valueName)
         {
-            using (var view32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var key32 = view32.CreateSubKey(subKeyName))
+            using (var view64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var key64 = view64.CreateSubKey(subKeyName))
             {
-                key32.SetValue(keyName, value);
+                key64.SetValue(valueName, value);
             }
         }
 
-        public virtual void SetHKCURegistryString(string value, string subKeyName, string keyName)
+        public virtual void SetHKCURegistryString(string value, string subKeyName, string valueName)
         {
-            using (var view32 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
-            using (var key32 = view32.CreateSubKey(subKeyName))
+            using (var view64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+            using (var key64 = view64.CreateSubKey(subKeyName))
             {
-                key32.SetValue(keyName, value);
+                key64.SetValue(valueName, value);
             }
         }
 
         public virtual void DeleteHKCURegistry(string subKeyName)
         {
-            using (var view32 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+            using (var view64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
             {
                 // False: a missing subkey is not an error.
-                view32.DeleteSubKeyTree(subKeyName, false);
+                view64.DeleteSubKeyTree(subKeyName, false);
             }
         }
 
