@@ -216,7 +216,7 @@ namespace Box.Backstage.Forms
         private void fileNameTextBox_KeyPress(object sender, KeyPressEventArgs e)
         {
             string fileToSaveName = fileNameTextBox.Text.Trim();
-            SavingFileFormat fileExt = (SavingFileFormat)extensionsCombo.SelectedItem;
+            SavingFileFormat fileFormat = (SavingFileFormat)extensionsCombo.SelectedItem;
             switch (e.KeyChar)
             {
                 // Enter
@@ -224,7 +224,7 @@ namespace Box.Backstage.Forms
                     // A name of only spaces trims to empty, so Enter does nothing then.
                     if (!string.IsNullOrEmpty(fileToSaveName))
                     {
-                        UploadingFile(fileToSaveName, fileExt);
+                        UploadingFile(fileToSaveName, fileFormat);
                     }
                     break;
 
@@ -291,7 +291,7 @@ namespace Box.Backstage.Forms
                 CommonFunctions.DocumentExtension();
             }
 
-            SavingFileFormat fileExt = (SavingFileFormat)extensionsCombo.SelectedItem;
+            SavingFileFormat fileFormat = (SavingFileFormat)extensionsCombo.SelectedItem;
             if (filePicker.SelectedItems().Count > 0 && filePicker.SelectedItems()[0].Tag is BoxFile)
             {
                 var file = filePicker.SelectedItems()[0].Tag as BoxFile;
@@ -299,13 +299,13 @@ namespace Box.Backstage.Forms
                 // Any other existing file is overwritten only after the user confirms.
                 if (FileViewManager.ActiveDocumentIsBoxFile && FileViewManager.CurrentActiveBoxFile().Id.Equals(file.Id))
                 {
-                    QueueUploadAndClose(file.Name, null, fileExt, file, null);
+                    QueueUploadAndClose(file.Name, null, fileFormat, file, null);
                 }
                 else
                 {
                     if (MessageService.ShowDialog(MessageBoxButtons.OKCancel, "UploadAsNewVersionPrompt") == DialogResult.OK)
                     {
-                        QueueUploadAndClose(file.Name, null, fileExt, file, null);
+                        QueueUploadAndClose(file.Name, null, fileFormat, file, null);
                     }
                 }
             }
@@ -347,8 +347,8 @@ namespace Box.Backstage.Forms
             else
             {
                 var fileToSaveName = fileNameTextBox.Text.Trim();
-                var fileExt = (SavingFileFormat)extensionsCombo.SelectedItem;
-                UploadingFile(fileToSaveName, fileExt);
+                var fileFormat = (SavingFileFormat)extensionsCombo.SelectedItem;
+                UploadingFile(fileToSaveName, fileFormat);
             }
         }
 

@@ -18,7 +18,7 @@ namespace Box.Backstage.Forms
     {
         #region Member and Constructor
 
-        private readonly CancellationTokenSource _cancellationToken;
+        private readonly CancellationTokenSource _cancellationTokenSource;
         private readonly IBoxProgress<int> _progress;
 
         #endregion Member and Constructor
@@ -94,12 +94,12 @@ namespace Box.Backstage.Forms
 
         #region constructor
 
-        public ProgressWindow(IBoxProgress<int> progress, CancellationTokenSource cancelToken, string fileName, bool isDownload = false)
+        public ProgressWindow(IBoxProgress<int> progress, CancellationTokenSource cancellationTokenSource, string fileName, bool isDownload = false)
         {
             InitializeComponent();
             InitializeResources(fileName, isDownload);
             _progress = progress;
-            _cancellationToken = cancelToken;
+            _cancellationTokenSource = cancellationTokenSource;
             // Every close runs CancelFileTransfer, including the close that follows a completed or
             // failed transfer. The token is cancelled in those cases too.
             FormClosing += CancelFileTransfer;
@@ -153,7 +153,7 @@ namespace Box.Backstage.Forms
             // Handlers are removed before cancelling, so no late progress or completion event
             // reaches the closing form.
             RemoveEventHandlers();
-            _cancellationToken.Cancel();
+            _cancellationTokenSource.Cancel();
         }
 
         private void CancelButton_Click(object sender, EventArgs e)

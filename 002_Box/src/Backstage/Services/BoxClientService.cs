@@ -153,9 +153,9 @@ namespace Box.Backstage.Services
             return ExecuteApiCall(() => { return boxClient.PreFlightNewFile(fileName, parentId, size); });
         }
 
-        public IBoxResponse<BoxPreflight> PreFlightNewVersion(string fileName, long size)
+        public IBoxResponse<BoxPreflight> PreFlightNewVersion(string fileId, long size)
         {
-            return ExecuteApiCall(() => { return boxClient.PreFlightNewVersion(fileName, size); });
+            return ExecuteApiCall(() => { return boxClient.PreFlightNewVersion(fileId, size); });
         }
 
         public IBoxResponse<EventOptions> EventOptions()
