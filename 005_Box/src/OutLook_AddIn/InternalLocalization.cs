@@ -33,12 +33,12 @@ namespace Box.OutLook_AddIn
             // Only cultures listed in the mapping change the UI culture; any other regional
             // setting leaves the current UI culture untouched. The second test skips the
             // assignment when the UI culture already matches.
-            if (currentCultureToCurrentUICulture.TryGetValue(thread.CurrentCulture.LCID, out int supportedWrapupCulture)
-                && thread.CurrentUICulture.LCID != supportedWrapupCulture)
+            if (currentCultureToCurrentUICulture.TryGetValue(thread.CurrentCulture.LCID, out int supportedUICultureLcid)
+                && thread.CurrentUICulture.LCID != supportedUICultureLcid)
             {
                 // Creating a CultureInfo from an LCID throws if the number is not a known culture,
                 // so every value in the mapping must be a valid LCID.
-                thread.CurrentUICulture = new CultureInfo(supportedWrapupCulture);
+                thread.CurrentUICulture = new CultureInfo(supportedUICultureLcid);
             }
         }
 

@@ -175,11 +175,11 @@ namespace Box.OutLook_AddIn.Forms {
             foreach (ListViewItem item in filePicker.SelectedItems()) {
                 if (item.Tag is BoxResource resource && resource.SharedLink != null) {
                     if(resource.SharedLink.EffectiveAccess != null) {
-                        var editedResource = resource.SharedLink.EffectiveAccess.Value;
+                        var effectiveAccess = resource.SharedLink.EffectiveAccess.Value;
                         // The first known level is always taken; after that only a stricter level
                         // replaces it.
-                        if(accessLevel == BoxSharedLinkAccessType.notset || AccessStrictness(editedResource) < AccessStrictness(accessLevel.Value)) {
-                            accessLevel = editedResource;
+                        if(accessLevel == BoxSharedLinkAccessType.notset || AccessStrictness(effectiveAccess) < AccessStrictness(accessLevel.Value)) {
+                            accessLevel = effectiveAccess;
                         }
                     }
                 }

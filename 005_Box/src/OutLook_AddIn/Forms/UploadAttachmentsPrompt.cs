@@ -107,14 +107,14 @@ namespace Box.OutLook_AddIn.Forms
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            int pixels = CommonFunctions.Max(questionLabel.Width, DefaultCheckBox.Width, settingsLink.Width, (yesButton.Width + noButton.Width), 400) + 100;
+            int width = CommonFunctions.Max(questionLabel.Width, DefaultCheckBox.Width, settingsLink.Width, (yesButton.Width + noButton.Width), 400) + 100;
 
             DefaultCheckBox.Location = CommonFunctions.PointBelow(questionLabel);
             this.settingsLink.Location = CommonFunctions.PointBelow(DefaultCheckBox);
             int height = settingsLink.Location.Y + 100;
-            this.Size = new Size(pixels, height);
-            this.MaximumSize = new Size(pixels, height);
-            this.MinimumSize = new Size(pixels, height);
+            this.Size = new Size(width, height);
+            this.MaximumSize = new Size(width, height);
+            this.MinimumSize = new Size(width, height);
 
             this.noButton.Location = new Point(this.ClientSize.Width - noButton.Width - 10, this.ClientSize.Height - noButton.Height - 10);
             this.yesButton.Location = new Point(noButton.Location.X - yesButton.Width - 10, noButton.Location.Y);

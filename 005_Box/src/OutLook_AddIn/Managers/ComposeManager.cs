@@ -586,12 +586,12 @@ namespace Box.OutLook_AddIn.Managers
                     };
 
                     // Call the EndPoint to create the link (could take a few seconds)
-                    var links = clientService.CreateSharedLink(request.File.Id, sharedLinkRequest, false, Constants.ShareFields);
+                    var sharedLinkResponse = clientService.CreateSharedLink(request.File.Id, sharedLinkRequest, false, Constants.ShareFields);
 
-                    if (links != null && links.ResponseObject != null)
+                    if (sharedLinkResponse != null && sharedLinkResponse.ResponseObject != null)
                     {
                         // keep reference to file in serialized object
-                        request.File = links.ResponseObject;
+                        request.File = sharedLinkResponse.ResponseObject;
                         request.Status = UploadStatus.Complete;
 
                         // Links are written to the message on the add-in's main thread, one writer
@@ -638,13 +638,13 @@ namespace Box.OutLook_AddIn.Managers
                 try
                 {
                     // List the folder items to see if we can find the file already uploaded to determine what conflict error to show.
-                    var searchResults = clientService.GetFolderItems(request.Destination.Id, Constants.SearchFieldsExpanded).ResponseObject;
+                    var parentFolderItems = clientService.GetFolderItems(request.Destination.Id, Constants.SearchFieldsExpanded).ResponseObject;
 
-                    if (searchResults != null && searchResults.entries != null)
+                    if (parentFolderItems != null && parentFolderItems.entries != null)
                     {
                         // Names are compared case-insensitively, and only files match, so a folder
                         // with the same name still ends in a conflict failure.
-                        BoxResource foundFile = searchResults.entries.FirstOrDefault(file => file.Name.Equals(request.FileName, StringComparison.InvariantCultureIgnoreCase) && file is BoxFile);
+                        BoxResource foundFile = parentFolderItems.entries.FirstOrDefault(file => file.Name.Equals(request.FileName, StringComparison.InvariantCultureIgnoreCase) && file is BoxFile);
 
                         if (foundFile != null)
                         {

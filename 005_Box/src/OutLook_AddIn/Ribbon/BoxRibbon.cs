@@ -274,10 +274,10 @@ namespace Box.OutLook_AddIn.Ribbon
                     // attachments" message was shown instead.
                     OnUserAction(new UserActionEventArgs("SaveAttachmentsToBoxRibbonButton", false, string.Empty, sw.ElapsedMilliseconds));
                 }
-                catch (COMException innerEx)
+                catch (COMException ex)
                 {
                     MessageService.ShowDialog(MessageBoxButtons.OK, "ErrorUploadNoMailsFound");
-                    OnUserAction(new UserActionEventArgs("SaveAttachmentsToBoxRibbonButton", true, innerEx.ToString(), sw.ElapsedMilliseconds));
+                    OnUserAction(new UserActionEventArgs("SaveAttachmentsToBoxRibbonButton", true, ex.ToString(), sw.ElapsedMilliseconds));
                 }
             }
         }
