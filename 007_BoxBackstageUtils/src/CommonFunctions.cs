@@ -503,8 +503,8 @@ namespace Box.Backstage.Utils
         {
             // Only the presence of the value is checked. Any stored value, including 0, turns this
             // on.
-            var box4OfficeUserRoot = Registry.LocalMachine.OpenSubKey("Software\\Box\\Box for Office");
-            if (box4OfficeUserRoot != null && box4OfficeUserRoot.GetValue("EmailFooterDisabled") != null)
+            var registrySettings = Registry.LocalMachine.OpenSubKey("Software\\Box\\Box for Office");
+            if (registrySettings != null && registrySettings.GetValue("EmailFooterDisabled") != null)
             {
                 return true;
             }
@@ -515,8 +515,8 @@ namespace Box.Backstage.Utils
         {
             // Only the presence of the value is checked. Any stored value, including 0, disables
             // the prompt.
-            var box4OfficeUserRoot = Registry.LocalMachine.OpenSubKey("Software\\Box\\Box for Office");
-            if (box4OfficeUserRoot != null && box4OfficeUserRoot.GetValue("OutlookPromptDisabled") != null)
+            var registrySettings = Registry.LocalMachine.OpenSubKey("Software\\Box\\Box for Office");
+            if (registrySettings != null && registrySettings.GetValue("OutlookPromptDisabled") != null)
             {
                 return true;
             }
@@ -772,11 +772,11 @@ namespace Box.Backstage.Utils
             // Defaults to 360 minutes when the key or value is missing. A parsed value outside
             // 1..360 is reset to 360, e.g. 720 becomes 360 and 0 becomes 360.
             int intervalInMinutes = Constants.CheckCacheIntervalMinutes;
-            RegistryKey keyUser = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
+            RegistryKey registrySettings = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
             if (
-                keyUser != null &&
-                keyUser.GetValue(registryKey) != null &&
-                Int32.TryParse(keyUser.GetValue(registryKey).ToString(), out intervalInMinutes))
+                registrySettings != null &&
+                registrySettings.GetValue(registryKey) != null &&
+                Int32.TryParse(registrySettings.GetValue(registryKey).ToString(), out intervalInMinutes))
             {
                 if (intervalInMinutes <= 0 || intervalInMinutes > Constants.CheckCacheIntervalMinutes)
                 {
@@ -797,10 +797,10 @@ namespace Box.Backstage.Utils
             // Stays 0 when the key or value is missing, and TryParse also yields 0 for text it
             // cannot parse.
             int intervalInMinutes = 0;
-            RegistryKey keyUser = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
-            if (keyUser != null)
+            RegistryKey registrySettings = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
+            if (registrySettings != null)
             {
-                var value = keyUser.GetValue(registryKey);
+                var value = registrySettings.GetValue(registryKey);
                 if (value != null)
                 {
                     Int32.TryParse(value.ToString(), out intervalInMinutes);
@@ -816,11 +816,11 @@ namespace Box.Backstage.Utils
             // Defaults to 7 days. The value may be fractional, e.g. 0.5 for twelve hours. Values
             // below 0 or above 7 are reset to 7, while 0 itself is kept.
             double daysToKeepFilesInCache = Constants.DaysToKeepFilesInCache;
-            RegistryKey keyUser = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
+            RegistryKey registrySettings = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", "Box\\Box for Office"));
             if (
-                keyUser != null &&
-                keyUser.GetValue(registryKey) != null &&
-                double.TryParse(keyUser.GetValue(registryKey).ToString(), out daysToKeepFilesInCache))
+                registrySettings != null &&
+                registrySettings.GetValue(registryKey) != null &&
+                double.TryParse(registrySettings.GetValue(registryKey).ToString(), out daysToKeepFilesInCache))
             {
                 if (daysToKeepFilesInCache < 0 || daysToKeepFilesInCache > Constants.DaysToKeepFilesInCache)
                 {
