@@ -786,8 +786,7 @@ namespace UpgradeService
                 // Run the installer and verify the exit code
                 upgradeProcess = Process.Start(fullFileName, "/quiet /norestart /L*V \"" + installLogPath + "\"");
 
-                String rolloutId = GetRolloutId().ToString();
-                autoUpgradeMetric.Current_Canary = rolloutId;
+                autoUpgradeMetric.Current_Canary = GetRolloutId().ToString();
                 autoUpgradeMetric.Install_Upgrade = UpgradeStageStatus.PASSED;
                 autoUpgradeMetric.Upgrade_Succeded = UpgradeStageStatus.PASSED;
 

@@ -88,8 +88,7 @@ namespace UpgradeService
                             // Each entry becomes ";host", and WebProxy treats BypassList items as
                             // regular expressions. Empty pieces from consecutive separators turn
                             // into ";" as well.
-                            string bypassFormatted = ";" + bypass;
-                            addlBypass.Add(bypassFormatted);
+                            addlBypass.Add(";" + bypass);
                         }
                     }
 

@@ -228,8 +228,7 @@ namespace Box.Backstage.Utils
         {
             // A name whose extension is not supported keeps its text and gets the default
             // extension added, e.g. "notes.abc" becomes "notes.abc.docx".
-            var ret = CommonFunctions.IsSupportedDocumentType(name) ? name : string.Format("{0}.{1}", name, CommonFunctions.GetDefaultExtension());
-            return ret;
+            return CommonFunctions.IsSupportedDocumentType(name) ? name : string.Format("{0}.{1}", name, CommonFunctions.GetDefaultExtension());
         }
 
         public static List<SavingFileFormat> SupportedDocumentType()
@@ -843,10 +842,9 @@ namespace Box.Backstage.Utils
             try
             {
                 var boxApplicationKeyPath = Path.Combine("SOFTWARE", "Box\\Box for Office");
-                RegistryKey keyCreator = Registry.CurrentUser;
                 // The flag is written under the current user as a DWORD: 1 for true and 0 for
                 // false. CreateSubKey creates the key path if it does not exist yet.
-                keyCreator.CreateSubKey(boxApplicationKeyPath).SetValue(productClosedSuccessfullyFlagKeyName, Convert.ToInt32(value), RegistryValueKind.DWord);
+                Registry.CurrentUser.CreateSubKey(boxApplicationKeyPath).SetValue(productClosedSuccessfullyFlagKeyName, Convert.ToInt32(value), RegistryValueKind.DWord);
                 Logging.Log(string.Format("ClosedSuccessfully Flag set to: {0}", value.ToString()), Logging.LogLevel.Info);
             }
             catch (Exception ex)

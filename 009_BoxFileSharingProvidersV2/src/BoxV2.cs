@@ -421,8 +421,7 @@ namespace Box.FileSharing.Providers.V2
                      }
                      if (e.Error == null)
                      {
-                         string content = e.Result;
-                         LongPollResponse response = new BoxJsonDeserializer(NullValueHandling.Ignore).Deserialize<LongPollResponse>(content);
+                         LongPollResponse response = new BoxJsonDeserializer(NullValueHandling.Ignore).Deserialize<LongPollResponse>(e.Result);
                          handler.Invoke(response);
                          taskCompletionSource.SetResult(null);
                      }

@@ -162,8 +162,7 @@ namespace CalvaVan.Reporter
                     httpReqMsg.RequestUri = new Uri(RegistryUtilities.Setting("MetricsJsonURL", gen204_json_endpoint));
                     httpReqMsg.Method = HttpMethod.Post;
                     // The endpoint receives a JSON array holding one dictionary of fields.
-                    var content = new StringContent(JsonConvert.SerializeObject(new[] { metricData.Data }), System.Text.Encoding.UTF8, "application/json");
-                    httpReqMsg.Content = content;
+                    httpReqMsg.Content = new StringContent(JsonConvert.SerializeObject(new[] { metricData.Data }), System.Text.Encoding.UTF8, "application/json");
 
                     // Blocks the calling thread until the response arrives; all failures are only
                     // logged.

@@ -576,8 +576,7 @@ namespace Box.Backstage.Controls
 
         private void InitializeImageList()
         {
-            var baseImageList = CommonFunctions.GetImageList();
-            ItemListView.SmallImageList = baseImageList;
+            ItemListView.SmallImageList = CommonFunctions.GetImageList();
         }
 
         /// <summary>

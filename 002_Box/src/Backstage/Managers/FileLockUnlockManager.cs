@@ -122,8 +122,7 @@ namespace Box.Backstage.Managers
                 var eventArgs = e as FileEventArgs;
                 if (eventArgs != null)
                 {
-                    var newFile = eventArgs.File;
-                    SetCurrentBoxFileAndRaiseEvent(newFile);
+                    SetCurrentBoxFileAndRaiseEvent(eventArgs.File);
                 }
             };
         }

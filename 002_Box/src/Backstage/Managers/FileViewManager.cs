@@ -759,9 +759,7 @@ namespace Box.Backstage.Managers
             CommonFunctions.FireEvent(this, this.UploadFailed);
             CommonFunctions.SetDocumentAsUnsaved();
 
-            var statusCode = exception.StatusCode;
-
-            switch (statusCode)
+            switch (exception.StatusCode)
             {
                 case HttpStatusCode.Unauthorized:
                     Logging.LogError("User is not authorized. Logout.");
@@ -848,9 +846,7 @@ namespace Box.Backstage.Managers
                     break;
 
                 case ErrorSavingFileLockedMessageBox.UserChoices.SaveAs:
-                    var destinationFolder = queueItem.UploadRequest.DestinationFolder;
-                    var destinationFolderId = destinationFolder?.Id;
-                    FilePickerManager.ShowSaveFilePicker(destinationFolderId, queueItem.IsShareRequest, queueItem.IsViewOnBoxRequest);
+                    FilePickerManager.ShowSaveFilePicker(queueItem.UploadRequest.DestinationFolder?.Id, queueItem.IsShareRequest, queueItem.IsViewOnBoxRequest);
                     break;
             }
         }

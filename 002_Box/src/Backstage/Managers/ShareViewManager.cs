@@ -343,8 +343,7 @@ namespace Box.Backstage.Managers
 
         public void ShowDatePicker()
         {
-            DateTime?  oldExpiryDate = SharedLink.UnsharedAt;
-            BoxDatePicker boxPicker = new BoxDatePicker(this, oldExpiryDate);
+            BoxDatePicker boxPicker = new BoxDatePicker(this, SharedLink.UnsharedAt);
             DialogResult result = boxPicker.ShowDialog();
             BoxFile boxFile = FileViewManager.CurrentActiveBoxFile();
             if (result == DialogResult.OK)

@@ -329,10 +329,9 @@ namespace Box.Backstage.Utils
             var extFile = GetFileExtension(name).ToLowerInvariant();
             // Version "14.0" selects the older extension list. Every other version uses the newer
             // list.
-            var result = AppVersion().Equals("14.0")
+            return AppVersion().Equals("14.0")
                              ? Constants.Ppt2010Extenstions.Contains(extFile)
                              : Constants.Ppt2013Extenstions.Contains(extFile);
-            return result;
         }
 
         public static bool IsSupportedFileFormat(SavingFileFormat savingFormat, string name)

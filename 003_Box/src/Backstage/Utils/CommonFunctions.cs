@@ -342,7 +342,6 @@ namespace Box.Backstage.Utils
 
         public static List<SavingFileFormat> SupportedDocumentType()
         {
-            var format = AppVersion();
             // The list is built on the first call and then cached, so the descriptions stay in the
             // UI language active at that first call. Several entries share an extension: "txt" has
             // four formats, "csv" three, "xls" and "xlsx" two each. A lookup by extension can

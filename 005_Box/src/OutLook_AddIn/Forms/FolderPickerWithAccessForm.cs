@@ -198,8 +198,7 @@ namespace Box.OutLook_AddIn.Forms
                 // Invoke, which blocks until UpdatePicker has run on the UI thread.
                 if (uploadButton.InvokeRequired)
                 {
-                    var invokeDelegate = new UpdateUIDelegate(UpdatePicker);
-                    this.Invoke(invokeDelegate);
+                    this.Invoke(new UpdateUIDelegate(UpdatePicker));
                 }
                 else
                 {

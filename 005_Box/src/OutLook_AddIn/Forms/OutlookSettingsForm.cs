@@ -201,8 +201,7 @@ namespace Box.OutLook_AddIn.Forms
         {
             get
             {
-                Assembly asm = Assembly.GetExecutingAssembly();
-                return asm.GetName().Version.ToString();
+                return Assembly.GetExecutingAssembly().GetName().Version.ToString();
             }
         }
         #endregion // Constructor

@@ -82,8 +82,7 @@ namespace Box.OutLook_AddIn.Forms
 
         private void settingsLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            var manager = ServiceLocator.Instance.GetService<SettingsViewManager>();
-            manager.ShowSettingsDialog();
+            ServiceLocator.Instance.GetService<SettingsViewManager>().ShowSettingsDialog();
         }
         
         #region Services

@@ -139,8 +139,7 @@ namespace Box.OutLook_AddIn.Managers
                     cancel = true;
 
                     // Copy the attachment to a local directory and upload it from there
-                    string path = SaveAttachmentLocally(attachment);
-                    UploadFileAndAttach(path);
+                    UploadFileAndAttach(SaveAttachmentLocally(attachment));
                 }
             }
         }
