@@ -375,15 +375,7 @@ namespace Box.OutLook_AddIn.Managers
                 // failure insert two links once the third worker completes.
                 if (_numSharedLinkFetched == totalJobs)
                 {
-                    _writeToEmailSemaphore.WaitOne();
-                    try
-                    {
-                        Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), resources, Message, false);
-                    }
-                    finally
-                    {
-                        _writeToEmailSemaphore.Release();
-                    }
+                    InsertLinksIntoMessage(resources);
                     _loadingIndicator.CloseWindow();
                 }
             }
@@ -424,6 +416,23 @@ namespace Box.OutLook_AddIn.Managers
                 {
                     Upload(request);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Writes the links into the message on the add-in's main thread, holding the write semaphore;
+        /// it is released even when the insert throws.
+        /// </summary>
+        private void InsertLinksIntoMessage(List<BoxResource> resources)
+        {
+            _writeToEmailSemaphore.WaitOne();
+            try
+            {
+                Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), resources, Message, false);
+            }
+            finally
+            {
+                _writeToEmailSemaphore.Release();
             }
         }
 
@@ -560,15 +569,7 @@ namespace Box.OutLook_AddIn.Managers
             {
                 if (sharedLink.Access.Value == request.AccessType)
                 {
-                    _writeToEmailSemaphore.WaitOne();
-                    try
-                    {
-                        Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), new List<BoxResource> { request.File }, Message, false);
-                    }
-                    finally
-                    {
-                        _writeToEmailSemaphore.Release();
-                    }
+                    InsertLinksIntoMessage(new List<BoxResource> { request.File });
                     _uploadDialog.RemoveProgressControl(progressControl);
 
                     return;
@@ -595,15 +596,7 @@ namespace Box.OutLook_AddIn.Managers
 
                         // Links are written to the message on the add-in's main thread, one writer
                         // at a time, under the same semaphore the prompts and picker use.
-                        _writeToEmailSemaphore.WaitOne();
-                        try
-                        {
-                            Globals.ThisAddIn.InvokeFuncOnMainThread(new Action<IEnumerable<BoxResource>, MailItem, bool>(CommonUtils.InsertLinks), new List<BoxResource> { request.File }, Message, false);
-                        }
-                        finally
-                        {
-                            _writeToEmailSemaphore.Release();
-                        }
+                        InsertLinksIntoMessage(new List<BoxResource> { request.File });
                         _uploadDialog.RemoveProgressControl(progressControl);
                     }
                 }
