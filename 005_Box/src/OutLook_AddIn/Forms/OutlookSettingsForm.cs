@@ -268,12 +268,17 @@ namespace Box.OutLook_AddIn.Forms
         }
 
         /// <summary>
-        /// Expects dataStoreService.Settings to be non-null, because it is dereferenced without a
-        /// check. When no radio button is checked, the stored choice is left unchanged.
+        /// With no stored settings there is nothing to write the choice into, so the form only
+        /// closes. When no radio button is checked, the stored choice is left unchanged.
         /// </summary>
         private void saveButton_Click(object sender, EventArgs e)
         {
             UserSettings settings = this.dataStoreService.Settings;
+            if (settings == null)
+            {
+                this.Close();
+                return;
+            }
             
             if (this.radioUseBoxWhenAttaching_Always.Checked)
             {
