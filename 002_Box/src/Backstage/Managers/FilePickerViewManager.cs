@@ -397,7 +397,9 @@ namespace Box.Backstage.Managers
 
         public void Search(string keyword, bool focusOnfirstElement = false)
         {
-            // The search call blocks, so it runs on a pool thread.
+            // The search call blocks, so it runs on a pool thread; the stack is changed on the
+            // calling (UI) thread, where every other change to it is made.
+            var uiContext = SynchronizationContext.Current;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
@@ -405,11 +407,14 @@ namespace Box.Backstage.Managers
                     var response = clientService.Search(keyword, null, null, Constants.SearchFields);
                     if (response.StatusCode == System.Net.HttpStatusCode.OK && response.ResponseObject != null && response.ResponseObject.entries != null)
                     {
-                        // A new search replaces a search entry that is already on top instead of
-                        // stacking on it, so one BackTrack always leaves search.
-                        if (CurrentViewState() == ViewState.DefaultGetFile)
-                            BackStack.RemoveAt(BackStack.Count - 1);
-                        BackStack.Add(new BackStackItem() { ChildResources = response.ResponseObject.entries, SearchKeyword = keyword });
+                        uiContext.Send(state =>
+                        {
+                            // A new search replaces a search entry that is already on top instead of
+                            // stacking on it, so one BackTrack always leaves search.
+                            if (CurrentViewState() == ViewState.DefaultGetFile)
+                                BackStack.RemoveAt(BackStack.Count - 1);
+                            BackStack.Add(new BackStackItem() { ChildResources = response.ResponseObject.entries, SearchKeyword = keyword });
+                        }, null);
                         FolderFetchCompleted?.Invoke(this, new SearchEventArgs { Keyword = keyword, FocusOnFirstElement = focusOnfirstElement });
                     }
                 }

@@ -438,11 +438,13 @@ namespace Box.Backstage.Managers
         }
 
         /// <summary>
-        /// The request and the change to BackStack run on a pool thread. Handlers of
-        /// FolderFetchCompleted get SearchEventArgs and must marshal to the UI themselves.
+        /// The request runs on a pool thread; the change to BackStack is made on the calling (UI)
+        /// thread, where every other change to it is made. Handlers of FolderFetchCompleted get
+        /// SearchEventArgs on the pool thread and must marshal to the UI themselves.
         /// </summary>
         public void Search(String keyword, bool focusOnfirstElement = false)
         {
+            var uiContext = SynchronizationContext.Current;
             ThreadPool.QueueUserWorkItem(_ => 
             {
                 try
@@ -450,17 +452,20 @@ namespace Box.Backstage.Managers
                     IBoxResponse<BoxCollection<BoxResource>> response = clientService.Search(keyword, null, null, Constants.SearchFieldsWithSharedLink);
                     if (response.StatusCode == HttpStatusCode.OK && response.ResponseObject != null && response.ResponseObject.entries != null)
                     {
-                        // A new search replaces the previous search result instead of stacking on
-                        // top of it.
-                        if (CurrentViewState() == ViewState.SearchResults)
+                        uiContext.Send(state =>
                         {
-                            BackStack.RemoveAt(BackStack.Count - 1);
-                        }
-                        BackStack.Add(new BackStackItem
-                        {
-                            ChildResources = response.ResponseObject.entries,
-                            SearchKeyword = keyword,
-                        });
+                            // A new search replaces the previous search result instead of stacking on
+                            // top of it.
+                            if (CurrentViewState() == ViewState.SearchResults)
+                            {
+                                BackStack.RemoveAt(BackStack.Count - 1);
+                            }
+                            BackStack.Add(new BackStackItem
+                            {
+                                ChildResources = response.ResponseObject.entries,
+                                SearchKeyword = keyword,
+                            });
+                        }, null);
 
                         FolderFetchCompleted?.Invoke(this, new SearchEventArgs { Keyword = keyword, FocusOnFirstElement = focusOnfirstElement });
                     }
