@@ -29,6 +29,9 @@ namespace CalvaVan.Reporter
         private readonly int sendMetricsDueTime;
         private WellKnownSidType permissionsScope;
         private volatile bool initialized;
+        // Init, Record or Flush, and Shutdown of the store run as one unit, one thread at a time:
+        // Init cannot run twice, and a Shutdown must not end another thread's session.
+        private readonly object storeLock = new object();
 
         public bool Initialized => this.initialized;
 
@@ -295,33 +298,36 @@ Permissions scope: {this.permissionsScope}");
                 {
                     Logging.LogDebug("ReportMetrics called");
 
-                    using (Mutex metricsMutex = new Mutex(false, MetricsConfig.MetricsMutexId))
+                    lock (this.storeLock)
                     {
-                        // Block message send until other process sends metric
-                        if (metricsMutex.WaitOne(MetricsConfig.WaitIntervalMinutes))
+                        using (Mutex metricsMutex = new Mutex(false, MetricsConfig.MetricsMutexId))
                         {
-                            Logging.LogDebug("Initializing metrics with configuration");
-                            // Init runs on every tick because every operation ends with Shutdown,
-                            // so the store is never left open between calls.
-                            this.calvaVan.Init(this.configuration);
+                            // Block message send until other process sends metric
+                            if (metricsMutex.WaitOne(MetricsConfig.WaitIntervalMinutes))
+                            {
+                                Logging.LogDebug("Initializing metrics with configuration");
+                                // Init runs on every tick because every operation ends with Shutdown,
+                                // so the store is never left open between calls.
+                                this.calvaVan.Init(this.configuration);
 
-                            try
-                            {
-                                Logging.LogDebug("Flushing metrics");
-                                this.calvaVan.Flush();
-                            }
-                            catch (Exception e)
-                            {
-                                Logging.LogException(e, Logging.GetModuleAndMethodName());
-                            }
-                            finally
-                            {
-                                if (this.calvaVan.Initialized)
+                                try
                                 {
-                                    this.calvaVan.Shutdown();
+                                    Logging.LogDebug("Flushing metrics");
+                                    this.calvaVan.Flush();
                                 }
+                                catch (Exception e)
+                                {
+                                    Logging.LogException(e, Logging.GetModuleAndMethodName());
+                                }
+                                finally
+                                {
+                                    if (this.calvaVan.Initialized)
+                                    {
+                                        this.calvaVan.Shutdown();
+                                    }
 
-                                metricsMutex.ReleaseMutex();
+                                    metricsMutex.ReleaseMutex();
+                                }
                             }
                         }
                     }
@@ -340,41 +346,44 @@ Permissions scope: {this.permissionsScope}");
         /// </summary>
         private void RecordSingleMetricLogic(string metricName, System.Collections.Generic.Dictionary<string, string> metricData)
         {
-            try
+            lock (this.storeLock)
             {
-                // Owned only when this call creates it; held elsewhere, it is not released here.
-                using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId, out bool ownsMutex))
+                try
                 {
-                    if (!this.initialized)
+                    // Owned only when this call creates it; held elsewhere, it is not released here.
+                    using (Mutex metricsMutex = new Mutex(true, MetricsConfig.MetricsMutexId, out bool ownsMutex))
                     {
-                        this.Init();
+                        if (!this.initialized)
+                        {
+                            this.Init();
+                        }
+
+                        if (ownsMutex)
+                        {
+                            metricsMutex.ReleaseMutex();
+                        }
                     }
 
-                    if (ownsMutex)
+                    // This needs to be outside the mutex, otherwise it can get stuck in a deadlock described here:
+                    // https://stackoverflow.com/a/13371258 (the mutex was too far away on the call stack)
+                    // The Init method cannot be called twice without calling Shutdown or it will get stuck in a deadlock.
+                    if (!this.calvaVan.Initialized)
                     {
-                        metricsMutex.ReleaseMutex();
+                        this.calvaVan.Init(this.configuration);
                     }
-                }
 
-                // This needs to be outside the mutex, otherwise it can get stuck in a deadlock described here:
-                // https://stackoverflow.com/a/13371258 (the mutex was too far away on the call stack)
-                // The Init method cannot be called twice without calling Shutdown or it will get stuck in a deadlock.
-                if (!this.calvaVan.Initialized)
-                {
-                    this.calvaVan.Init(this.configuration);
+                    this.calvaVan.Record(metricName, metricData);
                 }
-
-                this.calvaVan.Record(metricName, metricData);
-            }
-            catch (Exception ex)
-            {
-                Logging.LogException(ex, Logging.GetModuleAndMethodName());
-            }
-            finally
-            {
-                if (this.calvaVan.Initialized)
+                catch (Exception ex)
                 {
-                    this.calvaVan.Shutdown();
+                    Logging.LogException(ex, Logging.GetModuleAndMethodName());
+                }
+                finally
+                {
+                    if (this.calvaVan.Initialized)
+                    {
+                        this.calvaVan.Shutdown();
+                    }
                 }
             }
         }

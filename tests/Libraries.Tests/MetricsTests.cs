@@ -45,10 +45,12 @@ namespace Libraries.Tests
         [Fact]
         public void MetricsRecordedAtOnceAreFlushedToTheIntake()
         {
-            // As in an add-in: each act records its metric on its own task, while other threads allocate.
+            // As in an add-in: each act records its metric on its own task, while other threads allocate;
+            // once the first act has set the service up, the others start together.
             var calvaVan = new CalvaVan.Wrappers.Implementation.CalvaVan();
             var service = new MetricsService(calvaVan, Component.PowerPoint);
-            var metrics = Enumerable.Range(1, 10).Select(i => new UserActionMetric(Component.PowerPoint, "RecordedAtOnce", i)).ToList();
+            ThreadPool.SetMinThreads(100, 100);
+            var metrics = Enumerable.Range(1, 100).Select(i => new UserActionMetric(Component.PowerPoint, "RecordedAtOnce", i)).ToList();
             using (var recording = new CancellationTokenSource())
             {
                 var allocating = Task.Run(() =>
@@ -62,24 +64,26 @@ namespace Libraries.Tests
                         }
                     }
                 });
-                Task.WaitAll(metrics.Select(metric => Task.Run(() => service.RecordSingleMetric(metric))).ToArray());
+                service.RecordSingleMetric(metrics[0]);
+                var go = new ManualResetEventSlim();
+                var acts = metrics.Skip(1).Select(metric => Task.Run(() => { go.Wait(); service.RecordSingleMetric(metric); })).ToArray();
+                Thread.Sleep(500);
+                go.Set();
+                Task.WaitAll(acts);
                 recording.Cancel();
                 allocating.Wait();
             }
 
-            // An act whose Record comes after another act's Shutdown records nothing (the acts share
-            // one session); the collector's data file holds the metrics that were recorded.
+            // Each act's Init, Record and Shutdown run one act at a time: the collector's data file
+            // holds every metric, and no session is left open for the flush.
             var data = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), MetricsConfig.BoxForOfficeMetricsFolder, MetricsConfig.MetricsDatabaseFileName).Replace('\\', '/'));
             var recorded = metrics.Where(metric => data.Contains(metric.EventGuid.ToString())).ToList();
-            // Overlapping acts can also leave a session open, with the address its Init read while
-            // other threads read the registry (Mono's registry can miss it then): end it as Stop does,
-            // so the flush opens its own.
-            calvaVan.Shutdown();
+            Assert.False(calvaVan.Initialized);
             service.Start(1);
             var missing = recorded.Where(metric => MetricsIntake.WaitFor("gen204_sync_record", metric.EventGuid.ToString()) == null).ToList();
             service.Stop();
 
-            Assert.NotEmpty(recorded);
+            Assert.Equal(metrics.Count, recorded.Count);
             Assert.Empty(missing);
         }
 
